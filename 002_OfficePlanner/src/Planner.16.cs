@@ -6,8 +6,6 @@ namespace OfficePlanner
 {
     public partial class Planner : MonoBehaviour
     {
-        private int projectSort;
-
         private void DrawProjects()
         {
             GUI.DrawTexture(new Rect(0, 0, W, H), background);

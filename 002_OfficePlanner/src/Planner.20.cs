@@ -304,7 +304,7 @@ namespace OfficePlanner
         // normal segmented control to anyone who never drags.
         void TabStripInput()
         {
-            if (Mobile || CurrentProject == null || registryOpen || OverlayOpen || confirmAction != null || popupKind != Popup.None) return;
+            if (Mobile || CurrentProject == null || registryOpen || OverlayOpen || confirmAction != null || popupKind != PopupKind.None) return;
             var ev = Event.current;
             var point = ev.mousePosition;
             if (ev.type == EventType.MouseDown && ev.button == 0)

@@ -223,7 +223,7 @@ namespace OfficePlanner
 
         void NoteTip(Rect rect, GUIContent content)
         {
-            NoteTip(rect, content.Source);
+            NoteTip(rect, content.text);
         }
 
         void NoteTip(Rect rect, string label)

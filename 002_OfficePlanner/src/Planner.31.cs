@@ -209,6 +209,7 @@ namespace OfficePlanner {
             public string note;
             /// <summary>0xRRGGBB.</summary>
             public int rgb;
+            public PaintMeaning(Color color, string note) { this.note = note; rgb = (Mathf.RoundToInt(color.r * 255) << 16) | (Mathf.RoundToInt(color.g * 255) << 8) | Mathf.RoundToInt(color.b * 255); }
         }
 
         enum PopupKind {

@@ -743,10 +743,5 @@ namespace OfficePlanner
                 }
             }
         }
-
-        private enum PopupKind
-        {
-            None, Choice, Calendar
-        }
     }
 }

@@ -14,12 +14,12 @@ namespace OfficePlanner
             List<string> labels = new List<string>();
             List<bool> states = new List<bool>();
             List<System.Action> actions = new List<System.Action>();
-            if (rotate) Add(SR.D("pao6q", 117), SR.D("pao6q", 72), true, () => { EndRotateCut(); Crop = false; });
-            if (cut) Add(SR.D("pao6q", 237), ctIn3d && ctPlaneOnly ? SR.D("pao6q", 42) : SR.D("pao6q", 155), ctIn3d, () => { EndRotateCut(); Crop = false; toggleCut(); planeCutOnly = ctPlaneOnly; paletteDirty = true; });
-            if (cut) Add(SR.D("pao6q", 65), SR.D("pao6q", 105), Plan.ct.open, () => { EndRotateCut(); Crop = false; setCutOpen(true); });
-            if (!IsManager) Add(SR.D("pao6q", 184), SR.D("pao6q", 35), measuring && !measureAngle, () => { StopRotateCut(); Crop = false; measuring = true; measureAngle = false; straighten = !straighten; });
-            if (!IsManager) Add(SR.D("pao6q", 41), SR.D("pao6q", 7), measuring && measureAngle, () => { StopRotateCut(); Crop = false; measuring = true; measureAngle = true; straighten = false; });
-            if (compareOn || ComparableVariants().Count >= 2) Add(SR.D("pao6q", 183), SR.D("pao6q", 28), compareOn, () => { StopRotateCut(); Crop = false; compareOn = !compareOn; paletteDirty = true; });
+            if (rotate) Add(SR.D("pao6q", 117), SR.D("pao6q", 72), true, () => { SetPaintTool(0); Crop = false; });
+            if (cut) Add(SR.D("pao6q", 237), ctIn3d && ctPlaneOnly ? SR.D("pao6q", 42) : SR.D("pao6q", 155), ctIn3d, () => { SetPaintTool(0); Crop = false; ShowCtOnModel(!ctIn3d); planeCutOnly = ctPlaneOnly; paletteDirty = true; });
+            if (cut) Add(SR.D("pao6q", 65), SR.D("pao6q", 105), Plan.ct.open, () => { SetPaintTool(0); Crop = false; SetCtWindow(true); });
+            if (!IsManager) Add(SR.D("pao6q", 184), SR.D("pao6q", 35), measuring && !measureAngle, () => { SetPaintTool(0); Crop = false; measuring = true; measureAngle = false; straighten = !straighten; });
+            if (!IsManager) Add(SR.D("pao6q", 41), SR.D("pao6q", 7), measuring && measureAngle, () => { SetPaintTool(0); Crop = false; measuring = true; measureAngle = true; straighten = false; });
+            if (compareOn || ComparableVariants().Count >= 2) Add(SR.D("pao6q", 183), SR.D("pao6q", 28), compareOn, () => { SetPaintTool(0); Crop = false; compareOn = !compareOn; paletteDirty = true; });
             Add(SR.D("pao6q", 189), SR.D("pao6q", 129), false, () => FitView());
             Add(SR.D("pao6q", 144), SR.D("pao6q", 46), false, () => FrontView());
             float[] widths = new float[labels.Count];

@@ -205,7 +205,6 @@ namespace OfficePlanner
 
         GUIStyle h2Style;
         GUIStyle bodyStyle;
-        GUIStyle insetStyle;
         GUIStyle textButtonStyle;
         GUIStyle dangerStyle;
         GUIStyle smallButtonStyle;
@@ -376,7 +375,6 @@ namespace OfficePlanner
         GUIStyle smallStyle;
         GUIStyle cardStyle;
         GUIStyle accentStyle;
-        GUIStyle ghostStyle;
         GUIStyle sectionStyle;
         Texture2D background;
         Texture2D panelTexture;

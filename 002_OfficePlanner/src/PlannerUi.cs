@@ -325,18 +325,6 @@ namespace OfficePlanner
             if (value.Length > 0) { if (ButtonAt(new Rect(box.xMax - 30, box.y + 8, 28, 28), "x", new GUIStyle(textButtonStyle) { fontSize = 16, padding = new RectOffset(0, 0, 0, 2) })) { apply(""); } }
         }
 
-        [Serializable]
-        public class PlanDraft
-        {
-            public string project;
-            public string user;
-            public string server;
-            public string plan;
-            public string planBase;
-            public int revision;
-            public long saved;
-        }
-
         private static void SendToWindow(uint message, int wParam, int lParam)
         {
             PostMessage(System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, message, (IntPtr)wParam, (IntPtr)lParam);

@@ -17,7 +17,7 @@ namespace OfficePlanner {
             bool clicked = !imageOpen;
             imageOpen = true;
             for (int i = 0; i < 3; i++) yield return null;
-            yield return PressKey(KeyCode.Escape, EventModifiers.None);
+            yield return PressKey(0x1B, 0);
             for (int i = 0; i < 3; i++) yield return null;
             Check(clicked && !imageOpen, SR.D("", 216) + (ctShown ? SR.D("", 10) : "") + SR.D("", 116));
             imageOpen = false;
