@@ -55,7 +55,7 @@ namespace OfficePlanner
             }
             bool en = GUI.enabled;
             GUI.enabled = en && !Busy && !string.IsNullOrEmpty(feedbackText) && feedbackText.Trim().Length > 0;
-            if (IconButton(SR.D(@"Post", 116), feedbackKind == 0 ? SR.D("The bug report goes to the project's list, where the admin sidebar sees it", 46) : feedbackKind == 1 ? SR.D("The suggestion goes to the project's list, where the admin sidebar sees it", 67) : SR.D("", 7), accentStyle, GUILayout.Height(46f)))
+            if (IconButton(feedbackKind == 0 ? SR.D("The bug report goes to the project's list, where the admin sidebar sees it", 46) : feedbackKind == 1 ? SR.D("The suggestion goes to the project's list, where the admin sidebar sees it", 67) : SR.D("", 7), SR.D(@"Post", 116), accentStyle, GUILayout.Height(46f)))
             {
                 Run(SendFeedback());
             }

@@ -127,7 +127,7 @@ namespace OfficePlanner
             GUILayout.Label("Newer version saved by " + who + (newerTime > 0 ? " " + TimeLabel(newerTime) : "") + ".", bodyStyle);
             if (Dirty) {
                 GUILayout.Label("You also have unsaved changes. Keep yours as a draft first.", smallStyle);
-                if (IconButton("Keep my changes as a draft", "info", accentStyle, GUILayout.Height(PopupHeader))) {
+                if (IconButton("info", "Keep my changes as a draft", accentStyle, GUILayout.Height(PopupHeader))) {
                     Run(PullNewerVersion(true));
                 }
 
@@ -139,7 +139,7 @@ namespace OfficePlanner
                 }
             } else {
                 GUILayout.Label("Load the newer version (your plan is not wasted).", smallStyle);
-                if (IconButton("Load newer version", "folder", accentStyle, GUILayout.Height(PopupHeader))) {
+                if (IconButton("folder", "Load newer version", accentStyle, GUILayout.Height(PopupHeader))) {
                     Run(PullNewerVersion(false));
                 }
             }
@@ -208,7 +208,7 @@ namespace OfficePlanner
             GUILayout.EndHorizontal();
             GUILayout.Label("Choose POINT or LINE, type the name below, then click a spot on the CT.", smallStyle);
             GUILayout.BeginHorizontal();
-            if (IconButton("POINT", "ball", ctNoteTool == 1 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
+            if (IconButton("ball", "POINT", ctNoteTool == 1 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
                 if (!Plan.ct.open) {
                     SetCtWindow(true);
                 }
@@ -216,7 +216,7 @@ namespace OfficePlanner
                 SetCtNoteTool(ctNoteTool == 1 ? 0 : 1);
             }
 
-            if (IconButton("LINE", "ruler", ctNoteTool == 2 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
+            if (IconButton("ruler", "LINE", ctNoteTool == 2 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
                 if (!Plan.ct.open) {
                     SetCtWindow(true);
                 }
@@ -479,7 +479,7 @@ namespace OfficePlanner
             GUILayout.BeginVertical(cardStyle);
             GUILayout.Label("Compare Models", h2Style);
             GUILayout.Label("Shows two model folders on the same reference plane.", smallStyle);
-            if (IconButton("Model Comparison (Devo VS Model)", compareOn ? "close" : "users", compareOn ? accentStyle : ghostStyle, GUILayout.Height(PopupHeader))) {
+            if (IconButton(compareOn ? "close" : "users", "Model Comparison (Devo VS Model)", compareOn ? accentStyle : ghostStyle, GUILayout.Height(PopupHeader))) {
                 SetCompare(!compareOn);
             }
 

@@ -17,7 +17,7 @@ namespace OfficePlanner
             GUILayout.FlexibleSpace();
             Chip(admin.users.Length.ToString(), chipStyle);
             GUILayout.EndHorizontal();
-            if (IconButton(SR.D("Добавить учётную запись", 40), SR.D("＋", 205), accentStyle, GUILayout.Height(42)))
+            if (IconButton(SR.D("＋", 205), SR.D("Добавить учётную запись", 40), accentStyle, GUILayout.Height(42)))
             {
                 adminCreating = true;
                 adminUserId = "";
@@ -195,7 +195,7 @@ namespace OfficePlanner
             adminInviteUses = AdminField(SR.D("Макс. использований", 40), adminInviteUses, 3);
             GUILayout.EndVertical();
             GUILayout.EndHorizontal();
-            if (IconButton(SR.D("Создать приглашение", 101), SR.D("Создать", 1), accentStyle, GUILayout.Height(46))) Run(CreateAdminInvite());
+            if (IconButton(SR.D("Создать", 1), SR.D("Создать приглашение", 101), accentStyle, GUILayout.Height(46))) Run(CreateAdminInvite());
             GUILayout.EndVertical();
             if (adminLastCode.Length > 0)
             {
