@@ -175,7 +175,7 @@ namespace OfficePlanner
             for (int axis = 0; axis < 3; axis++)
             {
                 GUILayout.BeginVertical();
-                value[axis] = EngineeringNumber(label + "" + "x y z"[axis], value[axis]);
+                value[axis] = EngineeringNumber(label + "" + "xyz"[axis], value[axis]);
                 GUILayout.EndVertical();
             }
             GUILayout.EndHorizontal();
@@ -213,7 +213,7 @@ namespace OfficePlanner
             string mode = engineeringPick;
             engineeringPick = "";
             engineeringText.Clear();
-            if (mode == "solve") Run(EngineeringCalculate("plane"));
+            if (mode == "single") Run(EngineeringCalculate("measure"));
             else Message = "";
         }
 
@@ -263,7 +263,7 @@ namespace OfficePlanner
             {
                 if (Button(engineeringPlane ? "" : "", ghostStyle)) { engineeringPlane = !engineeringPlane; RebuildEngineering(); }
                 GUILayout.Label("", smallStyle);
-                if (Button("", accentStyle)) Run(EngineeringCalculate("stress"));
+                if (Button("", accentStyle)) Run(EngineeringCalculate("slice"));
             }
             if (engineeringMode == 1)
             {
@@ -278,7 +278,7 @@ namespace OfficePlanner
                 engineeringDiameter = EngineeringNumber("", engineeringDiameter);
                 engineeringLength = EngineeringNumber("", engineeringLength);
                 GUILayout.Label("", smallStyle);
-                if (Button("", accentStyle)) Run(EngineeringCalculate("tower"));
+                if (Button("", accentStyle)) Run(EngineeringCalculate("clearance"));
             }
             if (engineeringMode == 3)
             {
@@ -287,7 +287,7 @@ namespace OfficePlanner
                 if (Button("", ghostStyle)) BeginEngineeringPick("single");
                 engineeringRange = EngineeringNumber("", engineeringRange);
                 GUILayout.Label(" " + engineeringRange.ToString("0.00") + "", smallStyle);
-                if (Button("", accentStyle)) Run(EngineeringCalculate("circle"));
+                if (Button("", accentStyle)) Run(EngineeringCalculate("heatmap"));
             }
             GUILayout.Label("", smallStyle);
             GUILayout.EndVertical();

@@ -27,7 +27,7 @@ namespace OfficePlanner
             Matrix4x4 world2model = source.transform.localToWorldMatrix;
             if (kind == "slice" && faces.Length / 3 > 1000000) throw new InvalidOperationException(SR.T("slicelimit"));
             for (int i = 0; i < world.Length; i++) world[i] = world2model.MultiplyPoint3x4(world[i]);
-            if (kind == "move" && world2model.determinant < 0)
+            if (world2model.determinant < 0)
                 for (int i = 0; i < faces.Length; i += 3) { int t = faces[i + 1]; faces[i + 1] = faces[i + 2]; faces[i + 2] = t; }
 
             Vector3 point = engineeringPoint, normal = engineeringNormal.normalized;
