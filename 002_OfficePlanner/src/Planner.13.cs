@@ -1,4 +1,3 @@
-using SR=OfficePlanner.SecretSpeech;
 using System;
 using System.Collections;
 using System.Collections.Generic;
