@@ -102,7 +102,7 @@ namespace OfficePlanner
             yield return ImageCloseSelfTest(folder);
 
             CtPlane local = new CtPlane(BoundCtPlane);
-            Vector3 start = local.position;
+            Vector3 start = local.origin;
             MoveCt(.5f);
             Check(Vector3.Distance(BoundCtPlane.position, start + local.normal * .5f) < .0001f, "CT up/down should step along the local normal");
             yield return AwaitCtRender();
