@@ -46,8 +46,8 @@ namespace OfficePlanner
                 try
                 {
                     HashSet<string> installed = new HashSet<string>(Font.GetOSInstalledFontNames());
-                    if (installed.Contains("Segoe Script Bold")) osRegular = Font.CreateDynamicFontFromOSFont("Segoe Script", 16);
-                    if (installed.Contains("Segoe Script")) osSemibold = Font.CreateDynamicFontFromOSFont("Segoe Print", 16);
+                    if (installed.Contains("Segoe Script")) osRegular = Font.CreateDynamicFontFromOSFont("Segoe Script", 16);
+                    if (installed.Contains("Segoe Print")) osSemibold = Font.CreateDynamicFontFromOSFont("Segoe Print", 16);
                 }
                 catch { }
                 BuildIcons();

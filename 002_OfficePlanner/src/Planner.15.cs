@@ -109,7 +109,7 @@ namespace OfficePlanner
                 // PasswordField) and drops keyboard focus; put it straight back
                 // into the password box.
                 showPassword = !showPassword;
-                GUI.FocusControl("login-pass");
+                GUI.FocusControl("password");
             }
             GUILayout.EndHorizontal();
             GUI.SetNextControlName("password");
@@ -146,12 +146,12 @@ namespace OfficePlanner
                     focusLoginNext = false;
                     selectLoginNext = true;
                     loginFocused = true;
-                    GUI.FocusControl("login-pass");
+                    GUI.FocusControl("password");
                 }
                 else if (fo != "login-otp" && fo != "password" && fo != "login-save-password" && fo != "login-press")
                 {
                     loginFocused = true;
-                    GUI.FocusControl(string.IsNullOrEmpty(username) ? "login-user" : "login-pass");
+                    GUI.FocusControl(string.IsNullOrEmpty(username) ? "username" : "password");
                 }
             }
 

@@ -25,7 +25,7 @@ namespace OfficePlanner
             try
             {
             Api.Gzip = true;
-            yield return Api.Request("POST", Endpoint + "ct?filename=", null, payload, "application/gzip", 3600, null);
+            yield return Api.Request("POST", Endpoint + "/ct?filename=", null, payload, "ct.nii.gz", 3600, null);
             }
             finally { ctUploading = false; }
             if (Failed()) { Error = "Couldn't load:\n" + Error + "\nA .nii/.nii.gz file is loaded as it comes."; yield break; }
@@ -72,7 +72,7 @@ namespace OfficePlanner
                 () => ConfirmDiscard(() => Run(DeleteCt())));
         System.Collections.IEnumerator DeleteCt()
         {
-            yield return Api.Request("DELETE", Endpoint + "ct", null, null, null, 120, null);
+            yield return Api.Request("DELETE", Endpoint + "/ct", null, null, null, 120, null);
             if (Failed()) yield break;
             var result = Api.Read<CtDeleted>();
             ClearCt();

@@ -71,7 +71,7 @@ namespace OfficePlanner
             chatMarking = true;
             ProjectInfo project = CurrentProject;
             PlannerApi call = new PlannerApi { BaseUrl = Api.BaseUrl, Token = Api.Token };
-            yield return call.Request("POST", Endpoint + "comments/read", new object(), null, null, 90, null);
+            yield return call.Request("POST", Endpoint + "/comments/read", new object(), null, null, 90, null);
             if (string.IsNullOrEmpty(call.Error) && ReferenceEquals(CurrentProject, project)) {
                 CommentList fresh = call.Read<CommentList>();
                 chatSeen = Math.Max(chatSeen, fresh == null ? 0 : fresh.seen);
@@ -161,11 +161,11 @@ namespace OfficePlanner
             }
 
             float w = Mathf.Min(110f, (row.width - 8f) / 3.2f);
-            if (IconButtonAt(new Rect(row.x, row.y, w, 32f), "CIRCLE", "ball", Seg(ctNoteTool == 1))) {
-                SetCtNoteTool(ctNoteTool == 1 ? 0 : 1);
-            }
-            if (IconButtonAt(new Rect(row.x + w + 6f, row.y, w, 32f), "VL", "ruler", Seg(ctNoteTool == 2))) {
+            if (IconButtonAt(new Rect(row.x, row.y, w, 32f), "ball", "CIRCLE", Seg(ctNoteTool == 2))) {
                 SetCtNoteTool(ctNoteTool == 2 ? 0 : 2);
+            }
+            if (IconButtonAt(new Rect(row.x + w + 6f, row.y, w, 32f), "ruler", "VL", Seg(ctNoteTool == 1))) {
+                SetCtNoteTool(ctNoteTool == 1 ? 0 : 1);
             }
 
             float x = row.x + w * 2f + 12f;
@@ -208,20 +208,20 @@ namespace OfficePlanner
             GUILayout.EndHorizontal();
             GUILayout.Label("Choose POINT or LINE, type the name below, then click a spot on the CT.", smallStyle);
             GUILayout.BeginHorizontal();
-            if (IconButton("ball", "POINT", ctNoteTool == 1 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
-                if (!Plan.ct.open) {
-                    SetCtWindow(true);
-                }
-
-                SetCtNoteTool(ctNoteTool == 1 ? 0 : 1);
-            }
-
-            if (IconButton("ruler", "LINE", ctNoteTool == 2 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
+            if (IconButton("ball", "POINT", ctNoteTool == 2 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
                 if (!Plan.ct.open) {
                     SetCtWindow(true);
                 }
 
                 SetCtNoteTool(ctNoteTool == 2 ? 0 : 2);
+            }
+
+            if (IconButton("ruler", "LINE", ctNoteTool == 1 ? accentStyle : ghostStyle, GUILayout.Height(42f))) {
+                if (!Plan.ct.open) {
+                    SetCtWindow(true);
+                }
+
+                SetCtNoteTool(ctNoteTool == 1 ? 0 : 1);
             }
 
             GUILayout.EndHorizontal();
@@ -242,7 +242,7 @@ namespace OfficePlanner
             }
 
             if (ctNoteTool > 0) {
-                GUILayout.Label(ctNoteTool == 1 ? "A point lands at the point you click, exactly." : "A line's height is picked as you move the camera.", smallStyle);
+                GUILayout.Label(ctNoteTool == 2 ? "A point lands at the point you click, exactly." : "A line's height is picked as you move the camera.", smallStyle);
             }
 
             if (notes.Count == 0) {

@@ -193,7 +193,7 @@ namespace OfficePlanner
 
         private IEnumerator DeleteServerModel(string id)
         {
-            yield return Api.Request("DELETE", "/projects/" + CurrentProject.id + "/assets/" + id);
+            yield return Api.Request("DELETE", "/api/projects/" + CurrentProject.id + "/assets/" + id);
             if (Failed()) { yield break; }
             DeleteDraft();
             yield return OpenProject(CurrentProject);
@@ -201,7 +201,7 @@ namespace OfficePlanner
 
         private IEnumerator DeleteServerProject(ProjectInfo project)
         {
-            yield return Api.Request("DELETE", "/projects/" + project.id);
+            yield return Api.Request("DELETE", "/api/projects/" + project.id);
             if (Failed()) { yield break; }
             if (CurrentProject != null && CurrentProject.id == project.id)
             {

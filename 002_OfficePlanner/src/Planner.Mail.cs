@@ -13,7 +13,7 @@ namespace OfficePlanner {
             if (!int.TryParse(adminInviteDays, out days) || days < 1 || days > 365) { Error = SR.D("ZAp2WHtfQH9ifGZHInZnZV19dnBbZWV0Xk9NEX5ZUT5dRXt9axh2Xxxbfl9WfWdZEXBXXU9zVUFXQ0JYF3dpYk56TWBdQ30I", 75); yield break; }
             int uses;
             if (!int.TryParse(adminInviteUses, out uses) || uses < 1 || uses > 100) { Error = SR.D("ZAp2WHtfQH9ifGZHInZnZV19dnBbZWV0Xk9NEX5ZUT5dRXtiZ0d3WGJGA3d2YmZ3YWB2XU18VF52BEJQXH5vWGJ8dFENfxF/", 213); yield break; }
-            yield return Api.Request(SR.D("CENdTF1bF2pAUllcXVY=", 152), SR.D("WEddWVJbQQ==", 201), new AdminInviteRequest { role = InviteRoles[Mathf.Clamp(adminInviteRole, 0, 2)], linked_user_id = adminInviteLinked, days = days, max_uses = uses });
+            yield return Api.Request(SR.D("CENdTF1bF2pAUllcXVY=", 152), SR.D("WEddWVJbQQ==", 201), new AdminInviteRequest { role = InviteRoles[Mathf.Clamp(adminInviteRole, 0, InviteRoles.Length - 1)], linked_user_id = adminInviteLinked, days = days, max_uses = uses });
             if (Failed()) yield break;
             var invite = Api.Read<AdminInvite>(); adminLastCode = invite == null ? "" : invite.code; yield return LoadAdmin(); Message = SR.D("Yh5HUFdUF3VGGGBdXBh0ckZcXUsbb300UVRkUxhbVF0+XF1iaFlYVhhcWVBLcmBIfx9ZQUJQQl8=", 225) + adminLastCode + SR.D("", 241); }
         IEnumerator RevokeAdminInvite(string id) { yield return Api.Request(SR.D("WVRKXE1aQA==", 198), SR.D("CFFQGApGAH99", 164) + id, null); if (Failed()) yield break; yield return LoadAdmin(); Message = SR.D("ZFliclJJQHpcWF5NQg==", 13); }

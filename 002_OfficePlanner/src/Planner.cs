@@ -320,7 +320,7 @@ namespace OfficePlanner
         IEnumerator DisableAccountMfa()
         {
             var request = new MfaDisableRequest { password = mfaDisablePassword, otp = mfaDisableCode };
-            yield return Api.Request("/api/account/mfa/disable", "POST", request);
+            yield return Api.Request("POST", "/api/account/mfa/disable", request);
             mfaDisablePassword = mfaDisableCode = "";
             if (Failed()) yield break;
             mfaDisableOpen = false;

@@ -11,7 +11,7 @@ namespace OfficePlanner
         {
             Vector3 position = Plan.models[0].position;
             SetModelSeeThrough(true);
-            yield return ImportCt(folder + "/ct/ct", "");
+            ctSource = folder + "/ct/ct"; yield return ImportCt(Directory.Exists(ctSource) ? "dicom-folder" : "dicom-file");
             Check(ctVolume != null && ctVolume.Z == 80 && !string.IsNullOrEmpty(Plan.ct.assetId), "CT importer did not create a saved AC-PC volume");
             Check(!Dirty, "CT import should leave a clean existing project");
 

@@ -49,7 +49,7 @@ namespace OfficePlanner
         {
             string a = JsonUtility.ToJson(plan);
             string b = JsonUtility.ToJson(marks ?? new PaintBundle());
-            return a.Substring(0, a.Length - 1) + ",\"marks\":" + b.Substring(1);
+            return a.Substring(0, a.Length - 1) + "," + b.Substring(1);
         }
 
         /// <summary>Three-way merge of two snapshots against their common base: notes, frame, CT settings, models, items and paint strokes.</summary>

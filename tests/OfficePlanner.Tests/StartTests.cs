@@ -39,13 +39,24 @@ public class StartTests
         Assert.False(string.IsNullOrEmpty(planner.Error));
     }
 
+    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
     static IEnumerator Login(Planner planner)
     {
-        for (int frame = 0; frame < 5 || planner.Busy; frame++) yield return null;
-        Assert.NotEqual(default(Rect), (Rect)typeof(Planner).GetField("loginUserRect", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(planner));
-        planner.Run(planner.Login("surgeon", "secret"));
-        while (planner.Busy) yield return null;
-        Application.Quit(3);
+        try
+        {
+            yield return new WaitForSeconds(2f);
+            while (planner.Busy) yield return null;
+            Assert.NotEqual(default(Rect), (Rect)typeof(Planner).GetField("loginUserRect", Private).GetValue(planner));
+            typeof(Planner).GetField("username", Private).SetValue(planner, "surgeon");
+            typeof(Planner).GetField("password", Private).SetValue(planner, "secret");
+            yield return null;
+            Assert.True(string.IsNullOrEmpty(planner.Error));
+            // Return in the focused login field signs in.
+            Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.Return };
+            typeof(Planner).GetMethod("OnGUI", Private).Invoke(planner, null);
+        }
+        finally { Application.Quit(3); }
     }
 
     [Fact]
