@@ -6,10 +6,14 @@ export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build OrthoRoom.slnx -c Release -nologo -v:q
 if [ "${1:-}" = test ]; then
   runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-  status=0
+  status=0 passed=0 failed=0
   for project in tests/*/; do
     name=$(basename "$project")
-    xvfb-run -a mono "$runner" "$project/bin/Release/net48/$name.dll" -noappdomain || status=1
+    xvfb-run -a mono "$runner" "$project/bin/Release/net48/$name.dll" -noappdomain | tee /tmp/xunit-$$.log || status=1
+    read -r total errors fails < <(grep -ao 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' /tmp/xunit-$$.log | tr -dc '0-9 \n' | tr -s ' ') || true
+    passed=$((passed + ${total:-0} - ${errors:-0} - ${fails:-0})) failed=$((failed + ${errors:-0} + ${fails:-0}))
   done
+  rm -f /tmp/xunit-$$.log
+  echo "$passed passed, $failed failed"
   exit $status
 fi
