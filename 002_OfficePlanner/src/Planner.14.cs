@@ -380,7 +380,7 @@ namespace OfficePlanner
             teamPickerOpen = false;
             if (pickerOpen && !appearanceOpen)
                 pickerOpen = false;
-            if (popupKind != PopupKind.None)
+            if (popupKind != PopupKind.None && lastScreen != "login")
                 ClosePopup();
         }
 

@@ -148,7 +148,7 @@ namespace OfficePlanner
                     loginFocused = true;
                     GUI.FocusControl("password");
                 }
-                else if (fo != "login-otp" && fo != "password" && fo != "login-save-password" && fo != "login-press")
+                else if (fo != "username" && fo != "login-otp" && fo != "password" && fo != "login-save-password" && fo != "login-press")
                 {
                     loginFocused = true;
                     GUI.FocusControl(string.IsNullOrEmpty(username) ? "username" : "password");

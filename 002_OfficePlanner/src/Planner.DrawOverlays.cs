@@ -19,7 +19,7 @@ namespace OfficePlanner
             if (cut) Add(SR.D("pao6q", 65), SR.D("pao6q", 105), Plan.ct.open, () => { SetPaintTool(0); Crop = false; SetCtWindow(true); });
             if (!IsManager) Add(SR.D("pao6q", 184), SR.D("pao6q", 35), measuring && !measureAngle, () => { SetPaintTool(0); Crop = false; measuring = true; measureAngle = false; straighten = !straighten; });
             if (!IsManager) Add(SR.D("pao6q", 41), SR.D("pao6q", 7), measuring && measureAngle, () => { SetPaintTool(0); Crop = false; measuring = true; measureAngle = true; straighten = false; });
-            if (compareOn || ComparableVariants().Count >= 2) Add(SR.D("pao6q", 183), SR.D("pao6q", 28), compareOn, () => { SetPaintTool(0); Crop = false; compareOn = !compareOn; paletteDirty = true; });
+            if (compareOn || ComparableVariants().Count >= 2) Add(SR.D("pao6q", 183), SR.D("pao6q", 28), compareOn, () => { SetPaintTool(0); Crop = false; SetCompare(!compareOn); paletteDirty = true; });
             Add(SR.D("pao6q", 189), SR.D("pao6q", 129), false, () => FitView());
             Add(SR.D("pao6q", 144), SR.D("pao6q", 46), false, () => FrontView());
             float[] widths = new float[labels.Count];

@@ -84,7 +84,7 @@ namespace UnityEngine
         static bool running;
         internal static int? exitCode;
 
-        /// <summary>Runs frames until Application.Quit and returns its exit code.</summary>
+        /// <summary>Runs frames until Application.Quit and returns its exit code; it can be run again after.</summary>
         public static int Run()
         {
             running = true;
@@ -112,7 +112,9 @@ namespace UnityEngine
             foreach (var go in scene.ToArray()) foreach (var b in go.components.OfType<MonoBehaviour>().ToArray()) if (Live(b)) Send(b, "OnApplicationQuit");
             PlayerPrefs.Save();
             running = false;
-            return exitCode.Value;
+            int code = exitCode.Value;
+            exitCode = null;
+            return code;
         }
 
         static bool Live(MonoBehaviour b) { return !b.destroyed && b.enabled && b.gameObject.activeInHierarchy; }

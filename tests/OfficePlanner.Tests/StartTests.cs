@@ -28,35 +28,103 @@ public class StartTests
     [Fact]
     public void WithoutArgumentsTheLoginScreenRunsAndALoginEndsInTheCommandError()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
-        var faults = new List<string>();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) faults.Add(text); };
-        var planner = new GameObject("Planner").AddComponent<Planner>();
-        planner.StartCoroutine(Login(planner));
-        Assert.Equal(3, PlayerLoop.Run());
-        Assert.Empty(faults);
+        var planner = Drive(Login);
         Assert.Null(planner.User);
         Assert.False(string.IsNullOrEmpty(planner.Error));
     }
 
+    [Fact]
+    public void FocusStaysInTheUserNameFieldWhileANameIsTyped()
+    {
+        Drive(TypeUserName);
+    }
+
+    [Fact]
+    public void TheSignedOutLanguageMenuSwitchesTheLanguage()
+    {
+        try { Drive(PickLanguage); }
+        finally { Lang.Use("ru-RU"); PlayerPrefs.SetString("planner.language", "ru-RU"); }
+    }
+
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-    static IEnumerator Login(Planner planner)
+    static object Get(Planner planner, string name)
+    {
+        var field = typeof(Planner).GetField(name, Private);
+        return field != null ? field.GetValue(planner) : typeof(Planner).GetProperty(name, Private).GetValue(planner);
+    }
+
+    static void Set(Planner planner, string name, object value) { typeof(Planner).GetField(name, Private).SetValue(planner, value); }
+
+    /// <summary>Sends one event through the Planner's OnGUI, between the frames' own passes.</summary>
+    static void Send(Planner planner, EventType type, Vector2 at = default(Vector2), KeyCode key = KeyCode.None)
+    {
+        Event.current = new Event { type = type, mousePosition = at, keyCode = key };
+        typeof(Planner).GetMethod("OnGUI", Private).Invoke(planner, null);
+    }
+
+    /// <summary>Runs the start program's frames with one Planner and the script, begun on the login screen; an assert that fails in the script fails the test.</summary>
+    static Planner Drive(Func<Planner, IEnumerator> script)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        var faults = new List<string>();
+        Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) faults.Add(text); };
+        Application.logMessageReceived += log;
+        var planner = new GameObject("Planner").AddComponent<Planner>();
+        planner.StartCoroutine(OnLoginScreen(planner, script(planner)));
+        try { Assert.Equal(3, PlayerLoop.Run()); }
+        finally { Application.logMessageReceived -= log; UnityEngine.Object.Destroy(planner.gameObject); }
+        Assert.Equal("", string.Join("\n", faults));
+        return planner;
+    }
+
+    static IEnumerator OnLoginScreen(Planner planner, IEnumerator script)
     {
         try
         {
+            yield return null; // the wait counts from a frame of this run
             yield return new WaitForSeconds(2f);
             while (planner.Busy) yield return null;
-            Assert.NotEqual(default(Rect), (Rect)typeof(Planner).GetField("loginUserRect", Private).GetValue(planner));
-            typeof(Planner).GetField("username", Private).SetValue(planner, "surgeon");
-            typeof(Planner).GetField("password", Private).SetValue(planner, "secret");
-            yield return null;
-            Assert.True(string.IsNullOrEmpty(planner.Error));
-            // Return in the focused login field signs in.
-            Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.Return };
-            typeof(Planner).GetMethod("OnGUI", Private).Invoke(planner, null);
+            while (script.MoveNext()) yield return script.Current;
         }
         finally { Application.Quit(3); }
+    }
+
+    static IEnumerator Login(Planner planner)
+    {
+        Assert.NotEqual(default(Rect), (Rect)Get(planner, "loginUserRect"));
+        Set(planner, "username", "surgeon");
+        Set(planner, "password", "secret");
+        yield return null;
+        Assert.True(string.IsNullOrEmpty(planner.Error));
+        // Return in the focused login field signs in.
+        Send(planner, EventType.KeyDown, key: KeyCode.Return);
+    }
+
+    static IEnumerator TypeUserName(Planner planner)
+    {
+        Assert.Equal("username", GUI.GetNameOfFocusedControl());
+        foreach (string typed in new[] { "s", "su", "sur" })
+        {
+            Set(planner, "username", typed);
+            yield return null;
+            Assert.Equal("username", GUI.GetNameOfFocusedControl());
+        }
+    }
+
+    static IEnumerator PickLanguage(Planner planner)
+    {
+        string other = Array.Find(Lang.Names, name => name != Lang.Name);
+        // The language button stands left of the quit button, as DrawLogin places them.
+        MethodInfo width = typeof(Planner).GetMethod("IconButtonWidth", Private);
+        float quit = (float)width.Invoke(planner, new[] { "quit", Get(planner, "ghostStyle"), 212f });
+        float button = (float)width.Invoke(planner, new[] { Lang.Name, Get(planner, "ghostStyle"), 120f });
+        Send(planner, EventType.MouseUp, new Vector2((float)Get(planner, "W") - quit - 24f - button / 2, 40f));
+        yield return null;
+        var menu = (Rect)Get(planner, "popupRect");
+        float row = ((List<string>)Get(planner, "popupShown")).IndexOf(other) + 0.5f;
+        Send(planner, EventType.MouseDown, new Vector2(menu.center.x, menu.y + 8f + (float)Get(planner, "PopupTop") + row * 36f));
+        Assert.Equal(other, Lang.Name);
     }
 
     [Fact]
