@@ -1,6 +1,12 @@
 // Stands in for the file-browser plug-in (system open-file dialogs) that the client calls
-// through NativeFile. The plug-in cannot be had here and there is no one to answer a dialog,
-// so every panel reports that no file was chosen: the callers' cancel path runs.
+// through NativeFile. The plug-in cannot be had here, so a panel is answered on the console:
+// it writes its title and the extensions it asks for to standard output, then reads the chosen
+// path from standard input, one a line (with multiselect, until an empty line). An empty first
+// line, or the end of input, cancels: no paths.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DynamicUnity.StandaloneFileBrowser
 {
     public struct ExtensionFilter
@@ -17,10 +23,19 @@ namespace DynamicUnity.StandaloneFileBrowser
 
     public static class StandaloneFileBrowser
     {
-        /// <summary>The chosen paths; none, as the dialog was cancelled.</summary>
+        /// <summary>The paths the user typed; none when the panel was cancelled.</summary>
         public static string[] OpenFilePanel(string title, string directory, ExtensionFilter[] extensions, bool multiselect)
         {
-            return new string[0];
+            string[] kinds = extensions.SelectMany(filter => filter.Extensions).ToArray();
+            Console.WriteLine(title + (kinds.Length > 0 ? " (" + string.Join(", ", kinds) + ")" : "")
+                + (multiselect ? ": one path a line, an empty line to end" : ": a path, an empty line to cancel"));
+            var paths = new List<string>();
+            for (string line; (line = Console.ReadLine()) != null && line.Length > 0; )
+            {
+                paths.Add(line);
+                if (!multiselect) break;
+            }
+            return paths.ToArray();
         }
     }
 }

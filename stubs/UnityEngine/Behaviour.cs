@@ -98,7 +98,7 @@ namespace UnityEngine
                 Each(all, "Update");
                 Resume(false);
                 Each(all, "LateUpdate");
-                // Hook: input events the start program queues would reach OnGUI here; that belongs to the GUI stand-in.
+                // OnGUI gets the Layout and Repaint passes only: no device queues input events.
                 Event.current = new Event { type = EventType.Layout };
                 Each(all, "OnGUI");
                 Event.current = new Event { type = EventType.Repaint };

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: Event, Input and Screen (no device: the start program sets what they report).
+// Stands in for the Unity engine: Event, Input and Screen (no device: they report what a caller sets, nothing by default).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,7 +36,7 @@ namespace UnityEngine
         public TouchPhase phase;
     }
 
-    /// <summary>Reports what the start program set: no pointer, touch or key by default.</summary>
+    /// <summary>Reads no device: no pointer, touch or key unless a caller sets them.</summary>
     public static class Input
     {
         public static Vector3 mousePosition { get; set; }
