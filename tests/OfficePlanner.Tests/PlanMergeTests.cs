@@ -1,12 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using OfficePlanner;
 using UnityEngine;
 using Xunit;
 
-// A newer server version and a saved draft are merged with the open plan through the snapshots of both.
+// A saved draft of an older revision is merged with the newer open plan through the snapshots of both.
 public class PlanMergeTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
@@ -18,18 +19,6 @@ public class PlanMergeTests
         var paint = new PaintBundle();
         for (int i = 0; i < strokes; i++) paint.paint.Add(new PaintStroke { id = "s" + i, points = new List<Vector3> { Vector3.one } });
         return (string)typeof(Planner).GetMethod("SnapshotOf", Any).Invoke(null, new object[] { plan, paint });
-    }
-
-    [Fact]
-    public void NewerVersionMergesWithMyEdits()
-    {
-        object[] args = { Snapshot("base", "a", 0), Snapshot("mine", "a", 0), Snapshot("base", "b", 1), 0 };
-        string merged = (string)typeof(Planner).GetMethod("MergePlans", Any).Invoke(null, args);
-        var plan = JsonUtility.FromJson<PlanDocument>(merged);
-        Assert.Equal("mine", plan.notes);
-        Assert.Equal("b", plan.items[0].label);
-        Assert.Single(JsonUtility.FromJson<PaintBundle>(merged).paint);
-        Assert.Equal(0, args[3]);
     }
 
     [Fact]
@@ -49,5 +38,7 @@ public class PlanMergeTests
         Assert.Equal("mine", planner.Plan.notes);
         Assert.Equal("b", planner.Plan.items[0].label);
         Assert.True(planner.PaintCount == 1);
+        // A snapshot joins the plan's fields and the paint's into one object: no name may stand in both.
+        Assert.Empty(typeof(PlanDocument).GetFields().Select(f => f.Name).Intersect(typeof(PaintBundle).GetFields().Select(f => f.Name)));
     }
 }

@@ -8,6 +8,9 @@ using OfficePlanner;
 using UnityEngine;
 using Xunit;
 
+// Test classes share the engine stand-in's scene, Lang and XDG_DATA_HOME: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The client's start modes, through OrthoRoom.exe or the Planner component as the start program joins them.
 public class StartTests
 {
