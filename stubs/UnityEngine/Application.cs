@@ -116,8 +116,8 @@ namespace UnityEngine
         static readonly Stopwatch clock = Stopwatch.StartNew();
         static float frameTime;
         public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
-        /// <summary>The time this frame began (the clock itself before the first frame).</summary>
-        public static float unscaledTime { get { return frameCount == 0 ? realtimeSinceStartup : frameTime; } }
+        /// <summary>The time this frame began (the clock itself outside the player loop's run).</summary>
+        public static float unscaledTime { get { return PlayerLoop.running ? frameTime : realtimeSinceStartup; } }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         internal static float time { get { return unscaledTime; } }

@@ -81,7 +81,7 @@ namespace UnityEngine
         static readonly List<Coroutine> routines = new List<Coroutine>();
         static readonly List<Object> doomed = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        static bool running;
+        internal static bool running;
         internal static int? exitCode;
 
         /// <summary>Runs frames until Application.Quit and returns its exit code; it can be run again after.</summary>

@@ -85,7 +85,6 @@ public class StartTests
     {
         try
         {
-            yield return null; // the wait counts from a frame of this run
             yield return new WaitForSeconds(2f);
             while (planner.Busy) yield return null;
             while (script.MoveNext()) yield return script.Current;
@@ -126,7 +125,7 @@ public class StartTests
         yield return null;
         var menu = (Rect)Get(planner, "popupRect");
         float row = ((List<string>)Get(planner, "popupShown")).IndexOf(other) + 0.5f;
-        Send(planner, EventType.MouseDown, new Vector2(menu.center.x, menu.y + 8f + (float)Get(planner, "PopupTop") + row * 36f));
+        Send(planner, EventType.MouseDown, new Vector2(menu.center.x, menu.y + 8f + (float)Get(planner, "PopupTop") + row * (float)typeof(Planner).GetField("PopupRow", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)));
         Assert.Equal(other, Lang.Name);
     }
 
