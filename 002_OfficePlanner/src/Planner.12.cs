@@ -271,7 +271,7 @@ namespace OfficePlanner
             for (var i = 1; i < projects.Length; i++)
             {
                 if (long.TryParse(projects[i - 1].project_number, out var newer)
-                    && long.TryParse(projects[i].project_number, out var older) && older < newer)
+                    && long.TryParse(projects[i].project_number, out var older) && older > newer)
                     newestFirst = false;
             }
             Check(newestFirst, SR.D("fjgbofXyYuAcZv4XwXHOFugbi/J7ddQNEygAlZAgnUIwCdgdOj+dluF05D09Nx9w", 18));

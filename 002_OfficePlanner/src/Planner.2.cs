@@ -219,7 +219,7 @@ public partial class Planner : MonoBehaviour {
         if (Failed()) { CurrentProject = null; yield break; }
         workspace = Api.Read<WorkspaceInfo>() ?? new WorkspaceInfo();
         yield return Api.Request(SR.D("", 66), SR.D("", 96) + project.id + SR.D("", 172), null, null, null);
-        if (Failed()) { yield break; }
+        if (Failed()) { CurrentProject = null; yield break; }
         PlanResponse document = Api.Read<PlanResponse>();
         ClearCase();
         CurrentProject = project;

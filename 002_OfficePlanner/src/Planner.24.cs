@@ -21,7 +21,7 @@ namespace OfficePlanner
             adminOpen = true;
             adminTab = 0;
             yield return LoadAdmin();
-            Check(admin.me.level == 2 && admin.users.Length >= 2 && AdminTabs.Length == 6, "admin: /me/user не открылся полному");
+            Check(admin.me.level == 2 && admin.users.Length >= 2 && AdminTabs.Length == 7, "admin: /me/user не открылся полному");
 
             AdminUser surgeon = Array.Find(admin.users, (AdminUser u) => u.username == access.surgeon.username);
             adminUserId = surgeon.id;
@@ -104,10 +104,10 @@ namespace OfficePlanner
                 "admin: приглашение не удалилось");
 
             // почта и история читаются
-            adminTab = 4;
+            adminTab = 5;
             yield return LoadAdminMail();
             Check(adminMail != null, "admin: почтовый сервер не ответил");
-            adminTab = 5;
+            adminTab = 6;
             yield return LoadAdminHistory();
             Check(adminHistory != null, "admin: история рассылки не ответила");
 

@@ -18,7 +18,7 @@ namespace OfficePlanner
         }
         void MoveCt(float mm)
         {
-            if (BoundCtPlane == null || !Plan.ct.sync) return;
+            if (BoundCtPlane == null) return;
             var before = PlanSnapshot();
             CtPlane.Move(BoundCtPlane, mm);
             Remember(before);

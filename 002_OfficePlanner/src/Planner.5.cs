@@ -81,7 +81,8 @@ namespace OfficePlanner
 
         private void CtColorControls(PlanItem item)
         {
-            item.customColor = GUILayout.Toggle(item.customColor, "");
+            bool custom = GUILayout.Toggle(item.customColor, "");
+            if (custom != item.customColor) { item.customColor = custom; Dirty = true; RebuildItems(); }
             if (!item.customColor) return;
             ColorField("", new Color(item.color.x, item.color.y, item.color.z), color =>
             {

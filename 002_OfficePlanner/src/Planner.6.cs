@@ -431,6 +431,7 @@ namespace OfficePlanner
             string before = PlanSnapshot();
             string note = Strokes[index].note;
             Strokes.RemoveAt(index);
+            if (index < selectedStroke) selectedStroke--;
             if (selectedStroke >= Strokes.Count) selectedStroke = Strokes.Count - 1;
             Remember(before);
             RebuildPaint();
@@ -468,7 +469,7 @@ namespace OfficePlanner
             else
             {
                 yield return RefreshDetails();
-                variantOpen[action == "create" ? newName : name] = true;   // 新建出来的就自动展开，省一次点击
+                variantOpen[action == "create" || action == "rename" ? newName : name] = true;   // 新建出来的就自动展开，省一次点击
                 variantNewName = "";
             }
         }

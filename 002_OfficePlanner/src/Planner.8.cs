@@ -495,7 +495,7 @@ namespace OfficePlanner
         private UnityEngine.Rect ToTop(UnityEngine.Rect local)
         {
             UnityEngine.Vector2 origin = UnityEngine.GUIUtility.GUIToScreenPoint(UnityEngine.Vector2.zero);
-            UnityEngine.Vector2 upper = origin - guiOrigin;
+            UnityEngine.Vector2 upper = (origin - guiOrigin) / guiUnit;
             UnityEngine.Vector2 min = (UnityEngine.GUIUtility.GUIToScreenPoint(local.min) - origin) / guiUnit + upper;
             UnityEngine.Vector2 max = (UnityEngine.GUIUtility.GUIToScreenPoint(local.max) - origin) / guiUnit + upper;
             return UnityEngine.Rect.MinMaxRect(min.x, min.y, max.x, max.y);

@@ -216,7 +216,7 @@ namespace OfficePlanner
         // Open or close the CT window over the plan.
         public void SetCtWindow(bool on)
         {
-            if (on && (ctVolume == null || Plan.ct == null)) { Message = SR.D("ctWindow.noVolume", 118); return; }
+            if (Plan.ct == null || on && ctVolume == null) { Message = SR.D("ctWindow.noVolume", 118); return; }
             Plan.ct.open = on;
             if (on && BoundCtPlane == null) BindCtPlane();
             InvalidateCt();
@@ -237,7 +237,7 @@ namespace OfficePlanner
         {
             ctOverlay = on;
             // Turning the overlay on also turns the contours on.
-            if (on) Plan.ct.contours = true;
+            if (on && Plan.ct != null) Plan.ct.contours = true;
             InvalidateCt();
             Message = on ? SR.D("view.ctOverlayOn", 251) : SR.D("view.ctOverlayOff", 114);
         }

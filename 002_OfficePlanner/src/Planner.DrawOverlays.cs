@@ -239,7 +239,7 @@ namespace OfficePlanner
             Color current = PickerColor();
             Color adjusted = new Color(Channel(SR.D("pao6q", 144), current.r) / 255f, Channel(SR.D("pao6q", 165), current.g) / 255f, Channel(SR.D("pao6q", 6), current.b) / 255f);
             GUILayout.EndHorizontal();
-            if (adjusted != current) PickerSelect(adjusted);
+            if (Theme.ToHex(adjusted) != Theme.ToHex(current)) PickerSelect(adjusted);
             GUILayout.Space(6f);
             SectionTitle(SR.D("pao6q", 30));
             GUILayout.BeginHorizontal();

@@ -142,7 +142,7 @@ namespace OfficePlanner {
 
         IEnumerator LoadAdminShot(string id) {
             yield return Api.Request(SR.D("ZFlIUkQ=", 115), SR.D("VEpXXUxXCltARFhVZA==", 75) + id + SR.D("V3U=", 115), null);
-            if (Failed()) yield break;
+            if (Failed() || adminFeedbackId != id) yield break;
             var shot = new Texture2D(2, 2);
             if (!shot.LoadImage(Api.Bytes)) { Destroy(shot); Error = SR.D("UFdVUVxbXQNOUFZkCVJXUlJQ", 162); yield break; }
             if (adminShot != null) Destroy(adminShot);

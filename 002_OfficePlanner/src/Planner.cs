@@ -162,7 +162,7 @@ namespace OfficePlanner
         {
             if (IsManager) return;
             if (before == PlanSnapshot()) return;
-            if (undo.Count >= 80) undo.Clear();
+            if (undo.Count >= 80) { var kept = undo.Take(79).Reverse().ToArray(); undo.Clear(); foreach (var step in kept) undo.Push(step); }
             undo.Push(before); redo.Clear(); Dirty = true;
         }
         void ShortcutKeys()
@@ -285,6 +285,7 @@ namespace OfficePlanner
                 material.SetFloat("_CutMode", 0);
                 if (cut != null)
                 {
+                    material.SetFloat("_CutMode", cut.cutMode);
                     Vector3 normal = Quaternion.Euler(cut.rotation) * Vector3.up;
                     material.SetVector("_CutPlane", new Vector4(normal.x, normal.y, normal.z, -Vector3.Dot(normal, cut.position)));
                     material.SetFloat("_CutThickness", cut.thickness);

@@ -278,7 +278,7 @@ namespace OfficePlanner
             yield return EngineeringCalculate("clearance");
             Check(engineering.engineering.Count == 2 && Math.Abs(engineering.engineering[1].value - 10) < 0.001f, "truncated ray: the free space before the wall");
             Check(engineering.engineering[1].segments.Count == 1, "one free segment before the wall");
-            yield return EngineeringCalculate("measure");
+            yield return EngineeringCalculate("heatmap");
             Check(engineering.engineering.Count == 3 && Convert.FromBase64String(engineering.engineering[2].map).Length == 12, "12-direction map next to the free space");
             Check(engineeringMeshes.Count == 1, "one shared heat-map mesh in memory");
 

@@ -101,3 +101,54 @@ public class CtTests
         }
     }
 }
+
+// The CT controls on an open plan, through the Planner's own setters.
+public class CtControlTests
+{
+    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    static object Call(Planner planner, string name, params object[] args) => typeof(Planner).GetMethod(name, Private | BindingFlags.Public).Invoke(planner, args);
+
+    static Planner WithVolume()
+    {
+        var planner = new GameObject("Planner").AddComponent<Planner>();
+        var volume = new CtVolume { header = new CtHeader { dimensions = new[] { 4, 4, 4 } }, voxelToPatient = Matrix4x4.identity, data = new short[64] };
+        typeof(Planner).GetField("ctVolume", Private).SetValue(planner, volume);
+        return planner;
+    }
+
+    [Fact]
+    public void StepButtonsMoveTheBoundPlaneWhetherOrNotPlanesKeepInStep()
+    {
+        Planner planner = WithVolume();
+        Call(planner, "BindCtPlane");
+        var plane = (PlanItem)typeof(Planner).GetProperty("BoundCtPlane", Private).GetValue(planner);
+        Vector3 start = plane.position;
+        planner.Plan.ct.sync = false;
+        Call(planner, "MoveCt", 2f);
+        Assert.Equal(2f, Vector3.Distance(start, plane.position), 3);
+    }
+
+    [Fact]
+    public void CtWindowAndOverlayTakeAPlanWithoutACtRecord()
+    {
+        Planner planner = WithVolume();
+        planner.Plan.ct = null;
+        planner.SetCtWindow(false);
+        planner.SetCtOverlay(true);
+        Assert.Null(planner.Plan.ct);
+    }
+
+    [Fact]
+    public void AVisibleCutItemCutsTheModelsWithItsMode()
+    {
+        Planner planner = WithVolume();
+        var model = new GameObject("model");
+        var material = new Material(Shader.Find("Standard"));
+        model.AddComponent<MeshRenderer>().sharedMaterial = material;
+        ((System.Collections.Generic.Dictionary<string, GameObject>)typeof(Planner).GetField("modelObjects", Private).GetValue(planner))["m"] = model;
+        planner.Plan.items.Add(new PlanItem { type = "shadow", visible = true, cutMode = 2, rotation = Vector3.zero, position = Vector3.up });
+        Call(planner, "ApplyCut");
+        Assert.Equal(2f, material.GetFloat("_CutMode"));
+    }
+}

@@ -130,6 +130,38 @@ public class StartTests
     }
 
     [Fact]
+    public void TheColourPickersHueMovesOnAGrey()
+    {
+        Drive(MoveHueOnGrey);
+    }
+
+    static IEnumerator MoveHueOnGrey(Planner planner)
+    {
+        Set(planner, "appearanceOpen", true);
+        Action<Color> apply = color => { };
+        typeof(Planner).GetMethod("OpenPicker", Private).Invoke(planner, new object[] { "colour", new Color(0.5f, 0.5f, 0.5f), apply });
+        Set(planner, "pickerHue", 0.4f);
+        yield return null;
+        Assert.Equal(0.4f, (float)Get(planner, "pickerHue"));
+    }
+
+    [Fact]
+    public void AFieldInAScaledGroupAnchorsItsPopupInGuiUnits()
+    {
+        var planner = new GameObject("Planner").AddComponent<Planner>();
+        GUI.matrix = Matrix4x4.Scale(new Vector3(2, 2, 1));
+        try
+        {
+            typeof(Planner).GetMethod("MeasureGui", Private).Invoke(planner, null);
+            GUI.BeginGroup(new Rect(10, 20, 100, 100));
+            var anchor = (Rect)typeof(Planner).GetMethod("ToTop", Private).Invoke(planner, new object[] { new Rect(1, 2, 3, 4) });
+            GUI.EndGroup();
+            Assert.Equal(new Rect(11, 22, 3, 4), anchor);
+        }
+        finally { GUI.matrix = Matrix4x4.identity; }
+    }
+
+    [Fact]
     public void EngineeringSelfCheckWritesOk()
     {
         string verdict = Path.Combine(Home, "engineering.txt");
