@@ -36,6 +36,12 @@ internal sealed class Splash : Form
         timer.Start();
     }
 
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        timer.Dispose();
+        base.OnFormClosed(e);
+    }
+
     public void SetStatus(string text)
     {
         if (IsHandleCreated) BeginInvoke((Action)delegate { status = text; });
