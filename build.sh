@@ -7,14 +7,12 @@ dotnet build OrthoRoom.slnx -c Release -nologo -v:q
 if [ "${1:-}" = test ]; then
   runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
   status=0 passed=0 failed=0
-  if [ -z "${DISPLAY:-}" ]; then # WinForms needs an X server: one Xvfb for the run, on its socket or loopback TCP
-    n=99; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
-    Xvfb :$n -screen 0 1280x1024x24 -listen tcp >/tmp/xvfb-$$.log 2>&1 &
-    trap "kill $! 2>/dev/null; rm -f /tmp/xvfb-$$.log" EXIT
-    export DISPLAY=:$n
-    up() { [ -S /tmp/.X11-unix/X$n ] || (exec 3<>/dev/tcp/127.0.0.1/$((6000 + n))) 2>/dev/null; }
-    for _ in $(seq 100); do up && break; sleep 0.1; done
-    up || { echo "Xvfb did not start:"; cat /tmp/xvfb-$$.log; }
+  if [ -z "${DISPLAY:-}" ]; then # WinForms needs an X server: one Xvfb for the run, which names its display once it takes clients
+    Xvfb -displayfd 3 -screen 0 1280x1024x24 -listen tcp 3>/tmp/xvfb-$$.display >/tmp/xvfb-$$.log 2>&1 &
+    trap "kill $! 2>/dev/null; rm -f /tmp/xvfb-$$.log /tmp/xvfb-$$.display" EXIT
+    for _ in $(seq 100); do [ -s /tmp/xvfb-$$.display ] && break; sleep 0.1; done
+    [ -s /tmp/xvfb-$$.display ] || { echo "Xvfb did not start:"; cat /tmp/xvfb-$$.log; }
+    export DISPLAY=:$(head -n 1 /tmp/xvfb-$$.display)
   fi
   for project in tests/*/; do
     name=$(basename "$project")
