@@ -254,7 +254,7 @@ namespace OfficePlanner
             ChoiceField("", names[selected], names, "", delegate(string name) { engineeringAsset = Plan.models[Array.IndexOf(names, name)].assetId; engineeringText.Clear(); });
             engineeringMode = Segmented(engineeringMode, new string[] { "", "", "", "" }, 38f);
             GUILayout.Label(engineeringMode == 0 ? "" : engineeringMode == 1 ? "" : engineeringMode == 2 ? "" : "", h2Style);
-            if (Button("", smallButtonStyle) && ModelObject(engineeringAsset) != null && ModelObject(engineeringAsset).GetComponent<Renderer>() != null) { engineeringPoint = ModelObject(engineeringAsset).GetComponent<Renderer>().bounds.center; engineeringText.Clear(); }
+            if (Button("", smallButtonStyle)) { GameObject centre = ModelObject(engineeringAsset); Renderer shape = centre == null ? null : centre.GetComponent<Renderer>(); if (shape != null) { engineeringPoint = shape.bounds.center; engineeringText.Clear(); } }
             if (Button("", ghostStyle)) BeginEngineeringPick("solve");
             engineeringPoint = EngineeringVector("", engineeringPoint);
             if (engineeringMode == 0 || engineeringMode == 2) engineeringNormal = EngineeringVector("", engineeringNormal);
