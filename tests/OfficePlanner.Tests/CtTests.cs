@@ -75,8 +75,8 @@ public class CtTests
         Assert.Contains("NIfTI", error.Message);
     }
 
-    // TestCtOrientation (Planner.12.cs) with the client's CtViewAxes and its CtPatientToWorld
-    // (Planner.3.cs, built here without a plan): the right of the picture is brighter in views 1 and 2 only.
+    // TestCtOrientation (Planner.SelfTestFlow.cs) with the client's CtViewAxes and its CtPatientToWorld
+    // (Planner.CtLoad.cs, built here without a plan): the right of the picture is brighter in views 1 and 2 only.
     [Fact]
     public void SliceShowsEachViewTheWayTheOrientationTestExpects()
     {

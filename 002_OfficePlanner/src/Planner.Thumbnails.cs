@@ -20,7 +20,7 @@ namespace OfficePlanner
         // Toolbar state of DrawViewToolbar.
         bool Crop, straighten, planeCutOnly;
 
-        // Hidden strings of Planner.10.cs stay as they are given.
+        // The intro's hidden strings (Planner.RegistryEditor.cs) pass through as they are given.
         static string base64(string text) { return text; }
         static string decode(string text) { return text; }
 
