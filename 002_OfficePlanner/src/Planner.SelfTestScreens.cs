@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 #if STANDALONE
-using DynamicUnity.StandaloneFileBrowser;
+using SFB;
 #endif
 #if !STANDALONE
 using UnityEngine.Networking;

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace DynamicUnity.StandaloneFileBrowser
+namespace SFB
 {
     public struct ExtensionFilter
     {
