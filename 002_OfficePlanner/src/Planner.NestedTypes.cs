@@ -14,7 +14,7 @@ namespace OfficePlanner
 {
     public partial class Planner : MonoBehaviour
     {
-        internal static long jh(ProjectInfo p) { long value; return long.TryParse(p.project_number, out value) ? value : 0; }
+        internal static long ProjectNumberValue(ProjectInfo p) { long value; return long.TryParse(p.project_number, out value) ? value : 0; }
         [Serializable]
         class MfaDisableRequest { public string password; public string otp; }
         [Serializable] class BrowserFile { public string name; public string data; public string error; }
