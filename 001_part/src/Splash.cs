@@ -27,9 +27,9 @@ internal sealed class Splash : Form
         {
             if (closing)
             {
-                double age = (DateTime.Now - closingAt).TotalSeconds / 0.3;
-                if (age >= 1) { timer.Stop(); Close(); }
-                else Opacity = 1 - age;
+                double faded = (DateTime.Now - closingAt).TotalSeconds / 0.3;
+                if (faded >= 1) { timer.Stop(); Close(); }
+                else Opacity = 1 - faded;
             }
             Invalidate();
         };

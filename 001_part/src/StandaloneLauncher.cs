@@ -123,10 +123,10 @@ internal static class StandaloneLauncher
             if (File.Exists(pending) && File.Exists(pendingExe))
             {
                 string saved = File.ReadAllText(pending);
-                string v = JsonValue(saved, "version"), h = JsonValue(saved, "sha256");
-                if (JsonTrue(saved, "available") && ValidUpdate(v, h, JsonTrue(saved, "force"), self) && FileSha(pendingExe).Equals(h, StringComparison.OrdinalIgnoreCase))
+                string savedVersion = JsonValue(saved, "version"), savedHash = JsonValue(saved, "sha256");
+                if (JsonTrue(saved, "available") && ValidUpdate(savedVersion, savedHash, JsonTrue(saved, "force"), self) && FileSha(pendingExe).Equals(savedHash, StringComparison.OrdinalIgnoreCase))
                 {
-                    version = v; hash = h; installer = pendingExe;
+                    version = savedVersion; hash = savedHash; installer = pendingExe;
                 }
             }
             if (installer == null)
@@ -239,10 +239,10 @@ internal static class StandaloneLauncher
             using (Process parent = Process.GetProcessById(pbi.InheritedFromUniqueProcessId.ToInt32())) parentPath = parent.MainModule.FileName;
             if (!Path.GetFileName(parentPath).StartsWith("OrthoRoom-CT-Windows", StringComparison.OrdinalIgnoreCase) || !parentPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return;
             if (String.Equals(Path.GetFullPath(parentPath), Path.GetFullPath(self), StringComparison.OrdinalIgnoreCase)) return;
-            Version myV = new Version(StandaloneLauncher.CurrentVersion);
+            Version ownVersion = new Version(CurrentVersion);
             Match match = Regex.Match(FileVersionInfo.GetVersionInfo(parentPath).ProductVersion ?? "", "^(\\d+\\.\\d+\\.\\d+)");
-            Version parentV;
-            if (match.Success && Version.TryParse(match.Groups[1].Value, out parentV) && parentV >= myV) return;
+            Version parentVersion;
+            if (match.Success && Version.TryParse(match.Groups[1].Value, out parentVersion) && parentVersion >= ownVersion) return;
             InstallOver(parentPath, self, localRoot);
         }
         catch { }
@@ -366,7 +366,8 @@ internal static class StandaloneLauncher
         {
             bool locked = false;
             try { locked = mutex.WaitOne(TimeSpan.FromMinutes(2)); }
-            catch (AbandonedMutexException) { locked = true; }            if (!locked) throw new Exception("Другой экземпляр ещё распаковывает приложение. Повторите запуск через минуту.");
+            catch (AbandonedMutexException) { locked = true; }
+            if (!locked) throw new Exception("Другой экземпляр ещё распаковывает приложение. Повторите запуск через минуту.");
             try
             {
                 string stamp = Assembly.GetExecutingAssembly().ManifestModule.ModuleVersionId.ToString();
