@@ -11,7 +11,7 @@ namespace OfficePlanner {
             Busy = false;
             for (int i = 0; i < 4; i++) yield return null;
             yield return CaptureTest(folder, SR.D("", 121));
-            Rect window = new Rect(16f, 80f, W - 32f, H - 64f - StatusBar - 32f);
+            Rect window = new Rect(16f, 80f, W - 32f, H - TopBar - StatusBar - 32f);
             yield return ClickWindow(new Rect(window.xMax - 124f, window.y + 12f, 108f, 40f).center * Scale);
             for (int i = 0; i < 3; i++) yield return null;
             bool clicked = !imageOpen;
@@ -169,8 +169,8 @@ namespace OfficePlanner {
                 && Mathf.Abs(View.rect.width - compareView.rect.width) < 0.0001f
                 && compareView.rect.x > View.rect.x;
             Check(sideBySide, SR.D("", 231));
-            Check(modelObjects[leftModel].layer == 8 && modelObjects[rightModel].layer == 9
-                && (View.cullingMask & (1 << 9)) == 0 && (compareView.cullingMask & (1 << 8)) == 0, SR.D("", 100));
+            Check(modelObjects[leftModel].layer == LeftLayer && modelObjects[rightModel].layer == RightLayer
+                && (View.cullingMask & (1 << RightLayer)) == 0 && (compareView.cullingMask & (1 << LeftLayer)) == 0, SR.D("", 100));
             Check(compareView.transform.position == View.transform.position
                 && Mathf.Approximately(compareView.orthographicSize, View.orthographicSize), SR.D("", 1));
             Busy = false;

@@ -500,10 +500,10 @@ namespace OfficePlanner
         // A rounded control with a soft shadow around it.
         public static Texture2D Elevated(Color fill, Color border, int radius, int shadow, float shadowAlpha)
         {
-            int padX = radius * 2 + 8, padY = radius * 2 + 8;
-            int w = padX + shadow * 2, h = padY + shadow * 2;
+            int bodyWidth = radius * 2 + 8, bodyHeight = radius * 2 + 8;
+            int w = bodyWidth + shadow * 2, h = bodyHeight + shadow * 2;
             var pixels = new Color[w * h];
-            float half = padX * 0.5f;
+            float half = bodyWidth * 0.5f;
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)
@@ -524,10 +524,10 @@ namespace OfficePlanner
                     Color surface = Color.Lerp(border, fill, inner);
                     float a = Mathf.Lerp(border.a, fill.a, inner) * coverage;
                     // Composite shadow (black, shadowA) under surface (colour, a), straight alpha
-                    float final_ = a + shadowA * (1f - a);
-                    pixels[x + y * w] = final_ <= 0f
+                    float combinedAlpha = a + shadowA * (1f - a);
+                    pixels[x + y * w] = combinedAlpha <= 0f
                         ? new Color(0f, 0f, 0f, 0f)
-                        : new Color(surface.r * a / final_, surface.g * a / final_, surface.b * a / final_, final_);
+                        : new Color(surface.r * a / combinedAlpha, surface.g * a / combinedAlpha, surface.b * a / combinedAlpha, combinedAlpha);
                 }
             }
             var texture = new Texture2D(w, h, TextureFormat.RGBA32, false);
