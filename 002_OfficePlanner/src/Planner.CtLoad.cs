@@ -74,7 +74,7 @@ namespace OfficePlanner
             // assigned. With a base span of 240, going from zoom 1 to 2 with anchor (0.5, 0) adds
             // 0.5 × (240 − 120) = 60 to the x pan. A zero anchor leaves the pan alone and zooms
             // about the middle.
-            ctViewPan += (Vector2)anchor * (CtBaseSpan / ctZoom - CtBaseSpan / zoom);
+            ctViewPan += anchor * (CtBaseSpan / ctZoom - CtBaseSpan / zoom);
             ctZoom = zoom;
             ClampCtPan();
             InvalidateCt();
@@ -271,8 +271,8 @@ namespace OfficePlanner
             }
             job.meshes = CaptureCtMeshes();
             job.generation = ctGeneration;
-            // This must match CtBaseSpan, because ctZoom was set against that value.
-            job.baseSpan = Mathf.Max(1, job.volume.Diameter * 0.6f);
+            // ctZoom was set against CtBaseSpan.
+            job.baseSpan = CtBaseSpan;
             job.span = job.baseSpan / ctZoom;
             job.pan = CtContentPan(job.plane) + ctViewPan;
             // A separate whole view is only rendered in 3d once the window has been
@@ -280,7 +280,7 @@ namespace OfficePlanner
             job.whole3d = ctIn3d && !ctPlaneOnly && (Mathf.Abs(job.span - job.baseSpan) > 0.001f || job.pan.sqrMagnitude > 1e-6f);
             // Line widths are meant in pixels on screen, so they are scaled from the
             // canvas shown to the size of the texture.
-            job.lineThickness = job.settings.lineWidth * CtImageSize / Mathf.Max(CtNoteRow, ctCanvasSide);
+            job.lineThickness = job.settings.lineWidth * CtImageSize / Mathf.Max(40f, ctCanvasSide);
             ctTask = System.Threading.Tasks.Task.Run(job.Run);
         }
 
@@ -458,15 +458,15 @@ namespace OfficePlanner
                 }
                 File.Move(temp, path);
                 // Only the three most recently used volumes are kept.
-                var names = new DirectoryInfo(folder).GetFiles(SR.D("BwBAU0VE", 45));
+                var files = new DirectoryInfo(folder).GetFiles(SR.D("BwBAU0VE", 45));
                 // Newest first, so indexes 0 to 2 survive. With three files or fewer nothing is
                 // deleted.
-                Array.Sort(names, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
-                for (int i = 3; i < names.Length; i++)
+                Array.Sort(files, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
+                for (int i = CtCacheKeep; i < files.Length; i++)
                 {
                     try
                     {
-                        names[i].Delete();
+                        files[i].Delete();
                     }
                     catch
                     {
@@ -547,12 +547,12 @@ namespace OfficePlanner
             int token = ++ctLoadToken;
             // A separate api instance, carrying over BaseUrl and Token, keeps this download's
             // AcceptGzip, Error and Bytes apart from requests made through Api meanwhile.
-            var unauthenticated = new PlannerApi { BaseUrl = Api.BaseUrl, Token = Api.Token };
+            var backgroundApi = new PlannerApi { BaseUrl = Api.BaseUrl, Token = Api.Token };
             ctLoading = true;
-            ctLoadingApi = unauthenticated;
+            ctLoadingApi = backgroundApi;
             CtVolume loaded = null;
             string problem = null;
-            yield return FetchCt(unauthenticated, project.id, id, volume => loaded = volume, error => problem = error);
+            yield return FetchCt(backgroundApi, project.id, id, volume => loaded = volume, error => problem = error);
             // The load, the project or the asset may have changed while the download ran. In any
             // of those cases the volume is dropped rather than shown against the wrong plan.
             if (token != ctLoadToken || CurrentProject != project || Plan.ct == null || Plan.ct.assetId != id)
@@ -601,12 +601,11 @@ namespace OfficePlanner
             }
             // Prefer a section that is already cutting meshes. Otherwise any existing
             // plane gets bound rather than left unused.
-            PlanItem existing = Plan.items.Find(i => i.type == SR.D("JzQ4ND4=", 87) && i.visible && i.cutMode > 0);
-            if (existing == null)
+            PlanItem plane = Plan.items.Find(i => i.type == SR.D("JzQ4ND4=", 87) && i.visible && i.cutMode > 0);
+            if (plane == null)
             {
-                existing = Plan.items.Find(i => i.type == SR.D("fWJufnQ=", 13));
+                plane = Plan.items.Find(i => i.type == SR.D("fWJufnQ=", 13));
             }
-            PlanItem plane = existing;
             if (plane == null)
             {
                 // The new plane looks against the volume's row direction, with the slice normal as

@@ -110,7 +110,7 @@ namespace OfficePlanner
                 GUILayout.Label("Step size", smallStyle);
                 var steps = new[] { 0.1f, 0.5f, 1f, 2f };
                 var at = System.Array.FindIndex(steps, value => Mathf.Approximately(value, Plan.ct.step));
-                var chosenStep = Segmented(at, new[] { "0.1", "0.5", "1", "2" }, CalendarCell);
+                var chosenStep = Segmented(at, new[] { "0.1", "0.5", "1", "2" }, 38f);
                 if (chosenStep != at && chosenStep >= 0) Plan.ct.step = steps[chosenStep];
                 if (Button("i-center", textButtonStyle)) CenterCtPlane();
             }

@@ -36,7 +36,7 @@ namespace OfficePlanner
             ctVolume = volume;
             ctPendingBytes = null;
             ctPendingVolume = null;
-            foreach (var fileEntry in Plan.models) fileEntry.registered = false;
+            foreach (var model in Plan.models) model.registered = false;
             BindCtPlane();
             FitCtView();
             Remember(before);
@@ -70,7 +70,7 @@ namespace OfficePlanner
         void AskDeleteCt() =>
             Confirm("This removes the CT, the measurement sheet and every chain built on them. The original model stays. A copy of the image is kept on the server.",
                 () => ConfirmDiscard(() => Run(DeleteCt())));
-        System.Collections.IEnumerator DeleteCt()
+        IEnumerator DeleteCt()
         {
             yield return Api.Request("DELETE", Endpoint + "/ct", null, null, null, 120, null);
             if (Failed()) yield break;

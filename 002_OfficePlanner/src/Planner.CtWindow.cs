@@ -139,10 +139,10 @@ namespace OfficePlanner
         {
             if (!CtVisible) return;
             var c = Plan.ct;
-            float w = Mathf.Clamp(c.windowW, 300f, W), h = Mathf.Clamp(c.windowH, 380f, H - 64f - StatusBar);
+            float w = Mathf.Clamp(c.windowW, 300f, W), h = Mathf.Clamp(c.windowH, 380f, H - TopBar - StatusBar);
             var rect = c.docked
-                ? new Rect(W - CtDockWidth, 64f, CtDockWidth, H - 64f - StatusBar)
-                : new Rect(Mathf.Clamp(c.windowX, 0f, W - w), Mathf.Clamp(c.windowY, 64f, H - StatusBar - h), w, h);
+                ? new Rect(W - CtDockWidth, TopBar, CtDockWidth, H - TopBar - StatusBar)
+                : new Rect(Mathf.Clamp(c.windowX, 0f, W - w), Mathf.Clamp(c.windowY, TopBar, H - StatusBar - h), w, h);
             ctWindowRect = rect;
             var before = JsonUtility.ToJson(c);
             if (c.docked)
@@ -196,9 +196,9 @@ namespace OfficePlanner
             if (ButtonAt(new Rect(width - 56, yPrev, 44, 36), "›", new GUIStyle(ghostStyle) { fontSize = 18, padding = new RectOffset(0, 0, 0, 2) })) MoveCt(c.step);
             if (plane != null && c.sync)
             {
-                float o = Vector3.Dot(new CtPlane(plane).normal, CtPatientToWorld.MultiplyPoint3x4(ctVolume.Center));
+                float centerOffset = Vector3.Dot(new CtPlane(plane).normal, CtPatientToWorld.MultiplyPoint3x4(ctVolume.Center));
                 float half = ctVolume.Diameter * 0.5f;
-                float shown = GUI.HorizontalSlider(new Rect(66, yPrev + 8, width - 132, 20), offset, o - half, o + half);
+                float shown = GUI.HorizontalSlider(new Rect(66, yPrev + 8, width - 132, 20), offset, centerOffset - half, centerOffset + half);
                 if (!Mathf.Approximately(shown, offset))
                 {
                     if (sliceBefore == null) sliceBefore = PlanSnapshot();
@@ -242,7 +242,7 @@ namespace OfficePlanner
                         if (ctPinned) Message = "锁定后不能缩放。";
                         else
                         {
-                            // Baseline grammar: Alt+滚轮 keeps the cursor point still while zooming.
+                            // Alt+wheel zooms about the point under the cursor.
                             var keep = new Vector2((e.mousePosition.x - ctImageRect.x) / side - 0.5f, 0.5f - (e.mousePosition.y - ctImageRect.y) / side);
                             SetCtZoom(ctZoom * Mathf.Pow(1.2f, -Mathf.Sign(direction)), keep);
                         }

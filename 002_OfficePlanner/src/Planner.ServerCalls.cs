@@ -70,13 +70,13 @@ public partial class Planner : MonoBehaviour {
         bool remember = rememberLogin && !demoSession && !selfTesting;
         yield return Api.Request(SR.D("", 189), SR.D("", 147), new LoginRequest { username = login, password = secret, remember = remember, otp = loginOtp }, null, null, 20);
         if (Failed()) { yield break; }
-        LoginResponse login_response = Api.Read<LoginResponse>();
-        Api.Token = login_response.token;
-        SetAccount(login_response.user);
+        LoginResponse loginResponse = Api.Read<LoginResponse>();
+        Api.Token = loginResponse.token;
+        SetAccount(loginResponse.user);
         password = "";
         loginOtp = "";
         SaveServerUrl();
-        if (!demoSession && !selfTesting) { SaveRemembered(remember ? login : "", remember ? login_response.token : ""); }
+        if (!demoSession && !selfTesting) { SaveRemembered(remember ? login : "", remember ? loginResponse.token : ""); }
         yield return RefreshProjects();
         Message = SR.D("", 145) + User.username + SR.D("", 30);
         yield return ScanFiles(false);
@@ -144,16 +144,16 @@ public partial class Planner : MonoBehaviour {
         if (Failed()) { yield break; }
         ScanResult result = Api.Read<ScanResult>();
         yield return RefreshProjects();
-        string warning_report = result.warnings != null && result.warnings.Length > 0 ? SR.D("", 116) + string.Join(SR.D("", 178), result.warnings) : "";
-        int imported_count = result.imported == null ? 0 : result.imported.Length;
-        Message = imported_count > 0 ? SR.D("", 235) + imported_count.ToString() + SR.D("", 27) + string.Join(SR.D("", 181), result.imported) + warning_report : manual ? SR.D("", 240) + result.checked_count.ToString() + warning_report : SR.D("", 71) + projects.Length.ToString() + SR.D("", 164) + warning_report;
+        string warningReport = result.warnings != null && result.warnings.Length > 0 ? SR.D("", 116) + string.Join(SR.D("", 178), result.warnings) : "";
+        int importedCount = result.imported == null ? 0 : result.imported.Length;
+        Message = importedCount > 0 ? SR.D("", 235) + importedCount.ToString() + SR.D("", 27) + string.Join(SR.D("", 181), result.imported) + warningReport : manual ? SR.D("", 240) + result.checked_count.ToString() + warningReport : SR.D("", 71) + projects.Length.ToString() + SR.D("", 164) + warningReport;
     }
 
     IEnumerator OpenRegistryInExcel() {
         yield return Api.Request(SR.D("", 51), SR.D("", 213), new RegistryOpenRequest { open = false }, null, null, 90);
         if (Failed()) { yield break; }
-        RegistryFile archive = Api.Read<RegistryFile>();
-        string registry = archive == null ? "" : archive.path;
+        RegistryFile registryFile = Api.Read<RegistryFile>();
+        string registry = registryFile == null ? "" : registryFile.path;
         bool exists = !string.IsNullOrEmpty(registry) && File.Exists(registry);
         bool copy = !exists;
         if (!exists) {
@@ -162,7 +162,7 @@ public partial class Planner : MonoBehaviour {
             try { registry = Path.Combine(Application.persistentDataPath, SR.D("", 1)); File.WriteAllBytes(registry, Api.Bytes); exists = true; }
             catch (Exception e) { Error = SR.D("", 222) + e.Message; yield break; }
         }
-        bool opened = archive != null && archive.opened;
+        bool opened = registryFile != null && registryFile.opened;
         if (exists && !opened && !selfTesting) {
             try { Application.OpenURL(SR.D("", 138) + registry.Replace(SR.D("", 171), SR.D("", 233))); opened = true; }
             catch (Exception e) { Error = SR.D("", 209) + e.Message; }
@@ -196,9 +196,9 @@ public partial class Planner : MonoBehaviour {
         if (Failed()) { yield break; }
         projects = Api.Read<ProjectList>().projects;
         projectExtras.Clear();
-        ProjectExtraList extra_list = Api.Read<ProjectExtraList>();
-        if (extra_list != null && extra_list.projects != null) {
-            foreach (var extra in extra_list.projects) {
+        ProjectExtraList extraList = Api.Read<ProjectExtraList>();
+        if (extraList != null && extraList.projects != null) {
+            foreach (var extra in extraList.projects) {
                 if (!string.IsNullOrEmpty(extra.id)) { projectExtras[extra.id] = extra; }
             }
         }

@@ -119,10 +119,10 @@ namespace OfficePlanner
         {
             float old = distance; distance = Mathf.Clamp(distance * factor, 1f, 50000f); float ratio = distance / old;
             if (Mathf.Approximately(ratio, 1f)) { return; }
-            Camera part = compareOn && compareView && compareView.enabled && compareView.pixelRect.Contains(screen) ? compareView : View;
-            Vector3 pointer = part.ScreenToViewportPoint(screen);
+            Camera pointerCamera = compareOn && compareView && compareView.enabled && compareView.pixelRect.Contains(screen) ? compareView : View;
+            Vector3 pointer = pointerCamera.ScreenToViewportPoint(screen);
             float halfHeight = Mathf.Max(0.05f, old * Mathf.Tan(ViewFov * 0.5f * Mathf.Deg2Rad));
-            viewShift += new Vector2((pointer.x - 0.5f) * 2f * halfHeight * part.aspect, (pointer.y - 0.5f) * 2f * halfHeight) * (1f - ratio);
+            viewShift += new Vector2((pointer.x - 0.5f) * 2f * halfHeight * pointerCamera.aspect, (pointer.y - 0.5f) * 2f * halfHeight) * (1f - ratio);
         }
         public bool SetPivot(Vector3 point)
         {
@@ -189,7 +189,7 @@ namespace OfficePlanner
         {
             foreach (var obj in modelObjects.Values) DestroyObject(obj);
             modelObjects.Clear();
-            bool first = true; Bounds bounds = new Bounds(); Color[] palette = { new Color(0.78f, 0.86f, 0.88f), new Color(0.59f, 0.79f, 0.91f), new Color(0.88f, 0.75f, 0.64f) };
+            bool first = true; Bounds bounds = new Bounds();
             for (int i = 0; i < Plan.models.Count; i++)
             {
                 ModelEntry entry = Plan.models[i];
@@ -200,7 +200,7 @@ namespace OfficePlanner
                 obj.transform.rotation = Quaternion.Euler(entry.rotation) * (entry.coordinateConvention == 2 ? Quaternion.Euler(0, 0, 180) : Quaternion.identity);
                 obj.AddComponent<MeshFilter>().sharedMesh = mesh;
                 NoteModelShown(entry.assetId);
-                Color color = entry.customColor ? new Color(entry.color.x, entry.color.y, entry.color.z) : palette[i % palette.Length];
+                Color color = entry.customColor ? new Color(entry.color.x, entry.color.y, entry.color.z) : DefaultModelColors[i % DefaultModelColors.Length];
                 color.a = modelFade.ContainsKey(entry.assetId) ? 0f : ModelAlpha(entry); obj.AddComponent<MeshRenderer>().sharedMaterial = PlannerGeometry.Surface(color);
                 obj.AddComponent<MeshCollider>().sharedMesh = mesh; obj.SetActive(entry.visible);
                 modelObjects[entry.assetId] = obj;
@@ -229,43 +229,42 @@ namespace OfficePlanner
                 Color color = item.customColor ? new Color(item.color.x, item.color.y, item.color.z) :
                     item.type == "camera" ? new Color(0.30f, 0.70f, 1.00f) :
                     item.type == "light" ? new Color(1.00f, 0.50f, 0.60f) :
-                    item.type == "shadow" ? new Color(0.85f, 0.80f, TransparentOpacity) : new Color(0.20f, 0.85f, 0.72f);
-                Color selectedColor = i == selected ? new Color(1f, 0.71f, 0.30f) : color;
+                    item.type == "shadow" ? new Color(0.85f, 0.80f, 0.35f) : new Color(0.20f, 0.85f, 0.72f);
+                Color shownColor = i == selected ? new Color(1f, 0.71f, 0.30f) : color;
                 if (item.type == "cup")
                 {
                     GameObject visual = new GameObject("Cup"); visual.transform.SetParent(marker.transform, false); visual.transform.localScale = Vector3.one * item.diameter;
-                    visual.AddComponent<MeshFilter>().sharedMesh = PlannerGeometry.Cup(); visual.AddComponent<MeshRenderer>().sharedMaterial = PlannerGeometry.Surface(selectedColor);
+                    visual.AddComponent<MeshFilter>().sharedMesh = PlannerGeometry.Cup(); visual.AddComponent<MeshRenderer>().sharedMaterial = PlannerGeometry.Surface(shownColor);
                 }
                 else if (item.type == "camera")
                 {
-                    GameObject body = PlannerGeometry.Primitive(PrimitiveType.Cylinder, marker.transform, selectedColor); body.transform.localPosition = Vector3.up * item.length * .5f; body.transform.localScale = new Vector3(item.diameter, item.length * .5f, item.diameter);
-                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, selectedColor).transform.localScale = Vector3.one * item.diameter * 1.4f;
+                    GameObject body = PlannerGeometry.Primitive(PrimitiveType.Cylinder, marker.transform, shownColor); body.transform.localPosition = Vector3.up * item.length * .5f; body.transform.localScale = new Vector3(item.diameter, item.length * .5f, item.diameter);
+                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, shownColor).transform.localScale = Vector3.one * item.diameter * 1.4f;
                 }
                 else if (item.type == "shadow")
                 {
                     if (Plan.ct == null || item.id != Plan.ct.planeId)
-                        PlannerGeometry.Primitive(PrimitiveType.Cube, marker.transform, new Color(.23f, .76f, .94f, .25f)).transform.localScale = new Vector3(extent * .8f, TransparentOpacity, extent * .8f);
+                        PlannerGeometry.Primitive(PrimitiveType.Cube, marker.transform, new Color(.23f, .76f, .94f, .25f)).transform.localScale = new Vector3(extent * .8f, 0.35f, extent * .8f);
                 }
                 else if (item.type == "ruler")
                 {
-                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, selectedColor).transform.localScale = Vector3.one * 2.4f;
-                    GameObject end = PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, selectedColor);
+                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, shownColor).transform.localScale = Vector3.one * 2.4f;
+                    GameObject end = PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, shownColor);
                     end.transform.position = item.end;
                     end.transform.localScale = Vector3.one * 2.4f;
                 }
                 else if (item.type == "level")
                 {
-                    var markers = new[] { item.position, item.rotation, item.end };
-                    foreach (var point in markers)
+                    foreach (var point in new[] { item.position, item.rotation, item.end })
                     {
-                        GameObject end = PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, selectedColor);
+                        GameObject end = PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, shownColor);
                         end.transform.position = point;
                         end.transform.localScale = Vector3.one * 2.4f;
                     }
                 }
                 else if (item.type != "m11")
                 {
-                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, selectedColor).transform.localScale = Vector3.one * 5f;
+                    PlannerGeometry.Primitive(PrimitiveType.Sphere, marker.transform, shownColor).transform.localScale = Vector3.one * 5f;
                 }
                 marker.SetActive(item.visible); itemObjects.Add(marker);
             }
@@ -346,25 +345,25 @@ namespace OfficePlanner
         }
         void LoadStartupConfig()
         {
-            string projectPath = Path.GetDirectoryName(Application.dataPath);
-            string configured = Path.Combine(projectPath, "server.txt");
+            string productRoot = Path.GetDirectoryName(Application.dataPath);
+            string configured = Path.Combine(productRoot, "server.txt");
             if (File.Exists(configured))
                 try { string value = File.ReadAllText(configured).Trim(); if (!string.IsNullOrEmpty(value)) Api.BaseUrl = value; } catch { }
-            string demo = Path.Combine(projectPath, "demo-access.json");
+            string demo = Path.Combine(productRoot, "demo-access.json");
             if (File.Exists(demo))
                 try { demoAccess = JsonUtility.FromJson<DemoAccess>(File.ReadAllText(demo)); } catch { }
             bool guest = demoAccess != null && !string.IsNullOrEmpty(demoAccess.site);
             if (guest) Api.BaseUrl = demoAccess.site;
-            string identity = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OfficePlanner", "server.txt");
-            if (File.Exists(identity))
+            string savedServerFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OfficePlanner", "server.txt");
+            if (File.Exists(savedServerFile))
                 try {
-                    string value = File.ReadAllText(identity).Trim();
+                    string value = File.ReadAllText(savedServerFile).Trim();
                     Uri located;
                     bool developmentAddress = Uri.TryCreate(value, UriKind.Absolute, out located)
                         && (located.IsLoopback || located.Host == "10.0.2.2");
-                    bool calibrationPreset = value.TrimEnd('/') == "https://demo.example";
+                    bool placeholderAddress = value.TrimEnd('/') == "https://demo.example";
                     if (!string.IsNullOrEmpty(value) && (guest || !developmentAddress)
-                        && !calibrationPreset)
+                        && !placeholderAddress)
                         Api.BaseUrl = value;
                 } catch { }
             siteUrl = Api.BaseUrl;
