@@ -78,9 +78,9 @@ namespace OfficePlanner
 
         private bool Button(string text, UnityEngine.GUIStyle style, params UnityEngine.GUILayoutOption[] options)
         {
-            GUIContent hoverKey = new GUIContent(text);
-            var rect = UnityEngine.GUILayoutUtility.GetRect(hoverKey, style, options);
-            return ButtonAt(rect, hoverKey, style);
+            GUIContent content = new GUIContent(text);
+            var rect = UnityEngine.GUILayoutUtility.GetRect(content, style, options);
+            return ButtonAt(rect, content, style);
         }
 
         private bool ButtonAt(UnityEngine.Rect rect, string text, UnityEngine.GUIStyle style)
@@ -247,13 +247,13 @@ namespace OfficePlanner
             bool hovered = mouse.x >= 0f && mouse.y >= 0f && mouse.x <= UnityEngine.Screen.width
                 && mouse.y <= UnityEngine.Screen.height;
             // The probed pointer, when set, takes the place of the OS cursor.
-            UnityEngine.Vector2 target = effectProbe ?? new UnityEngine.Vector2(mouse.x / Scale, (UnityEngine.Screen.height - mouse.y) / Scale);
+            UnityEngine.Vector2 pointer = effectProbe ?? new UnityEngine.Vector2(mouse.x / Scale, (UnityEngine.Screen.height - mouse.y) / Scale);
             hovered |= effectProbe.HasValue;
             if (spot.x < -1000f)
             {
-                spot = target;
+                spot = pointer;
             }
-            spot = UnityEngine.Vector2.Lerp(spot, target, 1f - UnityEngine.Mathf.Exp(-delta * 9f));
+            spot = UnityEngine.Vector2.Lerp(spot, pointer, 1f - UnityEngine.Mathf.Exp(-delta * 9f));
             spotAlpha = UnityEngine.Mathf.MoveTowards(spotAlpha, hovered ? 1f : 0f, delta * 3f);
         }
 
@@ -272,7 +272,7 @@ namespace OfficePlanner
                     float dy = UnityEngine.Mathf.Abs(y + 0.5f - h * 0.5f) - (h * 0.5f - blur - radius);
                     float sdf = new UnityEngine.Vector2(UnityEngine.Mathf.Max(dx, 0f), UnityEngine.Mathf.Max(dy, 0f)).magnitude + UnityEngine.Mathf.Min(UnityEngine.Mathf.Max(dx, dy), 0f) - radius;
                     float glow = sdf <= 0f ? 0f : UnityEngine.Mathf.Exp(-UnityEngine.Mathf.Pow(sdf / (blur * 0.5f), 2f)) * 0.75f;
-                    UnityEngine.Color c = UnityEngine.Color.Lerp(left, right, (float)x / (w - 1));
+                    UnityEngine.Color c = UnityEngine.Color.Lerp(left, right, x / (w - 1));
                     c.a = glow * UnityEngine.Mathf.Clamp01(sdf * 1.5f);
                     pixels[x + y * (int)w] = c;
                 }
@@ -288,16 +288,16 @@ namespace OfficePlanner
         private static UnityEngine.Texture2D Edge(UnityEngine.Color left, UnityEngine.Color right)
         {
             const float w = 96, h = 32;
-            UnityEngine.Color[] pixels = new UnityEngine.Color[96 * 32];
-            for (int y = 0; y < 32; y++)
+            UnityEngine.Color[] pixels = new UnityEngine.Color[(int)w * (int)h];
+            for (int y = 0; y < h; y++)
             {
-                for (int x = 0; x < 96; x++)
+                for (int x = 0; x < w; x++)
                 {
-                    float dx = UnityEngine.Mathf.Abs(x + 0.5f - 48f) - CalendarCell;
-                    float dy = UnityEngine.Mathf.Abs(y + 0.5f - CtMaxZoom) - 6f;
+                    float dx = UnityEngine.Mathf.Abs(x + 0.5f - 48f) - 38f;
+                    float dy = UnityEngine.Mathf.Abs(y + 0.5f - 16f) - 6f;
                     float sdf = new UnityEngine.Vector2(UnityEngine.Mathf.Max(dx, 0f), UnityEngine.Mathf.Max(dy, 0f)).magnitude + UnityEngine.Mathf.Min(UnityEngine.Mathf.Max(dx, dy), 0f) - HaloRadius;
                     float glow = UnityEngine.Mathf.Clamp01(0.5f - sdf) * UnityEngine.Mathf.Clamp01(0.5f + sdf + 1.6f);
-                    UnityEngine.Color c = UnityEngine.Color.Lerp(left, right, (float)x / (w - 1));
+                    UnityEngine.Color c = UnityEngine.Color.Lerp(left, right, x / (w - 1));
                     c.a = glow;
                     pixels[x + y * (int)w] = c;
                 }
@@ -331,7 +331,7 @@ namespace OfficePlanner
 
         private void Brand(UnityEngine.Rect rect, bool compact)
         {
-            var mark = new UnityEngine.Rect(rect.x, rect.y + (rect.height - PopupRow) * 0.5f, PopupRow, PopupRow);
+            var mark = new UnityEngine.Rect(rect.x, rect.y + (rect.height - 36f) * 0.5f, 36f, 36f);
             if (!brandIconTried)
             {
                 brandIconTried = true;
@@ -350,7 +350,7 @@ namespace OfficePlanner
             else
             {
                 // Missing art never shows a broken-image hole; a monogram carries the mark instead.
-                RoundRect(mark, Theme.Accent, HaloRadius);
+                RoundRect(mark, Theme.Accent, 10f);
                 var initial = new UnityEngine.GUIStyle(skin.label)
                 {
                     alignment = UnityEngine.TextAnchor.MiddleCenter,
@@ -379,9 +379,9 @@ namespace OfficePlanner
 
         private void TopBarBackground()
         {
-            GUI.DrawTexture(new UnityEngine.Rect(0, 0, W, 64), panelTexture);
-            CursorGlow(new UnityEngine.Rect(0, 0, W, 64));
-            GUI.DrawTexture(new UnityEngine.Rect(0, 63, W, 1), lineTexture);
+            GUI.DrawTexture(new UnityEngine.Rect(0, 0, W, TopBar), panelTexture);
+            CursorGlow(new UnityEngine.Rect(0, 0, W, TopBar));
+            GUI.DrawTexture(new UnityEngine.Rect(0, TopBar - 1, W, 1), lineTexture);
         }
 
         /// <summary>Greeting word for the local hour.</summary>
@@ -437,9 +437,9 @@ namespace OfficePlanner
         private void StatTile(UnityEngine.Rect rect, string icon, int value, string label, bool warn)
         {
             UnityEngine.Color accent = warn ? Theme.Warning : Theme.Accent;
-            RoundRect(rect, Theme.CardBorder, HaloBlur);
+            RoundRect(rect, Theme.CardBorder, 14f);
             RoundRect(new UnityEngine.Rect(rect.x + 1, rect.y + 1, rect.width - 2, rect.height - 2), Theme.Card, 13f);
-            RoundRect(new UnityEngine.Rect(rect.x + 1, rect.y + HaloBlur, 3f, rect.height - 28f),
+            RoundRect(new UnityEngine.Rect(rect.x + 1, rect.y + 14f, 3f, rect.height - 28f),
                 accent, 1.5f);
             float disc = Mobile ? 30 : 40, inset = rect.x + (Mobile ? 12 : 18);
             UnityEngine.Rect badge = new UnityEngine.Rect(inset, rect.center.y - disc * 0.5f, disc, disc);
@@ -465,7 +465,7 @@ namespace OfficePlanner
                 padding = new UnityEngine.RectOffset()
             };
             caption.normal.textColor = Theme.TextMuted;
-            float width = rect.xMax - inset - HaloRadius;
+            float width = rect.xMax - inset - 10f;
             UnityEngine.GUI.Label(
                 new UnityEngine.Rect(inset, rect.y + (Mobile ? 8 : 12), width, Mobile ? 28 : 34), value.ToString(), number);
             GUI.Label(new UnityEngine.Rect(inset, rect.y + (Mobile ? 38 : 48), width, 20f),
@@ -504,7 +504,7 @@ namespace OfficePlanner
         private void ChoiceField(string label, string value, string[] options, string title, System.Action<string> apply)
         {
             GUILayout.Label(label, smallStyle);
-            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(HaloRadius, PopupHeader, GUILayout.ExpandWidth(true));
+            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.ExpandWidth(true));
             if (PickerBox(field, string.IsNullOrEmpty(value) ? SR.D("", 123) : value, string.IsNullOrEmpty(value), SR.D("", 83)))
             {
                 OpenChoice(ToTop(field), title, options ?? new string[0], value, apply);
@@ -516,7 +516,7 @@ namespace OfficePlanner
         private void CalendarField(string label, string value, System.Action<string> apply)
         {
             GUILayout.Label(label, smallStyle);
-            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(HaloRadius, PopupHeader, GUILayout.ExpandWidth(true));
+            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.ExpandWidth(true));
             System.DateTime parsed;
             string shown = TryRegistryDate(value, out parsed)
                 ? parsed.ToString(SR.D("", 171)) + SR.D("", 42) + WeekDayName(parsed)
@@ -544,7 +544,7 @@ namespace OfficePlanner
                 fontSize = 15, padding = new UnityEngine.RectOffset()
             };
             GUI.Label(new UnityEngine.Rect(field.x + 12f, field.y, field.width - 48f, field.height), text, body);
-            DrawIcon(new UnityEngine.Rect(field.xMax - StatusBar, field.center.y - HaloRadius, 20f, 20f), mark, Theme.Section);
+            DrawIcon(new UnityEngine.Rect(field.xMax - 34f, field.center.y - 10f, 20f, 20f), mark, Theme.Section);
             if (pressed) UnityEngine.GUIUtility.keyboardControl = 0;
             return pressed;
         }

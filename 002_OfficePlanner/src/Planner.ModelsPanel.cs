@@ -16,17 +16,17 @@ namespace OfficePlanner
             GUILayout.Label(!hasCt ? "Снимок не загружен" : (!ctIn3d ? "Снимок в этом режиме лежит только на плоскости"
                 : (ctPlaneOnly ? "Рабочая плоскость показывает снимок"
                 : (ctOverlay ? "Плоскость и контуры в пространстве" : "Плоскость лежит только на рентген-проекции"))), smallStyle);
-            bool caseOpen = GUI.enabled;
-            GUI.enabled = caseOpen && hasCt;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && hasCt;
             GUILayout.Label("Слоёв на контуре до Ns", smallStyle);
-            int nsMode = Segmented(CtOnModelMode, new string[] { "Ns1", "Ns3", "Все" }, CtNoteRow);
+            int nsMode = Segmented(CtOnModelMode, new string[] { "Ns1", "Ns3", "Все" }, 40f);
             if (nsMode != CtOnModelMode) { SetCtOnModel(nsMode); }
             if (Button(ctOverlay ? "Убрать контуры" : "Контуры в пространстве", ctOverlay ? accentStyle : ghostStyle, GUILayout.Height(42f)))
             {
                 if (!ctIn3d && !Plan.ct.open) { SetCtWindow(true); }
                 SetCtOverlay(!ctOverlay);
             }
-            GUI.enabled = caseOpen;
+            GUI.enabled = wasEnabled;
             GUILayout.EndVertical();
             DrawComparePanel();
             DrawEngineeringPanel();
@@ -56,20 +56,19 @@ namespace OfficePlanner
                 GUILayout.BeginVertical(cardStyle);
                 GUILayout.BeginHorizontal();
                 string frame = string.IsNullOrEmpty(folder) ? "Общие слои" : folder;
-                if (Button((open ? "▾ " : "▸ ") + frame, new GUIStyle(listRowStyle) { fontStyle = FontStyle.Bold, fontSize = 15, wordWrap = false, clipping = TextClipping.Clip, fixedHeight = CtNoteRow },
-                    GUILayout.MinWidth(ViewFov)))
+                if (Button((open ? "▾ " : "▸ ") + frame, new GUIStyle(listRowStyle) { fontStyle = FontStyle.Bold, fontSize = 15, wordWrap = false, clipping = TextClipping.Clip, fixedHeight = 40f },
+                    GUILayout.MinWidth(60f)))
                 {
                     variantOpen[folder] = !open;
                 }
                 GUILayout.BeginVertical(GUILayout.ExpandWidth(false));
                 GUILayout.Space(8f);
-                int frameCount = members.Count;
-                Chip(frameCount.ToString(), members.Count > 0 ? chipAccentStyle : chipStyle);
+                Chip(members.Count.ToString(), members.Count > 0 ? chipAccentStyle : chipStyle);
                 GUILayout.EndVertical();
                 if (members.Count > 0)
                 {
                     bool allVisible = members.TrueForAll(i => Plan.models[i].visible);
-                    if (Button(allVisible ? "Скрыть" : "Показать", smallButtonStyle, GUILayout.Width(88f), GUILayout.Height(PopupRow)))
+                    if (Button(allVisible ? "Скрыть" : "Показать", smallButtonStyle, GUILayout.Width(88f), GUILayout.Height(36f)))
                     {
                         SetVariantVisible(members, !allVisible);
                     }
@@ -143,14 +142,14 @@ namespace OfficePlanner
             string before = PlanSnapshot();
             GUILayout.BeginVertical(insetStyle);
             GUILayout.BeginHorizontal();
-            Rect band = GUILayoutUtility.GetRect(RulerBand, 28f, GUILayout.Width(RulerBand));
-            Dot(new Rect(band.x, band.y + 6f, CtMaxZoom, CtMaxZoom), ModelColor(index));
+            Rect band = GUILayoutUtility.GetRect(22f, 28f, GUILayout.Width(22f));
+            Dot(new Rect(band.x, band.y + 6f, 16f, 16f), ModelColor(index));
             model.visible = GUILayout.Toggle(model.visible, Lang.Keep(ReadableName(model.name)), GUILayout.MinWidth(20f));
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            GUILayout.Space(RulerBand);
+            GUILayout.Space(22f);
             bool drafting = model.opacity < 0.99f;
-            bool toggled = GUILayout.Toggle(drafting, "Чертёж", new GUIStyle(skin.toggle) { wordWrap = false }, GUILayout.MinWidth(CtNoteRow));
+            bool toggled = GUILayout.Toggle(drafting, "Чертёж", new GUIStyle(skin.toggle) { wordWrap = false }, GUILayout.MinWidth(40f));
             if (toggled != drafting) { model.opacity = toggled ? TransparentOpacity : 1f; }
             GUILayout.FlexibleSpace();
             if (IsEngineer && Button("Цвет", smallButtonStyle, GUILayout.Width(72f)))
@@ -166,10 +165,10 @@ namespace OfficePlanner
             }
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            GUILayout.Space(RulerBand);
+            GUILayout.Space(22f);
             GUIStyle contourStyle = new GUIStyle(accentStyle) { fontSize = smallButtonStyle.fontSize, padding = smallButtonStyle.padding,
                 margin = smallButtonStyle.margin, fixedHeight = smallButtonStyle.fixedHeight, wordWrap = false };
-            if (Button(model.ctContour ? "Контур в CT" : "Контур в CT", model.ctContour ? contourStyle : new GUIStyle(smallButtonStyle) { wordWrap = false }, GUILayout.MinWidth(CtNoteRow)))
+            if (Button(model.ctContour ? "Контур в CT" : "Контур в CT", model.ctContour ? contourStyle : new GUIStyle(smallButtonStyle) { wordWrap = false }, GUILayout.MinWidth(40f)))
             {
                 model.ctContour = !model.ctContour;
                 if (model.ctContour && !ctOverlay && ctVolume != null) { SetCtOverlay(true); }
@@ -289,7 +288,7 @@ namespace OfficePlanner
             Rect rect = GUILayoutUtility.GetLastRect();
             if (string.IsNullOrEmpty(result) && GUI.GetNameOfFocusedControl() != name)
             {
-                GUI.Label(new Rect(rect.x + HaloBlur, rect.y, rect.width - 28f, rect.height), placeholder, placeholderStyle);
+                GUI.Label(new Rect(rect.x + 14f, rect.y, rect.width - 28f, rect.height), placeholder, placeholderStyle);
             }
             return result;
         }
@@ -299,7 +298,7 @@ namespace OfficePlanner
             return new GUIStyle(skin.label)
             {
                 fontSize = 12, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, wordWrap = false,
-                padding = new RectOffset(HiddenLayer, HiddenLayer, 3, 3), margin = new RectOffset(0, 6, 3, 3),
+                padding = new RectOffset(10, 10, 3, 3), margin = new RectOffset(0, 6, 3, 3),
                 border = new RectOffset(11, 11, 11, 11), fixedHeight = 24f,
                 normal = { background = Theme.Rounded(fill, fill, 11, 0f), textColor = text }
             };
@@ -329,7 +328,7 @@ namespace OfficePlanner
 
         private int Segmented(int value, string[] labels, float height = 40f)
         {
-            Rect track = GUILayoutUtility.GetRect(HaloRadius, height, GUILayout.ExpandWidth(true));
+            Rect track = GUILayoutUtility.GetRect(10f, height, GUILayout.ExpandWidth(true));
             return SegmentedAt(track, value, labels);
         }
 
@@ -407,7 +406,7 @@ namespace OfficePlanner
             GUIStyle glyph = new GUIStyle(skin.label)
             {
                 alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold,
-                fontSize = Mathf.Max(HiddenLayer, (int)(rect.height * 0.42f)), padding = new RectOffset(0, 0, 0, 0)
+                fontSize = Mathf.Max(10, (int)(rect.height * 0.42f)), padding = new RectOffset(0, 0, 0, 0)
             };
             glyph.normal.textColor = Color.white;
             GUI.Label(rect, string.IsNullOrEmpty(name) ? "—" : name.Substring(0, 1).ToUpperInvariant(), glyph);

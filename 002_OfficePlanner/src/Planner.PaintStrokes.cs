@@ -11,23 +11,23 @@ namespace OfficePlanner
         /// 挑不超过图像宽度 28% 的最大档位作为刻度长度（1/2/5/10/20/50/100/200）。</summary>
         void DrawCtRuler(Rect image)
         {
-            float perPx = image.width / ctShownSpan;
+            float pxPerMm = image.width / ctShownSpan;
             float[] stops = { 1f, 2f, 5f, 10f, 20f, 50f, 100f, 200f };
             float major = stops[0];
-            foreach (float s in stops) if (s * perPx <= image.width * 0.28f) major = s;
-            float ticks = major * perPx;
-            if (ticks < 18f) return;              // 范围太小就不画了
-            float left = image.x + CtMaxZoom;
-            float top = image.yMax - StatusBar;   // 固定高度，与缩放级别解耦
+            foreach (float s in stops) if (s * pxPerMm <= image.width * 0.28f) major = s;
+            float majorPx = major * pxPerMm;
+            if (majorPx < 18f) return;              // 范围太小就不画了
+            float left = image.x + 16f;
+            float top = image.yMax - 34f;   // 固定高度，与缩放级别解耦
             var ink = new Color(1, 1, 1, 0.85f);
-            RoundRect(new Rect(left - 6f, top - 18f, ticks + 12f, 30f), new Color(0, 0, 0, SeeThrough), 8f);
-            RoundRect(new Rect(left, top + 3f, ticks, 2f), ink, 1f);
+            RoundRect(new Rect(left - 6f, top - 18f, majorPx + 12f, 30f), new Color(0, 0, 0, .4f), 8f);
+            RoundRect(new Rect(left, top + 3f, majorPx, 2f), ink, 1f);
             RoundRect(new Rect(left, top - 2f, 2f, 10f), ink, 1f);
-            RoundRect(new Rect(left + ticks - 2f, top - 2f, 2f, 10f), ink, 1f);
+            RoundRect(new Rect(left + majorPx - 2f, top - 2f, 2f, 10f), ink, 1f);
             var style = new GUIStyle(smallStyle) { alignment = TextAnchor.MiddleCenter, wordWrap = false,
                 padding = new RectOffset(0, 0, 0, 0), fontSize = 11 };
             style.normal.textColor = ink;
-            GUI.Label(new Rect(left, top - 17f, ticks, HaloBlur), major.ToString("0.##") + " 米", style);
+            GUI.Label(new Rect(left, top - 17f, majorPx, 14f), major.ToString("0.##") + " 米", style);
         }
 
         /// <summary>编辑视图的下/左边缘刻度尺——平面图的绝对坐标直尺。
@@ -43,13 +43,13 @@ namespace OfficePlanner
             var fillInk = new Color(0, 0, 0, .45f);
             var ticksInk = new Color(1, 1, 1, .8f);
             var minorInk = new Color(1, 1, 1, .45f);
-            var f = new GUIStyle(smallStyle) { fontSize = 10, wordWrap = false, clipping = TextClipping.Overflow,
+            var centreLabel = new GUIStyle(smallStyle) { fontSize = 10, wordWrap = false, clipping = TextClipping.Overflow,
                 padding = new RectOffset(0, 0, 0, 0), alignment = TextAnchor.MiddleCenter };
-            f.normal.textColor = ticksInk;
-            var r = new GUIStyle(f) { alignment = TextAnchor.MiddleLeft };
-            Rect topRule = new Rect(area.x, area.yMax - RulerBand, area.width, RulerBand);
+            centreLabel.normal.textColor = ticksInk;
+            var leftLabel = new GUIStyle(centreLabel) { alignment = TextAnchor.MiddleLeft };
+            Rect bottomRule = new Rect(area.x, area.yMax - RulerBand, area.width, RulerBand);
             Rect leftRule = new Rect(area.x, area.y, 30f, area.height - RulerBand);
-            GUI.DrawTexture(topRule, Texture2D.whiteTexture, ScaleMode.StretchToFill,
+            GUI.DrawTexture(bottomRule, Texture2D.whiteTexture, ScaleMode.StretchToFill,
                 true, 0, fillInk, 0, 0);
             GUI.DrawTexture(leftRule, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, fillInk, 0, 0);
 
@@ -62,21 +62,21 @@ namespace OfficePlanner
                 bool isMajor = Mathf.Abs(Mathf.Round(a / major) * major - a) < minor * .01f;
                 GUI.DrawTexture(new Rect(x - .5f, area.yMax - (isMajor ? 10f : 5f), 1f, (isMajor ? 10f : 5f)),
                     Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, isMajor ? ticksInk : minorInk, 0, 0);
-                if (isMajor) GUI.Label(new Rect(x - 24f, topRule.y + 1f, 48f, 12f), Mathf.Round(a).ToString("0.## m"), f);
+                if (isMajor) GUI.Label(new Rect(x - 24f, bottomRule.y + 1f, 48f, 12f), Mathf.Round(a).ToString("0.## m"), centreLabel);
             }
             // 垂直刻度（在图像左边条带内）
             float floorMm = topMm - area.height / perMm;
             for (float a = Mathf.Floor(topMm / minor) * minor; a >= floorMm; a -= minor)
             {
                 float y = area.y + (topMm - a) * perMm;
-                if (y > topRule.y - 2f) continue;
+                if (y > bottomRule.y - 2f) continue;
                 bool isMajor = Mathf.Abs(Mathf.Round(a / major) * major - a) < minor * .01f;
                 GUI.DrawTexture(new Rect(area.x, y - .5f, isMajor ? 10f : 5f, 1f), Texture2D.whiteTexture, ScaleMode.StretchToFill,
                     true, 0f, isMajor ? ticksInk : minorInk, 0f, 0f);
-                if (isMajor && y > area.y + 8f) GUI.Label(new Rect(area.x + 11f, y - 7f, RulerBand, HaloBlur),
-                    Mathf.Round(a).ToString("0.## m"), r);
+                if (isMajor && y > area.y + 8f) GUI.Label(new Rect(area.x + 11f, y - 7f, RulerBand, 14f),
+                    Mathf.Round(a).ToString("0.## m"), leftLabel);
             }
-            GUI.Label(new Rect(area.x + 2f, topRule.y + 1f, leftRule.width - 4f, 20f), "米", f);
+            GUI.Label(new Rect(area.x + 2f, bottomRule.y + 1f, leftRule.width - 4f, 20f), "米", centreLabel);
         }
 
         /// <summary>CT 视图里的一个世界点 → 边长为 side 的图像内的像素坐标。</summary>
@@ -161,9 +161,9 @@ namespace OfficePlanner
         /// <summary>销毁当前显示的涂鸦对象并释放贴面网格。</summary>
         void ReleasePaintObjects()
         {
-            foreach (GameObject many in paintObjects) DestroyObject(many, false);
+            foreach (GameObject obj in paintObjects) DestroyObject(obj, false);
             paintObjects.Clear();
-            foreach (Mesh many in paintMeshes) if (many != null) UnityEngine.Object.Destroy(many);
+            foreach (Mesh mesh in paintMeshes) if (mesh != null) UnityEngine.Object.Destroy(mesh);
             paintMeshes.Clear();
         }
 
@@ -252,13 +252,13 @@ namespace OfficePlanner
                 if (!near[sourceTriangles[t]] && !near[sourceTriangles[t + 1]] && !near[sourceTriangles[t + 2]]) continue;
                 for (int corner = 0; corner < 3; corner++)
                 {
-                    int source2 = sourceTriangles[t + corner];
-                    if (!map.TryGetValue(source2, out int target))
+                    int sourceIndex = sourceTriangles[t + corner];
+                    if (!map.TryGetValue(sourceIndex, out int target))
                     {
                         target = outVertices.Count;
-                        map[source2] = target;
-                        Vector3 normal = hasNormals ? normals[source2] : Vector3.up;
-                        outVertices.Add(vertices[source2] + normal * lift);
+                        map[sourceIndex] = target;
+                        Vector3 normal = hasNormals ? normals[sourceIndex] : Vector3.up;
+                        outVertices.Add(vertices[sourceIndex] + normal * lift);
                         outNormals.Add(normal);
                     }
                     outTriangles.Add(target);
@@ -280,21 +280,21 @@ namespace OfficePlanner
         }
 
         /// <summary>均匀空间哈希的格子键：整数坐标，冲突可接受（结果只做精确距离判定，误判只是多摸几个近点）。</summary>
-        static long CellKey(Vector3 point, float cell)
+        static long CellKey(Vector3 point, float cellSize)
         {
-            long x = (long)Mathf.Floor(point.x / cell), y = (long)Mathf.Floor(point.y / cell), z = (long)Mathf.Floor(point.z / cell);
+            long x = (long)Mathf.Floor(point.x / cellSize), y = (long)Mathf.Floor(point.y / cellSize), z = (long)Mathf.Floor(point.z / cellSize);
             return x * 73856093L ^ y * 19349663L ^ z * 83492791L;
         }
 
-        static bool NearStroke(Dictionary<long, List<Vector3>> grid, Vector3 vertex, float cell, float square)
+        static bool NearStroke(Dictionary<long, List<Vector3>> grid, Vector3 vertex, float cellSize, float radiusSquare)
         {
-            long xa = (long)Mathf.Floor(vertex.x / cell), ya = (long)Mathf.Floor(vertex.y / cell), za = (long)Mathf.Floor(vertex.z / cell);
-            for (long dx = xa - 1; dx <= xa + 1; dx++)
-                for (long dy = ya - 1; dy <= ya + 1; dy++)
-                    for (long dz = za - 1; dz <= za + 1; dz++)
-                        if (grid.TryGetValue(dx * 73856093L ^ dy * 19349663L ^ dz * 83492791L, out List<Vector3> bucket))
+            long xa = (long)Mathf.Floor(vertex.x / cellSize), ya = (long)Mathf.Floor(vertex.y / cellSize), za = (long)Mathf.Floor(vertex.z / cellSize);
+            for (long cx = xa - 1; cx <= xa + 1; cx++)
+                for (long cy = ya - 1; cy <= ya + 1; cy++)
+                    for (long cz = za - 1; cz <= za + 1; cz++)
+                        if (grid.TryGetValue(cx * 73856093L ^ cy * 19349663L ^ cz * 83492791L, out List<Vector3> bucket))
                             foreach (Vector3 p in bucket)
-                                if ((p - vertex).sqrMagnitude <= square) return true;
+                                if ((p - vertex).sqrMagnitude <= radiusSquare) return true;
             return false;
         }
 
@@ -329,8 +329,7 @@ namespace OfficePlanner
                 BeginPreview();
             }
             if (activeStroke == null || activeStroke.assetId != entry.assetId) return;   // 一笔只能留在起笔的那件模型上
-            GameObject collider = hit.collider.gameObject;
-            AddStrokePoint(collider, hit.point + hit.normal * Mathf.Max(0.15f, activeStroke.width * 0.55f));
+            AddStrokePoint(hit.collider.gameObject, hit.point + hit.normal * Mathf.Max(0.15f, activeStroke.width * 0.55f));
         }
 
         /// <summary>在当前笔上记一个点（存成模型局部坐标），离上一点太近就忽略。</summary>

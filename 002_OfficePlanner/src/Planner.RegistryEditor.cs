@@ -153,12 +153,12 @@ namespace OfficePlanner
 
             if (spotTexture != null)
             {
-                float spot = (TransparentOpacity + .15f * Mathf.Sin(time * 5f)) * t;
-                GUI.color = new Color(1f, 1f, 1f, fade * spot);
+                float glowAlpha = (.35f + .15f * Mathf.Sin(time * 5f)) * t;
+                GUI.color = new Color(1f, 1f, 1f, fade * glowAlpha);
                 GUI.DrawTexture(new Rect(iconRect.center.x - size * 1.6f, iconRect.center.y - size * 1.6f, size * 3.2f, size * 3.2f), spotTexture);
             }
 
-            GUI.color = new Color(1f, 1f, 1f, fade * Mathf.Clamp01(time / TransparentOpacity));
+            GUI.color = new Color(1f, 1f, 1f, fade * Mathf.Clamp01(time / .35f));
             GUI.DrawTexture(iconRect, introIcon, ScaleMode.ScaleToFit);
             if (current.type == EventType.Repaint && introSheen != null)
             {
@@ -169,7 +169,7 @@ namespace OfficePlanner
                 {
                     for (int x = 0; x < 128; x++)
                     {
-                        float diag = (float)(x + (128 - y)) / 256f;
+                        float diag = (x + (128 - y)) / 256f;
                         float band = Mathf.Clamp01(1f - Mathf.Abs(diag - sweep) / .09f);
                         pixels[x + y * 128] = new Color32(255, 255, 255, (byte)(introMask[x + y * 128] * band * band * 120f));
                     }
@@ -182,8 +182,8 @@ namespace OfficePlanner
             float textWeight = Mathf.Clamp01((time - .55f) / .4f);
             GUI.color = new Color(1f, 1f, 1f, fade * textWeight);
             GUIStyle titleBig = new GUIStyle(titleStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 30, wordWrap = false };
-            GUI.Label(new Rect(0, iconRect.yMax + RulerBand + (1f - textWeight) * HaloRadius, W, PopupHeader), decode(base64("0J/Qu9Cw0L3RkdGA0LrQsA")), titleBig);
-            GUI.Label(new Rect(0, iconRect.yMax + 66 + (1f - textWeight) * HaloRadius, W, 26), base64("0J7Qr9Cg0JMg4oCUINGB0YPRmtGC0LA="), new GUIStyle(subStyle) { alignment = TextAnchor.MiddleCenter, wordWrap = false });
+            GUI.Label(new Rect(0, iconRect.yMax + 22f + (1f - textWeight) * 10f, W, 44f), decode(base64("0J/Qu9Cw0L3RkdGA0LrQsA")), titleBig);
+            GUI.Label(new Rect(0, iconRect.yMax + 66 + (1f - textWeight) * 10f, W, 26), base64("0J7Qr9Cg0JMg4oCUINGB0YPRmtGC0LA="), new GUIStyle(subStyle) { alignment = TextAnchor.MiddleCenter, wordWrap = false });
             GUI.color = saved;
         }
 
@@ -223,15 +223,15 @@ namespace OfficePlanner
                 {
                     return;
                 }
-                IntPtr small = LoadImage(IntPtr.Zero, iconFile, 1, GetSystemMetrics(11), GetSystemMetrics(12), 0x10);
-                IntPtr big = LoadImage(IntPtr.Zero, iconFile, 1, GetSystemMetrics(49), GetSystemMetrics(50), 0x10);
-                if (small != IntPtr.Zero)
-                {
-                    SendMessage(foundWindow, 0x80, (IntPtr)1, small);
-                }
+                IntPtr big = LoadImage(IntPtr.Zero, iconFile, 1, GetSystemMetrics(11), GetSystemMetrics(12), 0x10);
+                IntPtr small = LoadImage(IntPtr.Zero, iconFile, 1, GetSystemMetrics(49), GetSystemMetrics(50), 0x10);
                 if (big != IntPtr.Zero)
                 {
-                    SendMessage(foundWindow, 0x80, (IntPtr)0, big);
+                    SendMessage(foundWindow, 0x80, (IntPtr)1, big);
+                }
+                if (small != IntPtr.Zero)
+                {
+                    SendMessage(foundWindow, 0x80, (IntPtr)0, small);
                 }
                 windowIconSet = true;
             }
@@ -457,30 +457,30 @@ namespace OfficePlanner
             bool narrow = W < 980;
 
             GUI.enabled = true;
-            if (IconButtonAt(new Rect(HaloBlur, 12, narrow ? 48 : 140, CtNoteRow), "chevron-left", narrow ? "" : base64("0J3QsNC30LDQtA"), ghostStyle))
+            if (IconButtonAt(new Rect(14f, 12, narrow ? 48 : 140, 40f), "chevron-left", narrow ? "" : base64("0J3QsNC30LDQtA"), ghostStyle))
             {
                 CloseRegistryEditor();
             }
             float titleX = narrow ? 72 : 156;
             GUI.Label(new Rect(titleX, 19, Mathf.Max(120, W - titleX - (narrow ? 300 : 520)), 26), base64("0JDRgNGF0LjQsiDQv9GA0L7QtdC60YLQvtCyIOKAlCDQstGB0LW0IOGi4pSA0LDQu9C40Zc"), new GUIStyle(h2Style) { fontSize = narrow ? 16 : 18, wordWrap = false, padding = new RectOffset(0, 0, 0, 0) });
-            float right = W - HaloBlur;
+            float right = W - 14f;
             float newWidth = IconButtonWidth(base64("0J3QvtCy0YvQuQ"), accentStyle, narrow ? 150 : 184);
             float reloadWidth = narrow ? 92 : IconButtonWidth(base64("0J7QsdC90L7QstC40YLRjA"), ghostStyle, 110);
             float excelWidth = IconButtonWidth(base64("0JIgRXhjZWws"), ghostStyle, 160);
             right -= newWidth;
-            if (IconButtonAt(new Rect(right, 12, newWidth, CtNoteRow), "plus", base64("0JTQvtCx0LDQstC40YLRjCDQv9GA0L7QtdC60YI"), accentStyle))
+            if (IconButtonAt(new Rect(right, 12, newWidth, 40f), "plus", base64("0JTQvtCx0LDQstC40YLRjCDQv9GA0L7QtdC60YI"), accentStyle))
             {
                 NewRegistryRow();
             }
             right -= reloadWidth + 8;
-            if (IconButtonAt(new Rect(right, 12, reloadWidth, CtNoteRow), "refresh", narrow ? "" : (registryLoading ? base64("0JfQsNCz0YDRg9C30LrQsOKApg") : base64("0J7QsdC90L7QstC40YLRjA==")), ghostStyle))
+            if (IconButtonAt(new Rect(right, 12, reloadWidth, 40f), "refresh", narrow ? "" : (registryLoading ? base64("0JfQsNCz0YDRg9C30LrQsOKApg") : base64("0J7QsdC90L7QstC40YLRjA==")), ghostStyle))
             {
                 Run(LoadRegistry(registryEdit == null ? null : registryEdit.original_number));
             }
             if (!narrow)
             {
                 right -= excelWidth + 8;
-                if (IconButtonAt(new Rect(right, 12, excelWidth, CtNoteRow), "external", base64("0J3QsCDQutC+0L3RgtGA0L7Qu9C1Ig"), ghostStyle))
+                if (IconButtonAt(new Rect(right, 12, excelWidth, 40f), "external", base64("0J3QsCDQutC+0L3RgtGA0L7Qu9C1Ig"), ghostStyle))
                 {
                     Run(OpenRegistryInExcel());
                 }
@@ -492,7 +492,7 @@ namespace OfficePlanner
             }
 
             float top = 80;
-            float areaHeight = H - 64 - StatusBar - 24;
+            float areaHeight = H - TopBar - StatusBar - 24;
             if (narrow)
             {
                 Rect area = new Rect(12, top, W - 24, areaHeight);
@@ -508,7 +508,7 @@ namespace OfficePlanner
             }
             float listWidth = Mathf.Min(420, W * .34f);
             DrawRegistryList(new Rect(16, top, listWidth, areaHeight));
-            DrawRegistryForm(new Rect(listWidth + PopupRow, top, W - listWidth - 16 - PopupRow, areaHeight), false);
+            DrawRegistryForm(new Rect(listWidth + 36f, top, W - listWidth - 16 - 36f, areaHeight), false);
         }
 
         private void DrawRegistryList(Rect area)

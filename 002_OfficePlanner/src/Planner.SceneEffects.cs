@@ -21,7 +21,7 @@ namespace OfficePlanner
                 return;
             }
             float gridY0 = headY + PopupHeader + 26;
-            float gridX0 = r.x + HaloBlur;
+            float gridX0 = r.x + 14f;
             if (p.y >= gridY0 && p.y < gridY0 + 228)
             {
                 int col = Mathf.FloorToInt((p.x - gridX0) / CalendarCell);
@@ -75,7 +75,7 @@ namespace OfficePlanner
             Rect r = popupRect;
             if (!popupMenu)
             {
-                Rect field = new Rect(r.x + HaloRadius, r.y + 8, r.width - 20, CalendarCell);
+                Rect field = new Rect(r.x + 10f, r.y + 8, r.width - 20, CalendarCell);
                 RoundRect(field, Theme.Field, 9);
                 bool empty = popupFilter.Length == 0;
                 var filter = new GUIStyle(empty ? placeholderStyle : bodyStyle)
@@ -87,7 +87,7 @@ namespace OfficePlanner
 
             if (popupShown.Count == 0)
             {
-                GUI.Label(new Rect(r.x + CtMaxZoom, r.y + 8 + PopupHeader, r.width - 32, PopupRow),
+                GUI.Label(new Rect(r.x + 16f, r.y + 8 + PopupHeader, r.width - 32, PopupRow),
                     SR.D("popup.noMatch", 226), new GUIStyle(smallStyle) { alignment = TextAnchor.MiddleLeft });
                 return;
             }
@@ -97,12 +97,12 @@ namespace OfficePlanner
             {
                 string option = popupShown[popupFirst + i];
                 Rect row = new Rect(r.x + 8, r.y + 8 + PopupTop + i * PopupRow,
-                    r.width - CtMaxZoom, StatusBar);
+                    r.width - 16f, 34f);
                 bool chosen = option == popupCurrent;
                 if (chosen) RoundRect(row, Theme.Tint(Theme.Accent, 0.22f), 8);
                 else if (row.Contains(mouse)) RoundRect(row, Theme.GhostHover, 8);
 
-                GUI.Label(new Rect(row.x + 12, row.y, row.width - CtNoteRow, row.height), option, label);
+                GUI.Label(new Rect(row.x + 12, row.y, row.width - 40f, row.height), option, label);
                 if (chosen)
                     GUI.Label(new Rect(row.xMax - 28, row.y, 20, row.height), SR.D("popup.chosen", 189),
                         new GUIStyle(label) { normal = { textColor = Theme.Section } });
@@ -127,7 +127,7 @@ namespace OfficePlanner
             float[] ax = { r.x + 8, r.x + 48, r.xMax - 84, r.xMax - PopupHeader };
             for (int i = 0; i < 4; i++)
             {
-                Rect arrow = new Rect(ax[i], headY + 4, PopupRow, StatusBar);
+                Rect arrow = new Rect(ax[i], headY + 4, PopupRow, 34f);
                 if (arrow.Contains(mouse)) RoundRect(arrow, Theme.GhostHover, 8);
                 GUI.Label(arrow, arrows[i], nav);
             }
@@ -135,7 +135,7 @@ namespace OfficePlanner
                 Lang.T(MonthNames[popupMonth.Month - 1]) + SR.D("popup.monthYearSep", 197) + popupMonth.Year.ToString(), new GUIStyle(h2Style) { alignment = TextAnchor.MiddleCenter, fontSize = 16, padding = new RectOffset(0, 0, 0, 0) });
 
             float top = headY + PopupHeader + 26;
-            float left = r.x + HaloBlur;
+            float left = r.x + 14f;
             var weekday = new GUIStyle(smallStyle) { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(0, 0, 0, 0) };
             for (int c = 0; c < 7; c++) GUI.Label(new Rect(left + c * CalendarCell, headY + PopupHeader, CalendarCell, 24),
                 WeekDays[c], weekday);
@@ -146,7 +146,7 @@ namespace OfficePlanner
             for (int row = 0; row < 6; row++)
             for (int col = 0; col < 7; col++)
             {
-                Rect dot = new Rect(left + col * CalendarCell + 2, top + row * CalendarCell + 2, StatusBar, StatusBar);
+                Rect dot = new Rect(left + col * CalendarCell + 2, top + row * CalendarCell + 2, 34f, 34f);
                 bool inMonth = cell.Month == popupMonth.Month;
                 bool current = chosen && cell == picked.Date;
                 bool today = cell == DateTime.Today;
@@ -167,7 +167,7 @@ namespace OfficePlanner
                 cell = cell.AddDays(1);
             }
 
-            Rect todayRow = new Rect(r.x + HaloBlur, top + 228 + 8, r.width - 28, CalendarCell);
+            Rect todayRow = new Rect(r.x + 14f, top + 228 + 8, r.width - 28, CalendarCell);
             RoundRect(todayRow, todayRow.Contains(mouse) ? Theme.GhostHover : Theme.Ghost, 9);
             GUI.Label(todayRow, SR.D("popup.todayPrefix", 2) + DateTime.Today.ToString(SR.D("popup.todayFormat", 44)),
                 new GUIStyle(bodyStyle) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, padding = new RectOffset(0, 0, 0, 0) });
@@ -397,7 +397,7 @@ namespace OfficePlanner
         void StepFly()
         {
             if (!flying) return;
-            float t = Mathf.Clamp01((Time.unscaledTime - flyStart) / TipDelay);
+            float t = Mathf.Clamp01((Time.unscaledTime - flyStart) / .45f);
             t = t * t * (3 - 2 * t);
             target = Vector3.Lerp(flyFromTarget, flyToTarget, t);
             distance = Mathf.Lerp(flyFromDistance, flyToDistance, t);
@@ -450,7 +450,7 @@ namespace OfficePlanner
                 bool finished = age > 1.2f;
                 float k = finished ? 0 : Mathf.Abs(Mathf.Sin(age * Mathf.PI * 2.5f)) * (1 - age / 1.2f);
                 Color baseCol = StrokeColor(Strokes[flashStroke]);
-                if (flashStroke == selectedStroke) baseCol = Color.Lerp(baseCol, Color.white, SeeThrough);
+                if (flashStroke == selectedStroke) baseCol = Color.Lerp(baseCol, Color.white, .4f);
                 string prefix = SR.D("paint.objectPrefix", 232) + (flashStroke + 1);
                 foreach (var obj in paintObjects)
                 {
