@@ -16,12 +16,12 @@ namespace OfficePlanner
         {
             float l = CurrentProject == null || registryOpen ? 0f : Mobile ? 0f : SideWidth;
             float r = CtVisible && Plan.ct.docked ? CtDockWidth : 0f;
-            float t = StatusBar + (Mobile && CurrentProject != null ? 64f : 0f);
+            float t = StatusBar + (Mobile && CurrentProject != null ? MobileBar : 0f);
             return new Rect(
                 l * Scale,
-                64f * Scale,
-                Mathf.Max(HaloRadius, Screen.width - (l + r) * Scale),
-                Mathf.Max(HaloRadius, Screen.height - (64f + t) * Scale));
+                TopBar * Scale,
+                Mathf.Max(10f, Screen.width - (l + r) * Scale),
+                Mathf.Max(10f, Screen.height - (TopBar + t) * Scale));
         }
 
         static Texture2D Solid(Color color) => Theme.Solid(color);
@@ -37,7 +37,7 @@ namespace OfficePlanner
             skin = Instantiate(GUI.skin);
             background = Theme.Glow(Theme.Background, Theme.BackgroundDeep, Theme.Accent);
             panelTexture = Theme.Solid(Theme.Surface);
-            cardTexture = Theme.Elevated(Theme.Card, Theme.CardBorder, 14, HiddenLayer, 0.34f);
+            cardTexture = Theme.Elevated(Theme.Card, Theme.CardBorder, 14, 10, 0.34f);
             lineTexture = Theme.Solid(Theme.Line);
             footerTexture = Theme.Solid(Theme.BackgroundDeep);
             if (!osFontsLoaded)
@@ -58,9 +58,9 @@ namespace OfficePlanner
             skin.label.normal.textColor = Theme.Text;
             skin.label.padding = new RectOffset(0, 0, 3, 3);
 
-            Texture2D fill = Theme.Rounded(Theme.Ghost, Theme.GhostBorder, HiddenLayer, 1f);
-            Texture2D hover = Theme.Rounded(Theme.GhostHover, Theme.Accent, HiddenLayer, 1f);
-            Texture2D push = Theme.Rounded(Theme.AccentActive, Theme.AccentActive, HiddenLayer, 0f);
+            Texture2D fill = Theme.Rounded(Theme.Ghost, Theme.GhostBorder, 10, 1f);
+            Texture2D hover = Theme.Rounded(Theme.GhostHover, Theme.Accent, 10, 1f);
+            Texture2D push = Theme.Rounded(Theme.AccentActive, Theme.AccentActive, 10, 0f);
             skin.button.fontSize = 14;
             skin.button.wordWrap = true;
             skin.button.border = new RectOffset(12, 12, 12, 12);
@@ -81,14 +81,14 @@ namespace OfficePlanner
             skin.button.padding = new RectOffset(14, 14, 11, 11);
             skin.button.margin = new RectOffset(0, 8, 4, 4);
 
-            Texture2D edit = Theme.Rounded(Theme.Field, Theme.FieldBorder, HiddenLayer, 1f);
-            Texture2D focused = Theme.Rounded(Theme.Field, Theme.Accent, HiddenLayer, 1.6f);
+            Texture2D edit = Theme.Rounded(Theme.Field, Theme.FieldBorder, 10, 1f);
+            Texture2D focused = Theme.Rounded(Theme.Field, Theme.Accent, 10, 1.6f);
             skin.textField.fontSize = 15;
             skin.textField.padding = new RectOffset(12, 12, 11, 11);
             skin.textField.border = new RectOffset(12, 12, 12, 12);
             skin.textField.margin = new RectOffset(0, 0, 3, 8);
             skin.textField.normal.background = edit;
-            skin.textField.hover.background = Theme.Rounded(Theme.Field, Theme.GhostBorder, HiddenLayer, 1f);
+            skin.textField.hover.background = Theme.Rounded(Theme.Field, Theme.GhostBorder, 10, 1f);
             skin.textField.focused.background = focused;
             skin.textField.active.background = focused;
             skin.textField.normal.textColor = Theme.Text;
@@ -102,7 +102,7 @@ namespace OfficePlanner
 
             skin.box.normal.background = cardTexture;
             skin.box.border = new RectOffset(26, 26, 26, 26);
-            skin.box.overflow = new RectOffset(HiddenLayer, HiddenLayer, HiddenLayer, HiddenLayer);
+            skin.box.overflow = new RectOffset(10, 10, 10, 10);
 
             skin.toggle.fontSize = 14;
             skin.toggle.padding = new RectOffset(26, 0, 5, 5);
@@ -138,7 +138,7 @@ namespace OfficePlanner
             skin.horizontalSliderThumb.active.background = Theme.Rounded(thumbWidth, sliderHeight, Theme.AccentHover, Color.white, 8, 1.4f);
 
             const int scrollbarWidth = 9;
-            const int scrollbarButtonHeight = 0;
+            const int scrollbarButtonSize = 0;
             skin.verticalScrollbar.fixedWidth = scrollbarWidth;
             skin.verticalScrollbar.border = new RectOffset(0, 0, 6, 6);
             skin.verticalScrollbar.normal.background = Theme.Rounded(scrollbarWidth, 24, Theme.Field, Theme.Field, 4, 0f);
@@ -157,10 +157,10 @@ namespace OfficePlanner
             skin.horizontalScrollbarThumb.hover.background = Theme.Rounded(24, scrollbarWidth, Theme.Accent, Theme.Accent, 4, 0f);
             skin.horizontalScrollbarLeftButton.normal.background = null;
             skin.horizontalScrollbarRightButton.normal.background = null;
-            skin.horizontalScrollbarLeftButton.fixedWidth = scrollbarButtonHeight;
-            skin.horizontalScrollbarRightButton.fixedWidth = scrollbarButtonHeight;
-            skin.verticalScrollbarUpButton.fixedHeight = scrollbarButtonHeight;
-            skin.verticalScrollbarDownButton.fixedHeight = scrollbarButtonHeight;
+            skin.horizontalScrollbarLeftButton.fixedWidth = scrollbarButtonSize;
+            skin.horizontalScrollbarRightButton.fixedWidth = scrollbarButtonSize;
+            skin.verticalScrollbarUpButton.fixedHeight = scrollbarButtonSize;
+            skin.verticalScrollbarDownButton.fixedHeight = scrollbarButtonSize;
 
             Texture2D windowTexture = Theme.Rounded(Theme.Surface, Theme.CardBorder, 12, 1f);
             skin.window.normal.background = windowTexture;
@@ -187,22 +187,22 @@ namespace OfficePlanner
             sectionStyle = new GUIStyle(skin.label) { fontSize = 11, fontStyle = FontStyle.Bold, padding = new RectOffset(0, 0, 6, 6) };
             sectionStyle.normal.textColor = Theme.Section;
             cardStyle = new GUIStyle(skin.box) { normal = { background = cardTexture },
-                border = new RectOffset(26, 26, 26, 26), overflow = new RectOffset(HiddenLayer, HiddenLayer, HiddenLayer, HiddenLayer),
+                border = new RectOffset(26, 26, 26, 26), overflow = new RectOffset(10, 10, 10, 10),
                 padding = new RectOffset(20, 20, 18, 18), margin = new RectOffset(0, 0, 8, 14) };
             insetStyle = new GUIStyle(skin.box) { border = new RectOffset(12, 12, 12, 12), overflow = new RectOffset(0, 0, 0, 0), padding = new RectOffset(14, 14, 12, 12),
                 margin = new RectOffset(0, 0, 4, 8) };
-            insetStyle.normal.background = Theme.Rounded(Theme.Field, Theme.Line, HiddenLayer, 1f);
+            insetStyle.normal.background = Theme.Rounded(Theme.Field, Theme.Line, 10, 1f);
 
             accentStyle = new GUIStyle(skin.button) { fontStyle = FontStyle.Bold, fontSize = 15 };
-            accentStyle.normal.background = Theme.Rounded(Theme.Accent, Theme.Accent, HiddenLayer, 0f);
-            accentStyle.hover.background = Theme.Rounded(Theme.AccentHover, Theme.AccentHover, HiddenLayer, 0f);
-            accentStyle.active.background = Theme.Rounded(Theme.AccentActive, Theme.AccentActive, HiddenLayer, 0f);
+            accentStyle.normal.background = Theme.Rounded(Theme.Accent, Theme.Accent, 10, 0f);
+            accentStyle.hover.background = Theme.Rounded(Theme.AccentHover, Theme.AccentHover, 10, 0f);
+            accentStyle.active.background = Theme.Rounded(Theme.AccentActive, Theme.AccentActive, 10, 0f);
             accentStyle.normal.textColor = accentStyle.hover.textColor = accentStyle.active.textColor = Color.white;
             accentStyle.focused.background = accentStyle.hover.background;
             accentStyle.focused.textColor = Color.white;
 
             ghostStyle = new GUIStyle(skin.button);
-            ghostStyle.normal.background = Theme.Rounded(Theme.Surface, Theme.GhostBorder, HiddenLayer, 1f);
+            ghostStyle.normal.background = Theme.Rounded(Theme.Surface, Theme.GhostBorder, 10, 1f);
             ghostStyle.normal.textColor = Theme.Text;
             ghostStyle.hover.textColor = Theme.Text;
 
@@ -214,14 +214,14 @@ namespace OfficePlanner
             textButtonStyle.hover.textColor = textButtonStyle.active.textColor = Theme.Text;
 
             dangerStyle = new GUIStyle(ghostStyle);
-            dangerStyle.normal.background = Theme.Rounded(Theme.Surface, Theme.Tint(Theme.Danger, 0.7f), HiddenLayer, 1f);
-            dangerStyle.hover.background = Theme.Rounded(Theme.Tint(Theme.Danger, 0.18f), Theme.Danger, HiddenLayer, 1f);
+            dangerStyle.normal.background = Theme.Rounded(Theme.Surface, Theme.Tint(Theme.Danger, 0.7f), 10, 1f);
+            dangerStyle.hover.background = Theme.Rounded(Theme.Tint(Theme.Danger, 0.18f), Theme.Danger, 10, 1f);
             dangerStyle.normal.textColor = Theme.Danger;
             dangerStyle.hover.textColor = Color.white;
 
-            smallButtonStyle = new GUIStyle(ghostStyle) { fontSize = 13, padding = new RectOffset(HiddenLayer, HiddenLayer, 7, 7),
+            smallButtonStyle = new GUIStyle(ghostStyle) { fontSize = 13, padding = new RectOffset(10, 10, 7, 7),
                 wordWrap = false, clipping = TextClipping.Clip };
-            tabLinkStyle = new GUIStyle(textButtonStyle) { wordWrap = false, fixedHeight = StatusBar,
+            tabLinkStyle = new GUIStyle(textButtonStyle) { wordWrap = false, fixedHeight = 34f,
                 padding = new RectOffset(12, 12, 0, 0), margin = new RectOffset(0, 6, 2, 2),
                 alignment = TextAnchor.MiddleCenter };
             tabLinkActiveStyle = new GUIStyle(tabLinkStyle);
@@ -232,7 +232,7 @@ namespace OfficePlanner
             placeholderStyle.normal.textColor = Theme.TextDim;
 
             bubbleStyle = new GUIStyle(insetStyle) { normal = { background = Theme.Rounded(Theme.Card, Theme.CardBorder, 12, 1f) },
-                padding = new RectOffset(14, 14, HiddenLayer, 12), margin = new RectOffset(0, 0, 4, 6) };
+                padding = new RectOffset(14, 14, 10, 12), margin = new RectOffset(0, 0, 4, 6) };
             bubbleOwnStyle = new GUIStyle(bubbleStyle) { normal = { background =
                 Theme.Rounded(Color.Lerp(Theme.Card, Theme.Accent, 0.16f), Color.Lerp(Theme.CardBorder, Theme.Accent, 0.45f), 12, 1f) } };
 
@@ -261,20 +261,20 @@ namespace OfficePlanner
             segIdleStyle.active.textColor = Theme.Text;
 
             listRowStyle = new GUIStyle(skin.button) { alignment = TextAnchor.MiddleLeft, wordWrap = true,
-                padding = new RectOffset(14, 14, HiddenLayer, HiddenLayer), margin = new RectOffset(0, 0, 2, 2), fontSize = 14 };
-            listRowStyle.normal.background = listRowStyle.focused.background = Theme.Rounded(Theme.Tint(Theme.Card, 0f), Theme.Tint(Theme.Card, 0f), HiddenLayer, 0f);
-            listRowStyle.hover.background = Theme.Rounded(Theme.GhostHover, Theme.GhostBorder, HiddenLayer, 1f);
+                padding = new RectOffset(14, 14, 10, 10), margin = new RectOffset(0, 0, 2, 2), fontSize = 14 };
+            listRowStyle.normal.background = listRowStyle.focused.background = Theme.Rounded(Theme.Tint(Theme.Card, 0f), Theme.Tint(Theme.Card, 0f), 10, 0f);
+            listRowStyle.hover.background = Theme.Rounded(Theme.GhostHover, Theme.GhostBorder, 10, 1f);
             listRowStyle.normal.textColor = listRowStyle.focused.textColor = Theme.Text;
             listRowStyle.hover.textColor = Theme.Text;
             listRowActiveStyle = new GUIStyle(listRowStyle);
             listRowActiveStyle.normal.background = listRowActiveStyle.hover.background = listRowActiveStyle.focused.background =
-                Theme.Rounded(Theme.Tint(Theme.Accent, 0.18f), Theme.Accent, HiddenLayer, 1.4f);
+                Theme.Rounded(Theme.Tint(Theme.Accent, 0.18f), Theme.Accent, 10, 1.4f);
             listRowActiveStyle.normal.textColor = listRowActiveStyle.hover.textColor = Color.white;
 
-            toolbarStyle = new GUIStyle() { border = new RectOffset(28, 28, 28, 28), overflow = new RectOffset(HiddenLayer, HiddenLayer, HiddenLayer, HiddenLayer),
+            toolbarStyle = new GUIStyle() { border = new RectOffset(28, 28, 28, 28), overflow = new RectOffset(10, 10, 10, 10),
                 padding = new RectOffset(8, 8, 8, 8) };
             toolbarStyle.normal.background = Theme.Elevated(Theme.Tint(Theme.Surface, 0.96f),
-                Theme.CardBorder, 16, HiddenLayer, 0.45f);
+                Theme.CardBorder, 16, 10, 0.45f);
 
             avatarTexture = Theme.Rounded(64, 64, Theme.Tint(Theme.Accent, 0.85f), Theme.Tint(Theme.Accent, 0.85f), 32, 0f);
             dotTexture = Theme.Rounded(16, 16, Color.white, Color.white, 8, 0f);
@@ -353,12 +353,12 @@ namespace OfficePlanner
         void BlockUnderDialog()
         {
             EventType type = Event.current.type;
-            bool mouse = type == EventType.MouseDown || type == EventType.MouseUp ||
+            bool blockable = type == EventType.MouseDown || type == EventType.MouseUp ||
                 type == EventType.MouseDrag || type == EventType.MouseMove ||
                 type == EventType.ScrollWheel || type == EventType.KeyDown ||
                 type == EventType.KeyUp;
             underDialog = DialogOpen;
-            if (!DialogOpen || !mouse) return;
+            if (!DialogOpen || !blockable) return;
             blockedEvent = type;
             eventBlocked = true;
             Event.current.type = EventType.Ignore;

@@ -8,18 +8,18 @@ namespace OfficePlanner
 
         void DrawLogin()
         {
-            GUI.DrawTexture(new Rect(0, 0, W, H), background);   // subtle grid, cached texture
+            GUI.DrawTexture(new Rect(0, 0, W, H), background);   // cached gradient backdrop (Theme.Glow)
             AmbientGlow(new Rect(0, 0, W, H));
             CursorGlow(new Rect(0, 0, W, H));
             if (lastScreen != "login") loginFocused = false;
             NoteScreen("login");
-            float iconRight = Mobile ? 44f
+            float quitW = Mobile ? 44f
                 : IconButtonWidth("quit", ghostStyle, 212f);
-            if (IconButtonAt(new Rect(W - iconRight - 16f, 20f, iconRight, 40f),
+            if (IconButtonAt(new Rect(W - quitW - 16f, 20f, quitW, 40f),
                     "", Mobile ? "" : "quit", ghostStyle)) QuitApp();
             float langW = Mobile ? 44f
                 : IconButtonWidth(Lang.Name, ghostStyle, 120f);
-            Rect langBtn = new Rect(W - iconRight - 24f - langW, 20f, langW, 40f);
+            Rect langBtn = new Rect(W - quitW - 24f - langW, 20f, langW, 40f);
             if (IconButtonAt(langBtn, "", Mobile ? "" : Lang.Name,
                     ghostStyle)) LanguageMenu(langBtn);
 
@@ -67,8 +67,8 @@ namespace OfficePlanner
                 (Event.current.keyCode == KeyCode.Return ||
                  Event.current.keyCode == KeyCode.KeypadEnter) && !Busy)
             {
-                string cur = GUI.GetNameOfFocusedControl();
-                if (cur == "username")
+                string focusedField = GUI.GetNameOfFocusedControl();
+                if (focusedField == "username")
                 {
                     // Step through the fields rather than submitting early while
                     // the password is still blank.
@@ -76,7 +76,7 @@ namespace OfficePlanner
                     if (!string.IsNullOrEmpty(password)) Run(Login(username, password));
                     Event.current.Use();
                 }
-                else if (cur == "password")
+                else if (focusedField == "password")
                 {
                     Run(Login(username, password));
                     Event.current.Use();
@@ -124,8 +124,8 @@ namespace OfficePlanner
             loginOtp = GUILayout.TextField(loginOtp, 6, GUILayout.MinWidth(20f));
 
             GUILayout.Space(4f);
-            bool rb = GUILayout.Toggle(rememberLogin, "login.remember", toggleLineStyle);
-            if (rb != rememberLogin) SetRememberLogin(rb);
+            bool remember = GUILayout.Toggle(rememberLogin, "login.remember", toggleLineStyle);
+            if (remember != rememberLogin) SetRememberLogin(remember);
             GUILayout.Label("password.save", smallStyle);
 
             // Every TextField has been declared by the time this runs at
@@ -140,7 +140,7 @@ namespace OfficePlanner
                     GUIUtility.keyboardControl = 0;
                     GUI.FocusControl(string.IsNullOrEmpty(username) ? "username" : "login-otp");
                 }
-                string fo = GUI.GetNameOfFocusedControl();
+                string focusNow = GUI.GetNameOfFocusedControl();
                 if (focusLoginNext)
                 {
                     focusLoginNext = false;
@@ -148,7 +148,7 @@ namespace OfficePlanner
                     loginFocused = true;
                     GUI.FocusControl("password");
                 }
-                else if (fo != "username" && fo != "login-otp" && fo != "password" && fo != "login-save-password" && fo != "login-press")
+                else if (focusNow != "username" && focusNow != "login-otp" && focusNow != "password" && focusNow != "login-save-password" && focusNow != "login-press")
                 {
                     loginFocused = true;
                     GUI.FocusControl(string.IsNullOrEmpty(username) ? "username" : "password");

@@ -19,20 +19,20 @@ namespace OfficePlanner
             float quitW = Mobile ? PopupHeader : IconButtonWidth("ВЫХОД", ghostStyle, 208);
             float accountW = Mobile ? PopupHeader : IconButtonWidth("АККАУНТ", ghostStyle, 186);
             float appearanceW = Mobile ? PopupHeader : IconButtonWidth("ВНЕШНИЙ ВИД", ghostStyle, 152);
-            if (IconButtonAt(new Rect(right - quitW, 12, quitW, CtNoteRow), "X", Mobile ? "" : "ВЫХОД", ghostStyle)) QuitApp();
+            if (IconButtonAt(new Rect(right - quitW, 12, quitW, 40f), "X", Mobile ? "" : "ВЫХОД", ghostStyle)) QuitApp();
             right -= quitW + 8;
-            changeAccountRect = new Rect(right - accountW, 12, accountW, CtNoteRow);
+            changeAccountRect = new Rect(right - accountW, 12, accountW, 40f);
             if (IconButtonAt(changeAccountRect, "←", Mobile ? "" : "АККАУНТ", ghostStyle)) Run(Logout());
             right -= accountW + 8;
-            if (IconButtonAt(new Rect(right - appearanceW, 12, appearanceW, CtNoteRow), "", Mobile ? "" : "ВНЕШНИЙ ВИД", ghostStyle)) appearanceOpen = true;
+            if (IconButtonAt(new Rect(right - appearanceW, 12, appearanceW, 40f), "", Mobile ? "" : "ВНЕШНИЙ ВИД", ghostStyle)) appearanceOpen = true;
             right -= appearanceW + 8;
             float helpW = Mobile ? PopupHeader : IconButtonWidth("ПОМОЩЬ", ghostStyle, 128);
-            HelpButton(new Rect(right - helpW, 12, helpW, CtNoteRow), !Mobile);
+            HelpButton(new Rect(right - helpW, 12, helpW, 40f), !Mobile);
             right -= helpW + 8;
             if (IsAdmin)
             {
                 float adminW = Mobile ? PopupHeader : IconButtonWidth("СОТРУДНИКИ", accentStyle, 136);
-                if (IconButtonAt(new Rect(right - adminW, 12, adminW, CtNoteRow), "", Mobile ? "" : "НАЗНАЧИТЬ", accentStyle)) OpenAdmin();
+                if (IconButtonAt(new Rect(right - adminW, 12, adminW, 40f), "", Mobile ? "" : "НАЗНАЧИТЬ", accentStyle)) OpenAdmin();
                 right -= adminW + 8;
             }
             if (Event.current.type == EventType.Layout) MaybeShowChangelog();
@@ -40,18 +40,18 @@ namespace OfficePlanner
             {
                 string who = account == null || string.IsNullOrEmpty(account.full_name) ? User.username : account.full_name;
                 float badge = Mathf.Min(340f, 42f + new GUIStyle(bodyStyle) { fontStyle = FontStyle.Bold }.CalcSize(new GUIContent(who)).x + 4f);
-                UserBadge(new Rect(right - badge - 8f, 12f, badge, CtNoteRow));
+                UserBadge(new Rect(right - badge - 8f, 12f, badge, 40f));
             }
             float w = Mathf.Min(1180f, W - 32);
-            GUILayout.BeginArea(new Rect((W - w) * 0.5f - 12f, 80f, w + 24f, H - 64 - StatusBar - 20));
+            GUILayout.BeginArea(new Rect((W - w) * 0.5f - 12f, 80f, w + 24f, H - TopBar - StatusBar - 20));
             projectScroll = GUILayout.BeginScrollView(projectScroll, false, false);
             GUILayout.BeginHorizontal();
             GUILayout.Space(12);
-            GUILayout.BeginVertical(GUILayout.Width(w - HaloBlur));
+            GUILayout.BeginVertical(GUILayout.Width(w - 14f));
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();
-            string who2 = account == null || string.IsNullOrEmpty(account.full_name) ? User.username : account.full_name;
-            GUILayout.Label(Lang.T(GreetingWord()) + " " + who2, new GUIStyle(subStyle) { wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
+            string displayName = account == null || string.IsNullOrEmpty(account.full_name) ? User.username : account.full_name;
+            GUILayout.Label(Lang.T(GreetingWord()) + " " + displayName, new GUIStyle(subStyle) { wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
             GUILayout.Label(SharedProjects ? "ПРОЕКТЫ ИНЖЕНЕРОВ" : "ПРОЕКТЫ", titleStyle);
             if (!IsEngineer) GUILayout.Label(IsManager ? "Руководитель — выбирает проект и назначает инженера" : "Выберите проект и откройте панель", subStyle);
             GUILayout.EndVertical();
@@ -74,13 +74,13 @@ namespace OfficePlanner
                 if (IconButton("Реестр", "Реестр в Microsoft Excel", ghostStyle, GUILayout.Height(46), GUILayout.Width(110))) Run(OpenRegistryInExcel());
                 GUILayout.EndHorizontal();
             }
-            GUILayout.Space(HaloBlur);
-            DrawProjectStats(w - HaloBlur);
+            GUILayout.Space(14f);
+            DrawProjectStats(w - 14f);
             if (IsEngineer)
             {
                 GUILayout.Space(12);
                 GUILayout.BeginHorizontal();
-                Rect scopeTrack = GUILayoutUtility.GetRect(HaloRadius, PopupHeader, GUILayout.Width(Mobile ? w - HaloBlur : Mathf.Min(520f, w - HaloBlur)));
+                Rect scopeTrack = GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.Width(Mobile ? w - 14f : Mathf.Min(520f, w - 14f)));
                 int scopeIndex = projectScope == "Все" ? 1 : 0;
                 int scopeChoice = SegmentedAt(scopeTrack, scopeIndex, new[] { "Мои проекты", Mobile ? "Все" : "Все проекты" });
                 if (scopeChoice != scopeIndex && !Busy)
@@ -91,7 +91,7 @@ namespace OfficePlanner
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
             }
-            GUILayout.Space(HaloBlur);
+            GUILayout.Space(14f);
             var shown = new List<ProjectInfo>();
             if (IsEngineer)
             {
@@ -100,14 +100,14 @@ namespace OfficePlanner
                 if (IconButton("Обновить", Mobile ? "" : "Загрузить проекты с сервера", ghostStyle, GUILayout.Height(PopupHeader), GUILayout.Width(Mobile ? 52 : 140))) Run(RefreshProjects());
                 if (IconButton("Файлы", scanning ? "Поиск…" : Mobile ? "Найти лечения" : "Добавить в план файлы с этого компьютера", ghostStyle, GUILayout.Height(PopupHeader), GUILayout.Width(Mobile ? 110 : 248))) Run(ScanFiles(true));
                 GUILayout.EndHorizontal();
-                DrawProjectFilters(w - HaloBlur);
-                GUILayout.Space(HaloRadius);
+                DrawProjectFilters(w - 14f);
+                GUILayout.Space(10f);
                 foreach (var item in projects) if (MatchesFilter(item, projectFilter)) shown.Add(item);
                 shown = SortProjects(shown);
                 GUILayout.BeginHorizontal();
-                GUILayout.Label(shown.Count != projects.Length ? "Показано: " + shown.Count + " из " + projects.Length : Count(projects.Length, "проект", "проекта", "проектов"), smallStyle, GUILayout.MinWidth(ViewFov));
+                GUILayout.Label(shown.Count != projects.Length ? "Показано: " + shown.Count + " из " + projects.Length : Count(projects.Length, "проект", "проекта", "проектов"), smallStyle, GUILayout.MinWidth(60f));
                 GUILayout.FlexibleSpace();
-                Rect sortTrack = GUILayoutUtility.GetRect(HaloRadius, PopupRow, GUILayout.Width(Mathf.Min(320f, w * 0.5f)));
+                Rect sortTrack = GUILayoutUtility.GetRect(10f, PopupRow, GUILayout.Width(Mathf.Min(320f, w * 0.5f)));
                 projectSort = SegmentedAt(sortTrack, projectSort, new[] { "НОМЕР", "ИЗМЕНЕН" });
                 GUILayout.EndHorizontal();
                 GUILayout.Space(6);
@@ -119,8 +119,8 @@ namespace OfficePlanner
             if (projects.Length == 0) EmptyCard(SharedProjects || !IsEngineer ? "Проекты инженеров не найдены." : "Нет проектов.", !IsEngineer ? "В проекте бывают «Для инженера» файлы и новые планы можно не загружать." : SharedProjects ? "Никто не добавил ещё ни одного КТ в план." : "Создайте проект или выберите «Все», чтобы увидеть работу инженеров.");
             else if (shown.Count == 0) EmptyCard("Ничего не найдено.", "Измените запрос или фильтр.");
             int columns = w >= 1040 ? 3 : w >= 680 ? 2 : 1;
-            float gap = CtMaxZoom;
-            float cardW = (w - HaloBlur - gap * (columns - 1)) / columns;
+            float gap = 16f;
+            float cardW = (w - 14f - gap * (columns - 1)) / columns;
             for (int i = 0; i < shown.Count; i++)
             {
                 if (i % columns == 0) GUILayout.BeginHorizontal();
@@ -130,7 +130,7 @@ namespace OfficePlanner
                 if (i % columns != columns - 1 && i != shown.Count - 1) GUILayout.Space(gap);
                 if (i % columns == columns - 1 || i == shown.Count - 1) { GUILayout.FlexibleSpace(); GUILayout.EndHorizontal(); }
             }
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             DrawAccount();
             GUILayout.EndVertical();
             GUILayout.EndHorizontal();
@@ -142,11 +142,11 @@ namespace OfficePlanner
         private void ProjectCard(ProjectInfo project, float width)
         {
             ProjectExtra extra = ExtraOf(project);
-            float thumb = Mathf.Round((width - CtNoteRow) * 0.42f);
+            float thumb = Mathf.Round((width - 40f) * 0.42f);
             GUILayout.BeginVertical(cardStyle, GUILayout.Width(width), GUILayout.Height(268 + thumb));
-            Rect image = GUILayoutUtility.GetRect(HaloRadius, thumb, GUILayout.ExpandWidth(true));
+            Rect image = GUILayoutUtility.GetRect(10f, thumb, GUILayout.ExpandWidth(true));
             DrawThumbnail(image, project);
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             GUILayout.BeginHorizontal();
             Chip("КТ " + Or(project.project_number, "—"), chipAccentStyle);
             if (!string.IsNullOrEmpty(extra.project_code)) Chip(extra.project_code, chipStyle);
@@ -232,20 +232,20 @@ namespace OfficePlanner
             float saveW = Mobile ? 52f : IconButtonWidth("СОХРАНИТЬ", accentStyle, 156);
             if (Mobile)
             {
-                if (IconButtonAt(new Rect(HaloBlur, 12, backW, CtNoteRow), "<", "", ghostStyle)) ConfirmDiscard(delegate { ClearCase(); Run(RefreshProjects()); });
+                if (IconButtonAt(new Rect(14f, 12, backW, 40f), "<", "", ghostStyle)) ConfirmDiscard(delegate { ClearCase(); Run(RefreshProjects()); });
             }
-            else if (IconButtonAt(new Rect(HaloBlur, 12, backW, CtNoteRow), "←", "НА ГЛАВНУЮ", ghostStyle)) ConfirmDiscard(delegate { ClearCase(); Run(RefreshProjects()); });
-            if (!IsManager && IconButtonAt(new Rect(W - saveW - HaloBlur, 12, saveW, CtNoteRow), "💾", Mobile ? "" : Busy ? "СОХРАНЕНИЕ…" : "СОХРАНИТЬ", accentStyle)) Run(SavePlan());
-            float quitRight = W - saveW - RulerBand - PopupHeader;
+            else if (IconButtonAt(new Rect(14f, 12, backW, 40f), "←", "НА ГЛАВНУЮ", ghostStyle)) ConfirmDiscard(delegate { ClearCase(); Run(RefreshProjects()); });
+            if (!IsManager && IconButtonAt(new Rect(W - saveW - 14f, 12, saveW, 40f), "💾", Mobile ? "" : Busy ? "СОХРАНЕНИЕ…" : "СОХРАНИТЬ", accentStyle)) Run(SavePlan());
+            float quitRight = W - saveW - 22f - PopupHeader;
             float appearanceRight = quitRight - (Mobile ? 0 : 52);
             float helpRight = appearanceRight - (Mobile ? 0 : 52);
-            if (IconButtonAt(new Rect(quitRight, 12, PopupHeader, CtNoteRow), "X", "", ghostStyle)) QuitApp();
-            if (!Mobile && IconButtonAt(new Rect(appearanceRight, 12, PopupHeader, CtNoteRow), "", "", ghostStyle)) appearanceOpen = true;
-            if (!Mobile) HelpButton(new Rect(helpRight, 12, PopupHeader, CtNoteRow), false);
-            float status = Mobile ? 0 : 150;
-            if (!Mobile) GUI.Label(new Rect(helpRight - status - 8, 20, status, 24), newerVersion ? "есть новая версия" : Dirty ? "есть изменения" : "сохранено", (newerVersion || Dirty) ? chipWarnStyle : chipAccentStyle);
+            if (IconButtonAt(new Rect(quitRight, 12, PopupHeader, 40f), "X", "", ghostStyle)) QuitApp();
+            if (!Mobile && IconButtonAt(new Rect(appearanceRight, 12, PopupHeader, 40f), "", "", ghostStyle)) appearanceOpen = true;
+            if (!Mobile) HelpButton(new Rect(helpRight, 12, PopupHeader, 40f), false);
+            float statusW = Mobile ? 0 : 150;
+            if (!Mobile) GUI.Label(new Rect(helpRight - statusW - 8, 20, statusW, 24), newerVersion ? "есть новая версия" : Dirty ? "есть изменения" : "сохранено", (newerVersion || Dirty) ? chipWarnStyle : chipAccentStyle);
             float textX = 26 + backW;
-            float textW = Mathf.Max(20, helpRight - status - 24 - textX);
+            float textW = Mathf.Max(20, helpRight - statusW - 24 - textX);
             ProjectExtra extra = ExtraOf(CurrentProject);
             GUI.Label(new Rect(textX, 9, textW, 26), CurrentProject.title, new GUIStyle(h2Style) { fontSize = Mobile ? 15 : 17, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
             string meta = (!string.IsNullOrEmpty(extra.project_code) ? extra.project_code + " · " : "") + Role(User.role) + (Mobile && Dirty ? " · не сохранено" : "");

@@ -25,7 +25,7 @@ namespace OfficePlanner
             dateFieldCounter = 0;
             float width = area.width;
             bool wide = width > 640f;
-            pairWidth = (width - CtNoteRow - HaloBlur - StatusBar) * 0.5f;
+            pairWidth = (width - 40f - 14f - 34f) * 0.5f;
 
             GUILayout.BeginHorizontal();
             GUILayout.Label(string.IsNullOrEmpty(r.original_number) ? SR.D("???? ?????? ?? ??????", 93) : SR.D("?????? ?? ?????? ?", 247) + r.original_number,
@@ -69,7 +69,7 @@ namespace OfficePlanner
             r.side = Choice(r.side, SideValues, SideLabels);
             GUILayout.Label(SR.D("???", 136), smallStyle);
             r.sex = Choice(r.sex, SexValues, SexLabels);
-            r.localization = Field(SR.D("????????? ????????", 129), r.localization, MaxStrokePoints);
+            r.localization = Field(SR.D("????????? ????????", 129), r.localization, 200);
             GUILayout.EndVertical();
 
             GUILayout.BeginVertical(cardStyle);
@@ -123,7 +123,7 @@ namespace OfficePlanner
                 else
                     Run(SaveRegistryRow());
             }
-            if (Button(SR.D("????????", 229), ghostStyle, GUILayout.Height(48), GUILayout.Width(ShortValue)))
+            if (Button(SR.D("????????", 229), ghostStyle, GUILayout.Height(48), GUILayout.Width(190f)))
             {
                 if (registrySelected >= 0 && registrySelected < registry.rows.Length) SelectRegistryRow(registrySelected);
                 else { registryEdit = null; }
@@ -142,7 +142,7 @@ namespace OfficePlanner
             GUILayout.BeginVertical(GUILayout.Width(pairWidth));
             first();
             GUILayout.EndVertical();
-            GUILayout.Space(HaloBlur);
+            GUILayout.Space(14f);
             GUILayout.BeginVertical(GUILayout.Width(pairWidth));
             second();
             GUILayout.EndVertical();
@@ -160,7 +160,7 @@ namespace OfficePlanner
             GUILayout.Label(label, smallStyle);
             string name = "date-" + dateFieldCounter++;
             GUI.SetNextControlName(name);
-            string shown = GUILayout.TextField(value ?? "", HiddenLayer);
+            string shown = GUILayout.TextField(value ?? "", 10);
             if (shown == (value ?? "")) return shown;
             string masked = MaskDate(shown, value ?? "");
             if (masked != shown && GUI.GetNameOfFocusedControl() == name)
@@ -209,7 +209,7 @@ namespace OfficePlanner
         void StageField(RegistryRow r)
         {
             string current = (r.production_stage ?? "").Trim();
-            bool other = stageOtherRow == (object)r
+            bool other = stageOtherRow == r
                 || (current.Length > 0 && Array.IndexOf(ProductionStages, current) < 0);
             string[] stageValues = new string[ProductionStages.Length + 1];
             ProductionStages.CopyTo(stageValues, 0);
@@ -226,19 +226,19 @@ namespace OfficePlanner
                     r.production_stage = picked;
                     stageOtherRow = null;
                 });
-            if (other) r.production_stage = Field(SR.D("??????? ?? ????????", 181), r.production_stage, MaxStrokePoints);
+            if (other) r.production_stage = Field(SR.D("??????? ?? ????????", 181), r.production_stage, 200);
         }
 
         string Choice(string value, string[] values, string[] labels)
         {
             int index = Array.IndexOf(values, (value ?? "").Trim().ToUpperInvariant());
-            int picked = Segmented(index, labels, CtNoteRow);
+            int picked = Segmented(index, labels, 40f);
             return picked >= 0 && picked < values.Length ? values[picked] : value;
         }
 
         string Reference(string label, string value, string[] options)
         {
-            string shown = Field(label, value, MaxStrokePoints);
+            string shown = Field(label, value, 200);
             if (options == null || options.Length == 0) return shown;
             string lower = (shown ?? "").Trim().ToLowerInvariant();
             var matches = new List<string>();

@@ -28,22 +28,22 @@ namespace OfficePlanner
                     patientPosition = new Vector3(13f, -8f, 31f),
                     patientRotation = rotation
                 };
-                var transform = CtPatientToWorld;
+                var patientToWorld = CtPatientToWorld;
                 var orientation = Quaternion.Euler(rotation);
                 var expected = Plan.ct.patientPosition + orientation * new Vector3(-3f, 5f, 7f);
-                Check(Vector3.Distance(transform.MultiplyPoint3x4(new Vector3(3f, 5f, 7f)), expected) < 0.0001f,
+                Check(Vector3.Distance(patientToWorld.MultiplyPoint3x4(new Vector3(3f, 5f, 7f)), expected) < 0.0001f,
                     SR.D("wCv6ScqDKE/lo7CYB05tSQbogdvqCGX31JL4h8qQJrf107ZPq/nwWCVEzbFQvVl1kojPUT3AivKD4Asilqb54NG+vJVxEPbk1UPHkw9hpIVikCdzBnX+7Ldpgd5fyFsmM7Hr3bq3UmVgCdS0YBStuP3hZ9D19Zh+bdKz3vek4eR36HQF7Yp7aCeKZRNGnzv048bk96vOh9aC4ODDWiAQruBQQ+X0EVqoux+s+IfaejlA2t7+sEE34sY0VBhIBvFpkYwDu8WAU1KirkYsDO26g24xkTUYD6fib/lX5ME6syqlFva26kigeYC6BRyy/PhGWha3hlvdQ==", 237));
-                Check(SideName(transform.inverse.MultiplyVector(transform.MultiplyVector(Vector3.right))) == SR.D("", 161),
+                Check(SideName(patientToWorld.inverse.MultiplyVector(patientToWorld.MultiplyVector(Vector3.right))) == SR.D("", 161),
                     SR.D("wCv6ScqDKE/lo7CYB05tSQbogdvqCGX31JL4h8qQJrf107ZPq/nwWCVEzbFQvVl1kojPUT3AivKD4Asilqb54NG+vJVxEPbk1UPHkw9hpIVikCdzBnX+7Ldpgd5fyFsmM7Hr3bq3UmVgCdS0YBStuP3hZNb28MZlolGOuEQvDayZYQM=", 230));
                 for (var view = 0; view < 4; view++)
                 {
                     CtViewAxes(view, out var horizontal, out var vertical);
                     var probe = new CtPlane(new PlanItem
                     {
-                        position = transform.MultiplyPoint3x4(volume.Center),
-                        rotation = Quaternion.LookRotation(transform.MultiplyVector(vertical), -transform.MultiplyVector(horizontal)).eulerAngles
+                        position = patientToWorld.MultiplyPoint3x4(volume.Center),
+                        rotation = Quaternion.LookRotation(patientToWorld.MultiplyVector(vertical), -patientToWorld.MultiplyVector(horizontal)).eulerAngles
                     });
-                    var pixels = CtGeometry.Slice(volume, transform, probe, 64, 8f, Vector2.zero, 1000f, 500f);
+                    var pixels = CtGeometry.Slice(volume, patientToWorld, probe, 64, 8f, Vector2.zero, 1000f, 500f);
                     var centerValue = pixels[16 + 32 * 64].r;
                     var sideValue = pixels[48 + 32 * 64].r;
                     Check(sideValue > centerValue == (view == 1 || view == 2),
@@ -143,7 +143,7 @@ namespace OfficePlanner
             yield return TourSelfTest(folder, SR.D("DSw0cY3zaXEw0CvFQXnggw==", 208), SR.D("faG1iV0+MK7oIpueebziUQ==", 209));
             var first = Plan.items[0];
             first.inclination = 48;
-            first.anteversion = RulerBand;
+            first.anteversion = 22f;
             first.diameter = 58;
             RebuildItems();
             Dirty = true;
@@ -251,14 +251,14 @@ namespace OfficePlanner
                 && string.IsNullOrEmpty(Plan.ct.assetId),
                 SR.D("j6Pfd0m3AVH+tmNZjQOBtxnudac8vTme7SFvdnRLVPs=", 44));
             // The picture belongs to its case, so it is waited out before leaving one.
-            var dream = Time.realtimeSinceStartup + HaloRadius;
-            while (thumbUploading && Time.realtimeSinceStartup < dream) yield return null;
+            var timer = Time.realtimeSinceStartup + 10f;
+            while (thumbUploading && Time.realtimeSinceStartup < timer) yield return null;
             ClearCase();
             yield return RefreshProjects();
             Check((ExtraOf(projects[0]).thumbnail > 0), SR.D("Vz3vjPKWCUXTN3kgRPYkI3VeOGMIYm7/9hzeOfQTBqsUWrAP3iJLeJ1D8Wd7Urw8", 43));
             ThumbnailFor(projects[0]);
-            dream = Time.realtimeSinceStartup + HaloRadius;
-            while (!thumbs.ContainsKey(projects[0].id) && Time.realtimeSinceStartup < dream) yield return null;
+            timer = Time.realtimeSinceStartup + 10f;
+            while (!thumbs.ContainsKey(projects[0].id) && Time.realtimeSinceStartup < timer) yield return null;
             Check(thumbs.ContainsKey(projects[0].id) && thumbs[projects[0].id].width == ThumbWidth, SR.D("LBXRGdTMsR6/7kmJB51t01E7RMDH/JZZy1/PNWpg4bo=", 235));
             Busy = false;
             yield return CaptureTest(folder, SR.D("tN530YvOZ+hnJD9FEZEtvw==", 48));
@@ -287,8 +287,8 @@ namespace OfficePlanner
             Busy = false;
             for (var i = 0; i < 6; i++) yield return null;
             yield return ClickWindow(changeAccountRect.center * Scale);
-            dream = 0;
-            while (User != null && dream < HaloRadius) { yield return null; dream += Time.unscaledDeltaTime; }
+            timer = 0;
+            while (User != null && timer < 10f) { yield return null; timer += Time.unscaledDeltaTime; }
             for (var i = 0; i < 4 && Busy; i++) yield return new WaitForSeconds(0.25f);
             Busy = true;
             Check(User == null && modelObjects.Count == 0 && Api.Token == "", SR.D("4/dUX4kFebigBV8OpJpDA7XnPinN0HLX5+J0QD9tqpFbSY3gxofS/mHRrK+t0pg/", 90));

@@ -136,7 +136,7 @@ namespace OfficePlanner
 
         private IEnumerator WorkspaceSelfTest(string folder)
         {
-            yield return Api.Request(SR.D("",97),SR.D("",97)+CurrentProject.id+SR.D("",167),new object(),null,null,MaxStrokes,null);
+            yield return Api.Request(SR.D("",97),SR.D("",97)+CurrentProject.id+SR.D("",167),new object(),null,null,120,null);
             float until=Time.realtimeSinceStartup+35f;
             while(Time.realtimeSinceStartup<until) yield return null;
             float askedAt=Time.realtimeSinceStartup;
@@ -152,10 +152,10 @@ namespace OfficePlanner
             yield return null;
             Rect heightTabCell;
             bool hasHeightCell=tabCells.TryGetValue(1,out heightTabCell);
-            Check(Scale>1.01f&&Mathf.Abs(tabStripRect.x-CtMaxZoom)<1f&&Mathf.Abs(tabStripRect.y-78f)<1f&&Mathf.Abs(tabStripRect.width-328f)<1f,SR.D("",190));
+            Check(Scale>1.01f&&Mathf.Abs(tabStripRect.x-16f)<1f&&Mathf.Abs(tabStripRect.y-78f)<1f&&Mathf.Abs(tabStripRect.width-328f)<1f,SR.D("",190));
             Vector3 center=View.WorldToScreenPoint(target);
-            float measuredHalo=(View.WorldToScreenPoint(target+((Component)View).transform.right*HaloRadius)-center).magnitude/Scale;
-            Check(ViewPixelsPerMm()>0f&&Mathf.Abs(measuredHalo-ViewPixelsPerMm()*HaloRadius)<Mathf.Max(0.5f,measuredHalo*0.02f),SR.D("",53));
+            float measuredSpan=(View.WorldToScreenPoint(target+View.transform.right*10f)-center).magnitude/Scale;
+            Check(ViewPixelsPerMm()>0f&&Mathf.Abs(measuredSpan-ViewPixelsPerMm()*10f)<Mathf.Max(0.5f,measuredSpan*0.02f),SR.D("",53));
             if(hasHeightCell)
             {
                 Event previous=Event.current;
@@ -172,7 +172,7 @@ namespace OfficePlanner
             FloatTab(1,new Rect(W*0.55f,104f,400f,560f));
             tab=1;
             Check(IsFloating(1)&&SidebarTab()!=1&&!DockedTabs().Contains(1),SR.D("",50));
-            Check(OverFloatingTab(new Vector2(W*0.55f+120f,304f))&&!OverFloatingTab(new Vector2(W*0.55f-ViewFov,304f)),SR.D("",199));
+            Check(OverFloatingTab(new Vector2(W*0.55f+120f,304f))&&!OverFloatingTab(new Vector2(W*0.55f-60f,304f)),SR.D("",199));
             Busy=false;
             yield return CaptureTest(folder,SR.D("",56));
             Busy=true;
@@ -189,7 +189,7 @@ namespace OfficePlanner
             Busy=false;
             Event.current=new Event{type=EventType.KeyDown,keyCode=KeyCode.Z,control=true};
             ShortcutKeys();
-            bool healthyUndo=Plan.notes==note;
+            bool shortcutUndo=Plan.notes==note;
             Event.current=new Event{type=EventType.KeyDown,keyCode=KeyCode.Y,control=true};
             ShortcutKeys();
             bool shortcutRedo=Plan.notes==note+SR.D("",22);
@@ -203,7 +203,7 @@ namespace OfficePlanner
             GUIUtility.keyboardControl=0;
             Event.current=heldEvent;
             Busy=true;
-            Check(healthyUndo&&shortcutRedo&&shiftRedo&&fieldUndo,SR.D("",241));
+            Check(shortcutUndo&&shortcutRedo&&shiftRedo&&fieldUndo,SR.D("",241));
             Plan.notes=note;
             ProjectInfo longProject=CurrentProject;
             ProjectExtra longExtra=ExtraOf(longProject);
@@ -267,13 +267,13 @@ namespace OfficePlanner
             Busy=false;
             yield return CaptureTest(folder,SR.D("",41));
             Busy=true;
-            Event overCard=Event.current;
+            Event savedEvent=Event.current;
             Event.current=new Event{type=EventType.ScrollWheel,delta=new Vector2(0f,3f),mousePosition=new Vector2(W*0.5f,H*0.5f)};
             BlockUnderDialog();
             bool blocked=Event.current.type==EventType.Used;
             ReleaseUnderDialog();
             bool restored=Event.current.type==EventType.ScrollWheel;
-            Event.current=overCard;
+            Event.current=savedEvent;
             Check(blocked&&restored,SR.D("",58));
             CloseChangelog();
             Check(!changelogOpen,SR.D("",4));
@@ -281,12 +281,12 @@ namespace OfficePlanner
 
         private IEnumerator AwaitBackgroundCt()
         {
-            float until=Time.realtimeSinceStartup+ViewFov;
+            float until=Time.realtimeSinceStartup+60f;
             while(ctLoading&&Time.realtimeSinceStartup<until) yield return null;
             Check(!ctLoading&&(ctVolume!=null||String.IsNullOrEmpty(Plan.ct.assetId)),SR.D("",127));
         }
 
-        private float Scale { get { return Screen.width>=FloatWindowBase?Mathf.Clamp(Mathf.Min(Screen.height/900f,Screen.width/1500f),1f,3f):1f; } }
+        private float Scale { get { return Screen.width>=800?Mathf.Clamp(Mathf.Min(Screen.height/900f,Screen.width/1500f),1f,3f):1f; } }
         private float W { get { return Screen.width/Scale; } }
     }
 }
