@@ -53,21 +53,20 @@ namespace OfficePlanner
             {
                 CloseFeedback();
             }
-            bool en = GUI.enabled;
-            GUI.enabled = en && !Busy && !string.IsNullOrEmpty(feedbackText) && feedbackText.Trim().Length > 0;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && !Busy && !string.IsNullOrEmpty(feedbackText) && feedbackText.Trim().Length > 0;
             if (IconButton(feedbackKind == 0 ? SR.D("The bug report goes to the project's list, where the admin sidebar sees it", 46) : feedbackKind == 1 ? SR.D("The suggestion goes to the project's list, where the admin sidebar sees it", 67) : SR.D("", 7), SR.D(@"Post", 116), accentStyle, GUILayout.Height(46f)))
             {
                 Run(SendFeedback());
             }
-            GUI.enabled = en;
+            GUI.enabled = wasEnabled;
             GUILayout.EndHorizontal();
 
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             GUILayout.BeginHorizontal();
             SectionTitle(SR.D("My reports", 16));
             GUILayout.FlexibleSpace();
-            int mfCount = myFeedback.Length;
-            Chip(mfCount.ToString(), chipStyle);
+            Chip(myFeedback.Length.ToString(), chipStyle);
             GUILayout.EndHorizontal();
             feedbackScroll = GUILayout.BeginScrollView(feedbackScroll, false, false, GUIStyle.none, skin.verticalScrollbar);
             if (myFeedback.Length == 0)
@@ -144,14 +143,14 @@ namespace OfficePlanner
             {
                 return;
             }
-            bool forFirstLight = NewChangesSince(seen, false);
+            bool forCrew = NewChangesSince(seen, false);
             bool forAdmin = IsAdmin && NewChangesSince(seen, true);
-            if (!forFirstLight && !forAdmin)
+            if (!forCrew && !forAdmin)
             {
                 CloseChangelog(); // nothing new for this user
                 return;
             }
-            changelogAdmin = !forFirstLight && forAdmin; // open on the caller's own view
+            changelogAdmin = !forCrew && forAdmin; // open on the caller's own view
             changelogScroll = Vector2.zero;
             changelogOpen = true;
         }
@@ -187,11 +186,11 @@ namespace OfficePlanner
             if (IsAdmin)
             {
                 // one segmented control picks the audience; the third choice is offered to the owner only
-                int vp = changelogSite ? 2 : changelogAdmin ? 1 : 0;
-                int vpSeg = Segmented(vp, IsOwner
+                int audience = changelogSite ? 2 : changelogAdmin ? 1 : 0;
+                int pickedAudience = Segmented(audience, IsOwner
                     ? new string[] { SR.D(@"Crew", 240), SR.D(@"Admin", 52), SR.D(@"Site", 184) }
-                    : new string[] { SR.D(@"Client", 31), SR.D(@"Admin", 80) }, CtNoteRow);
-                if (vpSeg != vp) { changelogAdmin = vpSeg == 1; changelogSite = vpSeg == 2; changelogScroll = Vector2.zero; }
+                    : new string[] { SR.D(@"Client", 31), SR.D(@"Admin", 80) }, 40f);
+                if (pickedAudience != audience) { changelogAdmin = pickedAudience == 1; changelogSite = pickedAudience == 2; changelogScroll = Vector2.zero; }
                 GUILayout.Space(4f);
             }
 
@@ -211,8 +210,8 @@ namespace OfficePlanner
                 foreach (string line in ChangesFor(item, changelogAdmin, changelogSite))
                 {
                     GUILayout.BeginHorizontal();
-                    Rect tr = GUILayoutUtility.GetRect(16f, 22f, GUILayout.Width(16f));
-                    Dot(new Rect(tr.x + 3f, tr.y + 13f, 6f, 6f), Theme.Section);
+                    Rect bullet = GUILayoutUtility.GetRect(16f, 22f, GUILayout.Width(16f));
+                    Dot(new Rect(bullet.x + 3f, bullet.y + 13f, 6f, 6f), Theme.Section);
                     GUILayout.Label(line, bodyStyle);
                     GUILayout.EndHorizontal();
                 }
@@ -238,12 +237,12 @@ namespace OfficePlanner
         }
         void SyncCtCircleDiameterFromPlan()
         {
-            PlanItem selected = Plan != null && Plan.items != null ? Plan.items.Find(item => IsCtNote(item) && item.cutMode == 1) : null;
-            if (selected != null) { ctCircleDiameter = Mathf.Clamp(Vector3.Distance(selected.position, selected.end) * 2f, 2f, ViewFov); }
+            PlanItem circle = Plan != null && Plan.items != null ? Plan.items.Find(item => IsCtNote(item) && item.cutMode == 1) : null;
+            if (circle != null) { ctCircleDiameter = Mathf.Clamp(Vector3.Distance(circle.position, circle.end) * 2f, 2f, 60f); }
         }
         void SetCtCircleDiameter(float value)
         {
-            value = Mathf.Clamp(value, 2f, ViewFov);
+            value = Mathf.Clamp(value, 2f, 60f);
             if (Mathf.Approximately(value, ctCircleDiameter)) { return; }
             if (ctCircleBefore == null) { ctCircleBefore = PlanSnapshot(); }
             ctCircleDiameter = value;

@@ -127,7 +127,7 @@ namespace OfficePlanner
             GUILayout.Label("Newer version saved by " + who + (newerTime > 0 ? " " + TimeLabel(newerTime) : "") + ".", bodyStyle);
             if (Dirty) {
                 GUILayout.Label("You also have unsaved changes. Keep yours as a draft first.", smallStyle);
-                if (IconButton("info", "Keep my changes as a draft", accentStyle, GUILayout.Height(PopupHeader))) {
+                if (IconButton("info", "Keep my changes as a draft", accentStyle, GUILayout.Height(44f))) {
                     Run(PullNewerVersion(true));
                 }
 
@@ -139,7 +139,7 @@ namespace OfficePlanner
                 }
             } else {
                 GUILayout.Label("Load the newer version (your plan is not wasted).", smallStyle);
-                if (IconButton("folder", "Load newer version", accentStyle, GUILayout.Height(PopupHeader))) {
+                if (IconButton("folder", "Load newer version", accentStyle, GUILayout.Height(44f))) {
                     Run(PullNewerVersion(false));
                 }
             }
@@ -179,14 +179,14 @@ namespace OfficePlanner
 
         // Rotate and move the bound CT plane onto this note's plane.
         private void ShowCtNote(PlanItem item) {
-            PlanItem wall = BoundCtPlane;
-            if (wall == null) {
+            PlanItem plane = BoundCtPlane;
+            if (plane == null) {
                 return;
             }
 
             string snapshot = PlanSnapshot();
-            wall.rotation = item.rotation;
-            wall.position = item.position;
+            plane.rotation = item.rotation;
+            plane.position = item.position;
             ctView = -1;
             Remember(snapshot);
             if (!Plan.ct.open) {
@@ -232,7 +232,7 @@ namespace OfficePlanner
             }
 
             GUILayout.Label("Point distance across", smallStyle);
-            float diameter = Slider("", ctCircleDiameter, 2f, ViewFov);
+            float diameter = Slider("", ctCircleDiameter, 2f, 60f);
             if (!Mathf.Approximately(diameter, ctCircleDiameter)) {
                 SetCtCircleDiameter(diameter);
             }
@@ -259,7 +259,7 @@ namespace OfficePlanner
                 GUILayout.FlexibleSpace();
                 note.visible = GUILayout.Toggle(note.visible, "Shown", toggleLineStyle, GUILayout.ExpandWidth(false));
                 GUILayout.EndHorizontal();
-                note.label = GUILayout.TextField(note.label ?? "", MaxStrokePoints, GUILayout.MinWidth(20f));
+                note.label = GUILayout.TextField(note.label ?? "", 200, GUILayout.MinWidth(20f));
                 GUILayout.BeginHorizontal();
                 if (Button("Show", smallButtonStyle, GUILayout.MinWidth(CtNoteRow))) {
                     ShowCtNote(note);
@@ -418,8 +418,7 @@ namespace OfficePlanner
             }
 
             if (compareView == null) {
-                GameObject camObj = new GameObject("CompareEye");
-                compareView = camObj.AddComponent<Camera>();
+                compareView = new GameObject("CompareEye").AddComponent<Camera>();
             }
 
             compareView.CopyFrom(View);
@@ -429,15 +428,15 @@ namespace OfficePlanner
             float height = viewport.height / Screen.height;
             View.rect = new Rect(viewport.x / Screen.width, bottom, half / Screen.width, height);
             compareView.rect = new Rect((viewport.x + half) / Screen.width, bottom, half / Screen.width, height);
-            View.cullingMask = ~(1 << 9 | 1 << HiddenLayer);
-            compareView.cullingMask = ~(1 << 8 | 1 << HiddenLayer);
+            View.cullingMask = ~(1 << RightLayer | 1 << HiddenLayer);
+            compareView.cullingMask = ~(1 << LeftLayer | 1 << HiddenLayer);
             foreach (ModelEntry model in Plan.models) {
                 if (!modelObjects.TryGetValue(model.assetId, out GameObject obj)) {
                     continue;
                 }
 
                 string folder = VariantOf(model.assetId);
-                SetLayer(obj, folder == compareLeft ? 8 : folder == compareRight ? 9 : HiddenLayer);
+                SetLayer(obj, folder == compareLeft ? LeftLayer : folder == compareRight ? RightLayer : HiddenLayer);
             }
         }
 
@@ -449,7 +448,7 @@ namespace OfficePlanner
 
             bool rightHalf = compareView.pixelRect.Contains(screen);
             ray = (rightHalf ? compareView : View).ScreenPointToRay(screen);
-            mask = ~(1 << (rightHalf ? 8 : 9) | 1 << HiddenLayer | 1 << 2);
+            mask = ~(1 << (rightHalf ? LeftLayer : RightLayer) | 1 << HiddenLayer | 1 << 2);
         }
 
         private void DrawCompareOverlay(Rect r) {
@@ -465,9 +464,8 @@ namespace OfficePlanner
 
             // One picker near the left edge, the other just right of the divider.
             List<string> options = ComparableVariants();
-            string[] names = options.ConvertAll<string>(VariantName).ToArray();
             Choice("Left", compareLeft, options, r.x + RulerBand + RulerBand, delegate (int i) { SetCompareSide(true, options[i]); });
-            Choice("Right", compareRight, options, mid + CtMaxZoom, delegate (int i) { SetCompareSide(false, options[i]); });
+            Choice("Right", compareRight, options, mid + 16f, delegate (int i) { SetCompareSide(false, options[i]); });
         }
 
         private void DrawComparePanel() {
@@ -479,20 +477,20 @@ namespace OfficePlanner
             GUILayout.BeginVertical(cardStyle);
             GUILayout.Label("Compare Models", h2Style);
             GUILayout.Label("Shows two model folders on the same reference plane.", smallStyle);
-            if (IconButton(compareOn ? "close" : "users", "Model Comparison (Devo VS Model)", compareOn ? accentStyle : ghostStyle, GUILayout.Height(PopupHeader))) {
+            if (IconButton(compareOn ? "close" : "users", "Model Comparison (Devo VS Model)", compareOn ? accentStyle : ghostStyle, GUILayout.Height(44f))) {
                 SetCompare(!compareOn);
             }
 
             if (compareOn) {
-                string[] names2 = names.ConvertAll<string>(VariantName).ToArray();
-                ChoiceField("Left model", VariantName(compareLeft), names2, "folder", delegate (string name) {
-                    int i = Array.IndexOf(names2, name);
+                string[] labels = names.ConvertAll<string>(VariantName).ToArray();
+                ChoiceField("Left model", VariantName(compareLeft), labels, "folder", delegate (string name) {
+                    int i = Array.IndexOf(labels, name);
                     if (i >= 0) {
                         SetCompareSide(true, names[i]);
                     }
                 });
-                ChoiceField("Right model", VariantName(compareRight), names2, "folder", delegate (string name) {
-                    int i = Array.IndexOf(names2, name);
+                ChoiceField("Right model", VariantName(compareRight), labels, "folder", delegate (string name) {
+                    int i = Array.IndexOf(labels, name);
                     if (i >= 0) {
                         SetCompareSide(false, names[i]);
                     }

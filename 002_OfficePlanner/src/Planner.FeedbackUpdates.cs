@@ -74,7 +74,7 @@ namespace OfficePlanner
             }
             else
             {
-                SetWindowLongPtr(window, -16, new IntPtr(unchecked((int)0x10CF0000)));
+                SetWindowLongPtr(window, -16, new IntPtr(0x10CF0000));
                 SetWindowPos(window, IntPtr.Zero, 0, 0, GetSystemMetrics(0), GetSystemMetrics(1), 0x0020 | 0x0040);
                 ShowWindow(window, 3);
                 if (report) Message = SR.D("Снова в окне.", "Back in its window.");
@@ -296,7 +296,7 @@ namespace OfficePlanner
             get
             {
                 float width = Mathf.Min(600, W - 32);
-                return new Rect((W - width) * 0.5f, H - 34 - 112, width, 64);
+                return new Rect((W - width) * 0.5f, H - StatusBar - 112, width, 64);
             }
         }
 

@@ -30,10 +30,10 @@ namespace OfficePlanner
 
             if (cancel || escape)
             {
-                Action undo = confirmCancel;
+                Action onCancel = confirmCancel;
                 confirmAction = null;
                 confirmCancel = null;
-                if (undo != null) undo();
+                if (onCancel != null) onCancel();
             }
             else if (yes)
             {
@@ -197,7 +197,7 @@ namespace OfficePlanner
             style.padding = new RectOffset(0, 0, 0, 0);
             style.normal.textColor = strong ? new Color(0.10f, 0.08f, 0.02f) : Color.white;
             float width = style.CalcSize(new GUIContent(text)).x + 18f;
-            Rect box = new Rect(at.x - width * 0.5f, at.y - 26f, width, RulerBand);
+            Rect box = new Rect(at.x - width * 0.5f, at.y - 26f, width, 22f);
             RoundRect(box, strong ? tint : new Color(0f, 0f, 0f, 0.6f), 11f);
             GUI.Label(box, text, style);
         }
@@ -265,9 +265,9 @@ namespace OfficePlanner
             Color color = CtNoteTint(item);
             if (item.cutMode == 1)
             {
-                Quaternion cr = Quaternion.Euler(item.rotation);
-                Vector3 axisU = cr * Vector3.right;
-                Vector3 axisV = cr * Vector3.forward;
+                Quaternion rotation = Quaternion.Euler(item.rotation);
+                Vector3 axisU = rotation * Vector3.right;
+                Vector3 axisV = rotation * Vector3.forward;
                 float r = Mathf.Max(1f, Vector3.Distance(item.position, item.end));
                 float topPix = float.MaxValue;
                 const int n = 48;
@@ -375,12 +375,12 @@ namespace OfficePlanner
             Chip(items.Count.ToString(), chipStyle);
             GUILayout.EndHorizontal();
             GUILayout.Label(SR.D("", 113), smallStyle);
-            bool distance = measuring && !measureAngle;
-            bool angle = measuring && measureAngle;
-            if (IconButton(SR.D("", 7), distance ? SR.D("", 37) : SR.D("", 178),
-                distance ? accentStyle : ghostStyle, GUILayout.Height(46f))) SetMeasureTool(!distance, false);
-            if (IconButton(SR.D("", 232), angle ? SR.D("", 158) : SR.D("", 12),
-                angle ? accentStyle : ghostStyle, GUILayout.Height(46f))) SetMeasureTool(!angle, true);
+            bool distanceOn = measuring && !measureAngle;
+            bool angleOn = measuring && measureAngle;
+            if (IconButton(SR.D("", 7), distanceOn ? SR.D("", 37) : SR.D("", 178),
+                distanceOn ? accentStyle : ghostStyle, GUILayout.Height(46f))) SetMeasureTool(!distanceOn, false);
+            if (IconButton(SR.D("", 232), angleOn ? SR.D("", 158) : SR.D("", 12),
+                angleOn ? accentStyle : ghostStyle, GUILayout.Height(46f))) SetMeasureTool(!angleOn, true);
             if (measuring)
             {
                 GUILayout.Label(measureAngle
@@ -394,8 +394,8 @@ namespace OfficePlanner
                 bool isAngle = item.type == SR.D("", 59);
                 GUILayout.BeginVertical(insetStyle);
                 GUILayout.BeginHorizontal();
-                Rect sw = GUILayoutUtility.GetRect(20f, 28f, GUILayout.Width(20f));
-                Dot(new Rect(sw.x, sw.y + 8f, 12f, 12f), isAngle ? AngleColor : MeasureColor);
+                Rect swatch = GUILayoutUtility.GetRect(20f, 28f, GUILayout.Width(20f));
+                Dot(new Rect(swatch.x, swatch.y + 8f, 12f, 12f), isAngle ? AngleColor : MeasureColor);
                 GUILayout.Label(isAngle
                     ? AngleAt(item.position, item.rotation, item.end).ToString(SR.D("", 45)) + SR.D("", 25)
                     : Vector3.Distance(item.position, item.end).ToString(SR.D("", 82)) + SR.D("", 189),

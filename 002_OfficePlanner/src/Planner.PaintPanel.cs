@@ -19,17 +19,17 @@ namespace OfficePlanner
                 PaintMeaning meaning = PaintMeanings[i];
                 Color colour = Theme.Hex(meaning.rgb);
                 bool active = paintNote == meaning.note && PaintColor == colour;
-                Rect r = GUILayoutUtility.GetRect(100f, CtNoteRow);
+                Rect r = GUILayoutUtility.GetRect(100f, 40f);
                 if (ButtonAt(r, SR.D("mK1lcKifpta96q5+5Q+Ol6PpyVmIfGyEKjyVVPVzCu28", 236) + meaning.note, active ? listRowActiveStyle : listRowStyle))
                 {
                     paintNote = meaning.note;
                     paintColor = new Vector3(colour.r, colour.g, colour.b);
                     SetPaintTool(1);
                 }
-                Dot(new Rect(r.x + HaloBlur, r.y + 12f, 16f, 16f), colour);
+                Dot(new Rect(r.x + 14f, r.y + 12f, 16f, 16f), colour);
             }
             GUILayout.Space(6f);
-            paintShape = Segmented(paintShape, new[] { SR.D("559QgPAH", 49), SR.D("lqGFi/Hg", 140) }, CtNoteRow);
+            paintShape = Segmented(paintShape, new[] { SR.D("559QgPAH", 49), SR.D("lqGFi/Hg", 140) }, 40f);
             GUILayout.Label(paintShape == 1 ? SR.D("sPSdWrSOjs4b93At1ju3fH1msqTX2um/4aCF5iVKKf8lx+/HIvyzkTbCaz61Q+bOchSqSon0cN8khMIMccIEoHDRPesm3rtK+bEXzQ==", 209) : SR.D("m7F7qKuIptH23WZpxPF+lYaYx8+VK1RVAcSwA/TSBeMPP0Tgp/aJWFGuYZwi", 46), smallStyle);
             GUILayout.Space(4f);
             GUILayout.BeginHorizontal();
@@ -52,7 +52,7 @@ namespace OfficePlanner
                 ColorField(SR.D("h0ed9Wcf3qHWQ/6j2pn+bg==", 227), PaintColor, color => { paintColor = new Vector3(color.r, color.g, color.b); });
                 paintWidth = Slider(SR.D("tOyeIBEX2Q==", 178), paintWidth, 0.5f, 12f);
                 GUILayout.Label(SR.D("kELA+NcJ0ESQuMFrPaa1k/IQ7gjAZKtDEkx34NvlrzY=", 214), smallStyle);
-                paintNote = GUILayout.TextField(paintNote ?? "", MaxStrokePoints, GUILayout.MinWidth(20f));
+                paintNote = GUILayout.TextField(paintNote ?? "", 200, GUILayout.MinWidth(20f));
                 GUILayout.EndVertical();
                 EndFold();
             }
@@ -106,7 +106,7 @@ namespace OfficePlanner
                 }
                 stroke.visible = GUILayout.Toggle(stroke.visible, SR.D("Ex6Sb3lOVA==", 243), toggleLineStyle, GUILayout.ExpandWidth(false));
                 GUILayout.EndHorizontal();
-                stroke.note = GUILayout.TextField(stroke.note ?? "", MaxStrokePoints, GUILayout.MinWidth(20f));
+                stroke.note = GUILayout.TextField(stroke.note ?? "", 200, GUILayout.MinWidth(20f));
                 int index = i;
                 GUILayout.BeginHorizontal();
                 if (Button(SR.D("mK1lcKifpta9vbk8h/Wq4Q==", 217), ghostStyle)) FocusStroke(index);
@@ -268,9 +268,9 @@ namespace OfficePlanner
                 if (!stroke.visible || stroke.points.Count == 0 || string.IsNullOrEmpty(stroke.note)) continue;
                 Vector3 anchor = View.WorldToScreenPoint(StrokeAnchor(stroke));
                 if (anchor.z <= 0f) continue;
-                GUIStyle marked = new GUIStyle(smallStyle);
-                marked.normal.textColor = StrokeColor(stroke);
-                GUI.Label(new Rect(anchor.x / Scale + 9f, (Screen.height - anchor.y) / Scale - 12f, ShortValue, 44f), stroke.note, marked);
+                GUIStyle noteStyle = new GUIStyle(smallStyle);
+                noteStyle.normal.textColor = StrokeColor(stroke);
+                GUI.Label(new Rect(anchor.x / Scale + 9f, (Screen.height - anchor.y) / Scale - 12f, 190f, 44f), stroke.note, noteStyle);
             }
             foreach (PlanItem item in Plan.items)
             {

@@ -7,13 +7,13 @@ namespace OfficePlanner {
 public partial class Planner : MonoBehaviour {
     void DrawSidebar() {
         float width = Mobile ? W : SideWidth;
-        float bottomBar = Mobile ? 64f : 0f;
-        GUI.DrawTexture(new Rect(0, 64, width, H - 64 - StatusBar - bottomBar), panelTexture);
+        float bottomBar = Mobile ? MobileBar : 0f;
+        GUI.DrawTexture(new Rect(0, TopBar, width, H - TopBar - StatusBar - bottomBar), panelTexture);
         // Cursor-following light inside the panel.
-        CursorGlow(new Rect(0, 64, width, H - 64 - StatusBar - bottomBar));
-        if (!Mobile) GUI.DrawTexture(new Rect(width - 1, 64, 1, H - 64 - StatusBar), lineTexture);
-        GUILayout.BeginArea(new Rect(16, 78, width - 32, H - 64 - StatusBar - bottomBar - 20));
-        tabContentWidth = width - 32f - HaloBlur;
+        CursorGlow(new Rect(0, TopBar, width, H - TopBar - StatusBar - bottomBar));
+        if (!Mobile) GUI.DrawTexture(new Rect(width - 1, TopBar, 1, H - TopBar - StatusBar), lineTexture);
+        GUILayout.BeginArea(new Rect(16, 78, width - 32, H - TopBar - StatusBar - bottomBar - 20));
+        tabContentWidth = width - 32f - 14f;
         GUI.enabled = true;
         if (!Mobile) { DrawTabStrip(); GUILayout.Space(4); }
         int active = SidebarTab();
@@ -34,7 +34,7 @@ public partial class Planner : MonoBehaviour {
 
     void DrawMobileBar() {
         if (!Mobile || CurrentProject == null) return;
-        Rect bar = new Rect(0, H - StatusBar - 64f, W, 64f);
+        Rect bar = new Rect(0, H - StatusBar - MobileBar, W, MobileBar);
         GUI.DrawTexture(bar, panelTexture);
         GUI.DrawTexture(new Rect(0, bar.y, W, 1), lineTexture);
         float cellWidth = W / 5f;
@@ -61,33 +61,33 @@ public partial class Planner : MonoBehaviour {
 
     void DrawPlanPanel() {
         ProjectInfo p = CurrentProject;
-        ProjectExtra x = ExtraOf(p);
+        ProjectExtra extra = ExtraOf(p);
         GUILayout.BeginVertical(cardStyle);
         GUILayout.BeginHorizontal();
         Chip(SR.D("", 242) + Or(p.project_number, SR.D("", 96)), chipAccentStyle);
-        if (IsEngineer && !string.IsNullOrEmpty(x.status)) Chip(ShortStatus(x.status), StatusChip(x.status));
+        if (IsEngineer && !string.IsNullOrEmpty(extra.status)) Chip(ShortStatus(extra.status), StatusChip(extra.status));
         GUILayout.FlexibleSpace();
         GUILayout.EndHorizontal();
         GUILayout.Label(Or(p.patient_surname, SR.D("", 211)), new GUIStyle(h2Style) { fontSize = 19 });
-        GUILayout.Label(Or(x.localization, SR.D("", 246)) + SR.D("", 148) + SideLabel(p.side).ToLowerInvariant(), subStyle);
+        GUILayout.Label(Or(extra.localization, SR.D("", 246)) + SR.D("", 148) + SideLabel(p.side).ToLowerInvariant(), subStyle);
         GUILayout.Space(6);
         KeyValue(SR.D("", 101), p.surgeon_surname);
         KeyValue(SR.D("", 206), p.lpu);
-        KeyValue(SR.D("", 219), x.production_stage);
-        KeyValue(SR.D("", 119), x.promised_date);
+        KeyValue(SR.D("", 219), extra.production_stage);
+        KeyValue(SR.D("", 119), extra.promised_date);
         detailsOpen = Foldout(SR.D("", 205), detailsOpen, null);
         if (detailsOpen) {
             BeginFold(SR.D("", 5));
-            KeyValue(SR.D("", 219), x.project_code);
-            KeyValue(SR.D("", 235), Or(x.birth_date, p.birth_year));
+            KeyValue(SR.D("", 219), extra.project_code);
+            KeyValue(SR.D("", 235), Or(extra.birth_date, p.birth_year));
             KeyValue(SR.D("", 226), p.age);
             KeyValue(SR.D("", 73), SexLabel(p.sex));
             KeyValue(SR.D("", 216), p.ct_date);
-            if (IsEngineer || IsManager) KeyValue(SR.D("", 81), x.intake_date);
-            if (IsEngineer || IsManager) KeyValue(SR.D("", 47), x.psi_date);
+            if (IsEngineer || IsManager) KeyValue(SR.D("", 81), extra.intake_date);
+            if (IsEngineer || IsManager) KeyValue(SR.D("", 47), extra.psi_date);
             KeyValue(SR.D("", 80), p.engineer);
             if (IsEngineer || IsManager) KeyValue(SR.D("", 100), ReadablePath(workspace != null && !string.IsNullOrEmpty(workspace.folder) ? workspace.folder : (SR.D("", 87) + p.project_number)));
-            if (IsEngineer || IsManager) { if (!string.IsNullOrEmpty(x.comments)) KeyValue(SR.D("", 75), x.comments); }
+            if (IsEngineer || IsManager) { if (!string.IsNullOrEmpty(extra.comments)) KeyValue(SR.D("", 75), extra.comments); }
             EndFold();
         }
         if (IsEngineer && Button(SR.D("", 169), ghostStyle)) OpenRegistryEditor(p.project_number);
@@ -150,15 +150,15 @@ public partial class Planner : MonoBehaviour {
 
     string ProjectSummary(ProjectInfo project) {
         if (project == null) return "";
-        ProjectExtra x = ExtraOf(project);
-        string identity = SR.D("", 243) + Or(project.patient_surname, SR.D("", 91)) + SR.D("", 38) + SideLabel(project.side) + SR.D("", 185) + Or(x.localization, SR.D("", 241));
+        ProjectExtra extra = ExtraOf(project);
+        string identity = SR.D("", 243) + Or(project.patient_surname, SR.D("", 91)) + SR.D("", 38) + SideLabel(project.side) + SR.D("", 185) + Or(extra.localization, SR.D("", 241));
         string surgeon = SR.D("", 134) + Or(project.surgeon_surname, SR.D("", MaxStrokes)) + SR.D("", 63) + Or(project.lpu, SR.D("", 167));
-        string deadline = (IsEngineer ? SR.D("", 182) + Or(x.intake_date, SR.D("", 127)) + SR.D("", 117) : "") + SR.D("", 109) + Or(x.project_code, SR.D("", 230)) + SR.D("", 191) + Or(x.production_stage, SR.D("", 2));
-        string patient = SR.D("", 226) + Or(x.birth_date, Or(project.birth_year, SR.D("", 74))) + SR.D("", 60) + Or(project.age, SR.D("", 246)) + SR.D("", 69) + SexLabel(project.sex);
+        string production = (IsEngineer ? SR.D("", 182) + Or(extra.intake_date, SR.D("", 127)) + SR.D("", 117) : "") + SR.D("", 109) + Or(extra.project_code, SR.D("", 230)) + SR.D("", 191) + Or(extra.production_stage, SR.D("", 2));
+        string patient = SR.D("", 226) + Or(extra.birth_date, Or(project.birth_year, SR.D("", 74))) + SR.D("", 60) + Or(project.age, SR.D("", 246)) + SR.D("", 69) + SexLabel(project.sex);
         string ct = SR.D("", 215) + Or(project.ct_date, SR.D("", 218)) + SR.D("", 203) + Or(project.engineer, SR.D("", 13));
-        string clinic = (IsEngineer ? SR.D("", 22) + Or(x.psi_date, SR.D("", 48)) + SR.D("", 61) : "") + SR.D("", 100) + Or(x.promised_date, SR.D("", 114)) + (IsEngineer && !string.IsNullOrEmpty(x.status) ? SR.D("", 207) + x.status : "");
-        string comments = IsEngineer && !string.IsNullOrEmpty(x.comments) ? SR.D("", 60) + x.comments : "";
-        return identity + SR.D("", 78) + surgeon + SR.D("", 46) + deadline + SR.D("", 139) + patient + SR.D("", 179) + ct + SR.D("", 180) + clinic + comments;
+        string deadline = (IsEngineer ? SR.D("", 22) + Or(extra.psi_date, SR.D("", 48)) + SR.D("", 61) : "") + SR.D("", 100) + Or(extra.promised_date, SR.D("", 114)) + (IsEngineer && !string.IsNullOrEmpty(extra.status) ? SR.D("", 207) + extra.status : "");
+        string comments = IsEngineer && !string.IsNullOrEmpty(extra.comments) ? SR.D("", 60) + extra.comments : "";
+        return identity + SR.D("", 78) + surgeon + SR.D("", 46) + production + SR.D("", 139) + patient + SR.D("", 179) + ct + SR.D("", 180) + deadline + comments;
     }
 
     void DrawItemProperties() {
@@ -235,7 +235,7 @@ public partial class Planner : MonoBehaviour {
             GUILayout.Label(Vector3.Distance(item.position, item.end).ToString(SR.D("", 213)) + SR.D("", 114), titleStyle);
         }
         if (before != PlanSnapshot()) { Remember(before); RebuildItems(); }
-        GUILayout.Space(HaloRadius);
+        GUILayout.Space(10f);
         if (Button(SR.D("", 125))) { tab = 2; mobilePanel = true; }
         if ((Plan.ct == null || item.id != Plan.ct.planeId) && Button(SR.D("", 64), ghostStyle)) {
             string removeBefore = PlanSnapshot();

@@ -11,9 +11,8 @@ namespace OfficePlanner
             GUILayout.BeginHorizontal();
             SectionTitle(SR.D("", 166));
             GUILayout.FlexibleSpace();
-            var owner_count = team.Length;
             TeamMember owner = null;
-            Chip($"{owner_count}", chipStyle);
+            Chip($"{team.Length}", chipStyle);
             GUILayout.EndHorizontal();
             GUILayout.Label(SR.D("", 17), smallStyle);
             GUILayout.Space(4);
@@ -22,7 +21,7 @@ namespace OfficePlanner
             foreach (var member in team)
             {
                 GUILayout.BeginHorizontal(insetStyle);
-                var avatar = GUILayoutUtility.GetRect(CalendarCell, CalendarCell, GUILayout.Width(CalendarCell));
+                var avatar = GUILayoutUtility.GetRect(38f, 38f, GUILayout.Width(38f));
                 Avatar(avatar, PersonName(member.full_name, member.username));
                 GUILayout.Space(8);
                 GUILayout.BeginVertical();
@@ -54,7 +53,7 @@ namespace OfficePlanner
                 else
                     GUILayout.Label(SR.D("", 54) + (owner == null ? SR.D("", 24) : SR.D("", 53) + PersonName(owner.full_name, owner.username) + SR.D("", 59)), smallStyle);
             }
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             if (Button(SR.D("", 203), textButtonStyle))
                 ConfirmDiscard(delegate { Run(Logout()); });
         }
@@ -117,13 +116,13 @@ namespace OfficePlanner
             else
             {
                 GUILayout.BeginHorizontal();
-                GUILayout.BeginVertical(GUILayout.Width((pw - ViewFov) / 2));
+                GUILayout.BeginVertical(GUILayout.Width((pw - 60f) / 2));
                 engineerScroll = GUILayout.BeginScrollView(engineerScroll, GUILayout.Height(colH));
                 PeopleColumn(SR.D("", 198), engineers);
                 GUILayout.EndScrollView();
                 GUILayout.EndVertical();
-                GUILayout.Space(CtMaxZoom);
-                GUILayout.BeginVertical(GUILayout.Width((pw - ViewFov) / 2));
+                GUILayout.Space(16f);
+                GUILayout.BeginVertical(GUILayout.Width((pw - 60f) / 2));
                 surgeonScroll = GUILayout.BeginScrollView(surgeonScroll, GUILayout.Height(colH));
                 PeopleColumn(SR.D("", 74), surgeons);
                 GUILayout.EndScrollView();
@@ -160,20 +159,20 @@ namespace OfficePlanner
                 var picked = teamPicked.Contains(person.id);
                 var name = PersonName(person.full_name, person.username);
                 var sub = SR.D("", 104) + person.username + (person.role == SR.D("", 102) && !string.IsNullOrEmpty(person.lpu) ? SR.D("", 115) + person.lpu : "");
-                var r = GUILayoutUtility.GetRect(HaloRadius, 62, GUILayout.ExpandWidth(true));
-                var on = GUI.enabled;
-                GUI.enabled = on && !added;
+                var r = GUILayoutUtility.GetRect(10f, 62, GUILayout.ExpandWidth(true));
+                var wasEnabled = GUI.enabled;
+                GUI.enabled = wasEnabled && !added;
                 if (ButtonAt(r, GUIContent.none, picked ? listRowActiveStyle : listRowStyle))
                 {
                     if (picked) teamPicked.Remove(person.id); else teamPicked.Add(person.id);
                 }
-                GUI.enabled = on;
-                var box = new Rect(r.x + 12, r.y + 20, RulerBand, RulerBand);
+                GUI.enabled = wasEnabled;
+                var box = new Rect(r.x + 12, r.y + 20, 22f, 22f);
                 RoundRect(box, picked || added ? Theme.Accent : Theme.Field, 6);
-                if (picked || added) DrawIcon(new Rect(box.x + 3, box.y + 3, CtMaxZoom, CtMaxZoom), SR.D("", 179), Color.white);
+                if (picked || added) DrawIcon(new Rect(box.x + 3, box.y + 3, 16f, 16f), SR.D("", 179), Color.white);
                 else RoundRect(new Rect(box.x + 1.5f, box.y + 1.5f, box.width - 3, box.height - 3), Theme.Field, 5);
                 GUI.Label(new Rect(r.x + 46, r.y + 6, r.width - 56, 28), name, new GUIStyle(bodyStyle) { fontStyle = FontStyle.Bold, wordWrap = false, clipping = TextClipping.Clip, alignment = TextAnchor.MiddleLeft });
-                GUI.Label(new Rect(r.x + 46, r.y + StatusBar, r.width - 56, RulerBand), added ? sub + SR.D("", 116) : sub, new GUIStyle(smallStyle) { wordWrap = false, clipping = TextClipping.Clip, alignment = TextAnchor.MiddleLeft });
+                GUI.Label(new Rect(r.x + 46, r.y + 34f, r.width - 56, 22f), added ? sub + SR.D("", 116) : sub, new GUIStyle(smallStyle) { wordWrap = false, clipping = TextClipping.Clip, alignment = TextAnchor.MiddleLeft });
             }
         }
         // -------------------------------------------------------------------
@@ -264,7 +263,7 @@ namespace OfficePlanner
         void DrawTabStrip()
         {
             var docked = DockedTabs();
-            var strip = GUILayoutUtility.GetRect(HaloRadius, PopupHeader, GUILayout.ExpandWidth(true));
+            var strip = GUILayoutUtility.GetRect(10f, 44f, GUILayout.ExpandWidth(true));
             tabStripRect = ToTop(strip);
             if (Event.current.type == EventType.Layout) return;
             tabCells.Clear();
@@ -288,14 +287,14 @@ namespace OfficePlanner
                 var held = tabDragging && tabPress == id;
                 if (active)
                 {
-                    RoundRect(r, held ? Theme.Tint(Theme.Accent, TipDelay) : Theme.Accent, 9);
+                    RoundRect(r, held ? Theme.Tint(Theme.Accent, 0.45f) : Theme.Accent, 9);
                 }
                 else if (r.Contains(mouse) && !tabDragging)
                 {
                     RoundRect(r, Theme.GhostHover, 9);
                 }
                 (active ? segActiveTextStyle : segIdleStyle).Draw(r, new GUIContent(TabName(id)), false, false, false, false);
-                if (id == 2) UnreadBadge(new Vector2(r.xMax - HaloBlur, r.y + 8), ChatUnread);
+                if (id == 2) UnreadBadge(new Vector2(r.xMax - 14f, r.y + 8), ChatUnread);
             }
         }
 
@@ -334,13 +333,13 @@ namespace OfficePlanner
 
         void DropTab(int id, Vector2 point)
         {
-            var dropZone = new Rect(tabStripRect.x - 8, tabStripRect.y - IconSize, tabStripRect.width + CtMaxZoom, tabStripRect.height + PopupRow);
+            var dropZone = new Rect(tabStripRect.x - 8, tabStripRect.y - 18f, tabStripRect.width + 16f, tabStripRect.height + 36f);
             if (dropZone.Contains(point))
             { MoveTab(id, point.x); Message = SR.D("", 8) + TabName(id) + SR.D("", 219); }
             else if (point.x > 364f)
             {
-                var width = Mathf.Min(400f, W - CtNoteRow);
-                var height = Mathf.Min(640f, H - 64 - StatusBar - 24f);
+                var width = Mathf.Min(400f, W - 40f);
+                var height = Mathf.Min(640f, H - TopBar - StatusBar - 24f);
                 FloatTab(id, new Rect(point.x - width * 0.3f, point.y - 20, width, height));
                 Message = SR.D("", 29) + TabName(id) + SR.D("", 137);
             }
@@ -356,8 +355,8 @@ namespace OfficePlanner
                 if (tabCells.TryGetValue(other, out var c) && c.center.x < x) at++;
             docked.Insert(Mathf.Clamp(at, 0, docked.Count), id);
             var order = new List<int>(docked);
-            foreach (var id2 in Tabs.order)
-                if (!order.Contains(id2)) order.Add(id2);
+            foreach (var tabId in Tabs.order)
+                if (!order.Contains(tabId)) order.Add(tabId);
             Tabs.order = order.ToArray();
             Tabs.floating = Array.FindAll(Tabs.floating, f => f.id != id);
             SaveTabLayout();
@@ -392,10 +391,10 @@ namespace OfficePlanner
 
         Rect ClampFloating(Rect r)
         {
-            r.width = Mathf.Clamp(r.width, 300, Mathf.Max(300, W - CtMaxZoom));
-            r.height = Mathf.Clamp(r.height, 260, Mathf.Max(260, H - 64 - StatusBar));
+            r.width = Mathf.Clamp(r.width, 300, Mathf.Max(300, W - 16f));
+            r.height = Mathf.Clamp(r.height, 260, Mathf.Max(260, H - TopBar - StatusBar));
             r.x = Mathf.Clamp(r.x, -r.width + 120, W - 120);
-            r.y = Mathf.Clamp(r.y, 64, H - StatusBar - 48);
+            r.y = Mathf.Clamp(r.y, TopBar, H - StatusBar - 48);
             return r;
         }
 
@@ -418,7 +417,7 @@ namespace OfficePlanner
                 var rect = GUI.Window(FloatWindowBase + f.id, current, FloatingWindow, "");
                 rect = ClampFloating(rect);
                 if (rect != current) { f.x = rect.x; f.y = rect.y; tabLayoutDirty = true; }
-                var grip = new Rect(rect.xMax - RulerBand, rect.yMax - RulerBand, 20, 20);
+                var grip = new Rect(rect.xMax - 22f, rect.yMax - 22f, 20, 20);
                 if (ev.type == EventType.Repaint)
                 {
                     var was = GUI.color;
@@ -448,11 +447,11 @@ namespace OfficePlanner
             var w = f.w;
             var h = f.h;
             tipInWindow = true;
-            GUI.Label(new Rect(CtMaxZoom, HaloRadius, w - 150, 28), TabName(id), new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 2, 2) });
+            GUI.Label(new Rect(16f, 10f, w - 150, 28), TabName(id), new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 2, 2) });
             var backBtn = new GUIStyle(ghostStyle) { fontSize = 13, wordWrap = false, padding = new RectOffset(8, 8, 0, 0), margin = new RectOffset(0, 0, 0, 0) };
-            if (ButtonAt(new Rect(w - 128, HaloRadius, 114, 30), SR.D("", 26), backBtn)) { tipInWindow = false; DockTab(id); return; }
+            if (ButtonAt(new Rect(w - 128, 10f, 114, 30), SR.D("", 26), backBtn)) { tipInWindow = false; DockTab(id); return; }
             GUILayout.BeginArea(new Rect(12, 48, w - 24, h - 62));
-            tabContentWidth = w - 24 - HaloBlur;
+            tabContentWidth = w - 24 - 14f;
             Vector2 scroll;
             floatingScroll.TryGetValue(id, out scroll);
             scroll = GUILayout.BeginScrollView(scroll, false, false, GUIStyle.none, skin.verticalScrollbar);
