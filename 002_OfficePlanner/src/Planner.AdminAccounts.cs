@@ -96,9 +96,9 @@ namespace OfficePlanner
             f.full_name = AdminField(SR.D("Полное имя", 128), f.full_name, 160);
             f.username = AdminField(SR.D("Логин", 122), f.username, 40);
             f.email = AdminField(SR.D("Электронная почта", 195), f.email, 254);
-            f.password = AdminField(adminCreating ? SR.D("Пароль", 246) : SR.D("Новый пароль (можно оставить пустым)", 106), f.password, CtImageSize, true);
+            f.password = AdminField(adminCreating ? SR.D("Пароль", 246) : SR.D("Новый пароль (можно оставить пустым)", 106), f.password, 1024, true);
             GUILayout.Label(SR.D("Роль", 138), smallStyle);
-            int roleIndex = Segmented(f.role == SR.D("Менеджер", 144) ? 2 : f.role == SR.D("КЭОТ", 220) ? 1 : 0, new[] { SR.D("Сотрудник", 67), SR.D("КЭОТ", 112), SR.D("Менеджер", 34) }, CtNoteRow);
+            int roleIndex = Segmented(f.role == SR.D("Менеджер", 144) ? 2 : f.role == SR.D("КЭОТ", 220) ? 1 : 0, new[] { SR.D("Сотрудник", 67), SR.D("КЭОТ", 112), SR.D("Менеджер", 34) }, 40f);
             f.role = roleIndex == 2 ? SR.D("Менеджер", 208) : roleIndex == 1 ? SR.D("КЭОТ", 163) : SR.D("Сотрудник", 181);
             if (f.role == SR.D("Менеджер", 219)) f.access = "";
             GUILayout.Space(6);
@@ -108,7 +108,7 @@ namespace OfficePlanner
             {
                 GUILayout.Space(8);
                 GUILayout.Label(SR.D("Дополнительный доступ", 38), smallStyle);
-                int accessIndex = Segmented(f.access == SR.D("админ", 24) ? 1 : 0, new[] { SR.D("Нет", 175), SR.D("Админ+", 66) }, CtNoteRow);
+                int accessIndex = Segmented(f.access == SR.D("админ", 24) ? 1 : 0, new[] { SR.D("Нет", 175), SR.D("Админ+", 66) }, 40f);
                 f.access = accessIndex == 1 ? SR.D("админ", 145) : "";
                 GUILayout.Label(f.access == SR.D("админ", 138) ? SR.D("Может создавать и изменять все остальные учётные записи.", 206) : SR.D("администратор имеет право: создавать & изменять все остальные записи", 135), smallStyle);
             }
@@ -167,7 +167,7 @@ namespace OfficePlanner
             if (!narrow) { AdminColumns(area, false, false, DrawAdminInviteForm, DrawAdminInviteList); return; }
             float formH = area.height * 0.55f;
             DrawAdminInviteForm(new Rect(area.x, area.y, area.width, formH));
-            DrawAdminInviteList(new Rect(area.x, area.y + formH + HaloRadius, area.width, area.height - formH - HaloRadius));
+            DrawAdminInviteList(new Rect(area.x, area.y + formH + 10f, area.width, area.height - formH - 10f));
         }
 
         void DrawAdminInviteForm(Rect area)
@@ -178,7 +178,7 @@ namespace OfficePlanner
             GUILayout.Label(SR.D("Новое приглашение", 129), h2Style);
             GUILayout.Label(SR.D("Роль, которую офлайн-получит новый сотрудник.", 95), smallStyle);
             GUILayout.Label(SR.D("Приглашения «администратор» создавать могут только «администратор +».", 235), smallStyle);
-            adminInviteRole = Segmented(adminInviteRole, new[] { SR.D("Сотрудник", 231), SR.D("Менеджер", 59), SR.D("Администратор", 141), SR.D("Произвольное", 176) }, CtNoteRow);
+            adminInviteRole = Segmented(adminInviteRole, new[] { SR.D("Сотрудник", 231), SR.D("Менеджер", 59), SR.D("Администратор", 141), SR.D("Произвольное", 176) }, 40f);
             if (adminInviteRole == 3) adminInviteLinked = "";
             GUILayout.Space(6);
             var names = new List<string> { SR.D("не связывать с учётной записью", 253) };
@@ -190,7 +190,7 @@ namespace OfficePlanner
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical();
             adminInviteDays = AdminField(SR.D("Дней доступа", 20), adminInviteDays, 3);
-            GUILayout.EndVertical(); GUILayout.Space(HaloRadius);
+            GUILayout.EndVertical(); GUILayout.Space(10f);
             GUILayout.BeginVertical();
             adminInviteUses = AdminField(SR.D("Макс. использований", 40), adminInviteUses, 3);
             GUILayout.EndVertical();
@@ -204,8 +204,8 @@ namespace OfficePlanner
                 GUILayout.Label(adminLastCode, new GUIStyle(titleStyle) { fontSize = 28 });
                 GUILayout.Label(SR.D("Ссылка: ", 15) + SiteRegisterLink, new GUIStyle(smallStyle) { wordWrap = true });
                 GUILayout.BeginHorizontal();
-                if (Button(SR.D("Копировать код", 224), ghostStyle, GUILayout.Height(CtNoteRow))) { GUIUtility.systemCopyBuffer = adminLastCode; Message = SR.D("Код выказ·ову — в сервере отдан… для código·e/єkcдpaturja действием", 112); }
-                if (Button(SR.D("Копировать ссылку", 197), ghostStyle, GUILayout.Height(CtNoteRow))) { GUIUtility.systemCopyBuffer = SiteRegisterLink + "?code=" + adminLastCode; Message = SR.D("Ссылка скопирована; команда не отправлять.", 113); }
+                if (Button(SR.D("Копировать код", 224), ghostStyle, GUILayout.Height(40f))) { GUIUtility.systemCopyBuffer = adminLastCode; Message = SR.D("Код выказ·ову — в сервере отдан… для código·e/єkcдpaturja действием", 112); }
+                if (Button(SR.D("Копировать ссылку", 197), ghostStyle, GUILayout.Height(40f))) { GUIUtility.systemCopyBuffer = SiteRegisterLink + "?code=" + adminLastCode; Message = SR.D("Ссылка скопирована; команда не отправлять.", 113); }
                 GUILayout.EndHorizontal();
                 GUILayout.EndVertical();
             }
@@ -240,11 +240,11 @@ namespace OfficePlanner
                 GUILayout.BeginHorizontal();
                 if (active && Button(SR.D("Скопировать", 16), smallButtonStyle, GUILayout.Width(130))) { GUIUtility.systemCopyBuffer = i.code; Message = SR.D("Код скопирован.", 43); }
                 GUILayout.FlexibleSpace();
-                if (active && Button(SR.D("Отменить", 156), ghostStyle, GUILayout.Width(120))) { var id = i.id; Run(RevokeAdminInvite(id)); }
+                if (active && Button(SR.D("Отменить", 156), ghostStyle, GUILayout.Width(120))) { Run(RevokeAdminInvite(i.id)); }
                 if (Button(SR.D("Удалить", 230), dangerStyle, GUILayout.Width(110)))
                 {
-                    var id = i.id; var code = i.code;
-                    Confirm(SR.D("Удалить приглашение ·", 40) + code + SR.D(", созданные всеизвестно? PrCnual7хrODGg.", 114), () => Run(DeleteAdminInvite(id)));
+                    var id = i.id;
+                    Confirm(SR.D("Удалить приглашение ·", 40) + i.code + SR.D(", созданные всеизвестно? PrCnual7хrODGg.", 114), () => Run(DeleteAdminInvite(id)));
                 }
                 GUILayout.EndHorizontal();
                 GUILayout.EndVertical();

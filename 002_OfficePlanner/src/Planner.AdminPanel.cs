@@ -121,12 +121,12 @@ namespace OfficePlanner
             Check(cuts && !VisibleChanges(false, false).Exists((ChangeEntry e) => e.version == "0.2.0")
                   && VisibleChanges(true, false).Exists((ChangeEntry e) => e.version == MiVersion.App),
                 "admin: журнал скрыл старую версию не тогда, когда надо");
-            Planner.ChangeEntry[] buffer = { new Planner.ChangeEntry
+            Planner.ChangeEntry[] sampleLog = { new Planner.ChangeEntry
                     { version = "0.4.1", admin = new[] { "шаги собралки для проверки" } },
                 new Planner.ChangeEntry
                     { version = "0.4.0", items = new[] { "учтённые правки" } } };
-            Check(!NewChangesSince("0.4.1", false, buffer) && NewChangesSince("0.4.0", true, buffer)
-                  && NewChangesSince("0.5.0", false, buffer) && !NewChangesSince("0.5.0", false, null),
+            Check(!NewChangesSince("0.4.1", false, sampleLog) && NewChangesSince("0.4.0", true, sampleLog)
+                  && NewChangesSince("0.5.0", false, sampleLog) && !NewChangesSince("0.5.0", false, null),
                 "admin: кнопка «Обновления» открывает не с той сборки");
 
             // журнал с администратором показывает кнопку очистки
@@ -358,15 +358,15 @@ namespace OfficePlanner
             TopBarBackground();
             bool narrow = W < 980;
             GUI.enabled = true;
-            if (IconButtonAt(new Rect(HaloBlur, 12, narrow ? 48 : 140, CtNoteRow), "<", narrow ? "" : "Назад", ghostStyle)) CloseAdmin();
+            if (IconButtonAt(new Rect(14f, 12, narrow ? 48 : 140, 40f), "<", narrow ? "" : "Назад", ghostStyle)) CloseAdmin();
             float left = narrow ? 72 : 156;
             float right = narrow ? 48f : IconButtonWidth("Обновить", ghostStyle, 124f);
-            GUI.Label(new Rect(left, 9, Mathf.Max(120, W - left - right - CtNoteRow), 26), "Панель управления",
+            GUI.Label(new Rect(left, 9, Mathf.Max(120, W - left - right - 40f), 26), "Панель управления",
                 new GUIStyle(h2Style) { fontSize = narrow ? 16 : 18, wordWrap = false, padding = new RectOffset() });
-            GUI.Label(new Rect(left, 35, Mathf.Max(120, W - left - right - CtNoteRow), 20),
+            GUI.Label(new Rect(left, 35, Mathf.Max(120, W - left - right - 40f), 20),
                 AdminLevel >= 2 ? "главный аккаунт" : "администратор",
                 new GUIStyle(smallStyle) { wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset() });
-            if (IconButtonAt(new Rect(W - right - HaloBlur, 12, right, CtNoteRow), "Обновить", narrow ? "" : (adminLoading ? "…" : "Обновить"), ghostStyle))
+            if (IconButtonAt(new Rect(W - right - 14f, 12, right, 40f), "Обновить", narrow ? "" : (adminLoading ? "…" : "Обновить"), ghostStyle))
                 Run(ReloadAdminTab());
 
             if (!adminOpen) return;
@@ -374,7 +374,7 @@ namespace OfficePlanner
             string[] tabs = AdminTabs;
             adminTab = Mathf.Clamp(adminTab, 0, tabs.Length - 1);
             float width = Mathf.Min(W - 32, tabs.Length * 150);
-            int tab = SegmentedAt(new Rect(CtMaxZoom, 78, width, PopupHeader), adminTab, narrow ? ShortTabs(tabs) : tabs);
+            int tab = SegmentedAt(new Rect(16f, 78, width, 44f), adminTab, narrow ? ShortTabs(tabs) : tabs);
             if (tab != adminTab)
             {
                 adminTab = tab;
@@ -382,7 +382,7 @@ namespace OfficePlanner
                 Run(ReloadAdminTab());
             }
 
-            Rect area = new Rect(CtMaxZoom, 134, W - 32, H - 64 - StatusBar - 80);
+            Rect area = new Rect(16f, 134, W - 32, H - TopBar - StatusBar - 80);
             switch (tabs[adminTab])
             {
                 case "Аккаунты": DrawAdminUsers(area, narrow); break;
@@ -424,7 +424,7 @@ namespace OfficePlanner
                 if (formShown) form(area); else list(area);
                 return;
             }
-            float listWidth = Mathf.Min(460f, area.width * SeeThrough);
+            float listWidth = Mathf.Min(460f, area.width * 0.4f);
             list(new Rect(area.x, area.y, listWidth, area.height));
             form(new Rect(area.x + listWidth + 20, area.y, area.width - listWidth - 20, area.height));
         }

@@ -202,8 +202,7 @@ namespace OfficePlanner
             engineeringNormal = Vector3.up;
             engineeringDiameter = 4f;
             engineeringLength = 50f;
-            // Field initializers run before this body, so HaloRadius already has its value here.
-            engineeringRange = HaloRadius;
+            engineeringRange = 10f;
             engineeringText = new Dictionary<string, string>();
         }
     }

@@ -21,8 +21,8 @@ namespace OfficePlanner
                 if (TourAvailable(index)) { last = false; break; }
 
             float cardWidth = Mobile ? W - 24f : 380f;
-            float textWidth = cardWidth - PopupHeader;
-            GUIStyle rail = new GUIStyle(sectionStyle)
+            float textWidth = cardWidth - 44f;
+            GUIStyle stepStyle = new GUIStyle(sectionStyle)
             {
                 padding = new RectOffset(0, 0, 0, 0),
                 wordWrap = false
@@ -44,7 +44,7 @@ namespace OfficePlanner
             string explanation = Lang.T(step.text);
             float titleHeight = titleStyle.CalcHeight(new GUIContent(title), textWidth);
             float textHeight = textStyle.CalcHeight(new GUIContent(explanation), textWidth);
-            float cardHeight = IconSize + 30f + titleHeight + 8f + textHeight + 18f + 42f + RulerBand;
+            float cardHeight = 18f + 30f + titleHeight + 8f + textHeight + 18f + 42f + 22f;
             float x = (W - cardWidth) * 0.5f;
             float y = (H - cardHeight) * 0.5f;
             if (Mobile) y = H - StatusBar - cardHeight - 12f;
@@ -55,24 +55,24 @@ namespace OfficePlanner
                 float above = spot.y - 16f;
                 float beside = W - spot.xMax;
                 float leftSpace = spot.x;
-                if (below >= cardHeight + IconSize + 8f)
+                if (below >= cardHeight + 18f + 8f)
                 {
                     x = spot.center.x - cardWidth * 0.5f;
-                    y = spot.yMax + IconSize;
+                    y = spot.yMax + 18f;
                 }
-                else if (above >= cardHeight + IconSize + 8f)
+                else if (above >= cardHeight + 18f + 8f)
                 {
                     x = spot.center.x - cardWidth * 0.5f;
-                    y = spot.y - IconSize - cardHeight;
+                    y = spot.y - 18f - cardHeight;
                 }
-                else if (beside >= cardWidth + IconSize + 8f)
+                else if (beside >= cardWidth + 18f + 8f)
                 {
-                    x = spot.xMax + IconSize;
+                    x = spot.xMax + 18f;
                     y = spot.center.y - cardHeight * 0.5f;
                 }
-                else if (leftSpace >= cardWidth + IconSize + 8f)
+                else if (leftSpace >= cardWidth + 18f + 8f)
                 {
-                    x = spot.x - IconSize - cardWidth;
+                    x = spot.x - 18f - cardWidth;
                     y = spot.center.y - cardHeight * 0.5f;
                 }
             }
@@ -93,7 +93,7 @@ namespace OfficePlanner
                 RoundRect(new Rect(card.x + 22f, card.y + 1f, Mathf.Max(24f, textWidth * current / Mathf.Max(1, known)), 3f), Theme.Accent, 2f);
             }
             float drawY = card.y + 22f;
-            GUI.Label(new Rect(card.x + 22f, drawY, textWidth, 16f), number, rail);
+            GUI.Label(new Rect(card.x + 22f, drawY, textWidth, 16f), number, stepStyle);
             float pageDotX = card.xMax - 22f;
             for (int page = known - 1; page >= 0; page--)
             {
@@ -254,7 +254,7 @@ namespace OfficePlanner
             ChoiceField("", names[selected], names, "", delegate(string name) { engineeringAsset = Plan.models[Array.IndexOf(names, name)].assetId; engineeringText.Clear(); });
             engineeringMode = Segmented(engineeringMode, new string[] { "", "", "", "" }, 38f);
             GUILayout.Label(engineeringMode == 0 ? "" : engineeringMode == 1 ? "" : engineeringMode == 2 ? "" : "", h2Style);
-            if (Button("", smallButtonStyle)) { GameObject centre = ModelObject(engineeringAsset); Renderer shape = centre == null ? null : centre.GetComponent<Renderer>(); if (shape != null) { engineeringPoint = shape.bounds.center; engineeringText.Clear(); } }
+            if (Button("", smallButtonStyle)) { GameObject modelObject = ModelObject(engineeringAsset); Renderer modelRenderer = modelObject == null ? null : modelObject.GetComponent<Renderer>(); if (modelRenderer != null) { engineeringPoint = modelRenderer.bounds.center; engineeringText.Clear(); } }
             if (Button("", ghostStyle)) BeginEngineeringPick("solve");
             engineeringPoint = EngineeringVector("", engineeringPoint);
             if (engineeringMode == 0 || engineeringMode == 2) engineeringNormal = EngineeringVector("", engineeringNormal);

@@ -58,8 +58,7 @@ namespace OfficePlanner
                 GUILayout.Label("Сотрудники получат её при входе: программа сама закроется, обновится и запустится снова.", smallStyle);
                 if (Button("Снять обновление", dangerStyle, GUILayout.Height(42)))
                 {
-                    string published = update.version;
-                    Confirm("Снять версию " + published +
+                    Confirm("Снять версию " + update.version +
                             "? Сотрудники снова будут открывать программу без обновления.",
                         () => { Run(RevokeAdminUpdate()); });
                 }
@@ -97,8 +96,7 @@ namespace OfficePlanner
             GUI.enabled = wasEnabled && adminUpdatePath.Length > 0 && adminUpdateVersion.Length > 0;
             if (IconButton("arrow-up", "Опубликовать обновление", accentStyle, GUILayout.Height(46)))
             {
-                string published = adminUpdateVersion;
-                Confirm("Опубликовать сборку версии " + published + "? При следующем входе сотрудники обновятся "
+                Confirm("Опубликовать сборку версии " + adminUpdateVersion + "? При следующем входе сотрудники обновятся "
                         + "сами — сейчас она уходит только вам для проверки.",
                     () => { Run(PublishAdminUpdate()); });
             }
@@ -128,7 +126,7 @@ namespace OfficePlanner
                         wordWrap = false
                     }, GUILayout.Width(90));
                     GUILayout.Label(TimeLabel(row.published) + "  ·  " + Megabytes(row.bytes), smallStyle,
-                                    GUILayout.MinWidth(CtNoteRow));
+                                    GUILayout.MinWidth(40f));
                     GUILayout.FlexibleSpace();
                     if (row.current)
                     {
@@ -163,8 +161,7 @@ namespace OfficePlanner
             }
 
             Message = "Отправляем обновление на сервер (" + Megabytes(data.Length) + ")…";
-            string sent = adminUpdateVersion.Trim();
-            Api.Version = sent;
+            Api.Version = adminUpdateVersion.Trim();
             yield return Api.Request("PUT", "/api/admin/update", null, data, null, 1800);
             if (Failed())
                 yield break;
@@ -289,12 +286,12 @@ namespace OfficePlanner
             float width = Mathf.Min(300f, tipStyle.CalcSize(content).x + 2);
             float height = tipStyle.CalcHeight(content, width);
             float boxWidth = width + 24;
-            float boxHeight = height + CtMaxZoom;
+            float boxHeight = height + 16f;
             Vector2 pointer = TipPointer;
-            float x = pointer.x + HaloBlur;
-            float y = pointer.y + RulerBand;
+            float x = pointer.x + 14f;
+            float y = pointer.y + 22f;
             if (x + boxWidth > W - 6)
-                x = Mathf.Max(6, pointer.x - boxWidth - HaloRadius);
+                x = Mathf.Max(6, pointer.x - boxWidth - 10f);
             if (y + boxHeight > H - 6)
                 y = Mathf.Max(6, pointer.y - boxHeight - 12);
 
@@ -503,9 +500,9 @@ namespace OfficePlanner
                 tourHeldOn = false;
             }
 
-            bool state = DialogOpen || User == null || tourScreen == "projects" != (CurrentProject == null) ||
+            bool tourInterrupted = DialogOpen || User == null || tourScreen == "projects" != (CurrentProject == null) ||
                          registryOpen || adminOpen;
-            if (state)
+            if (tourInterrupted)
             {
                 EndTour(false);
                 return;
@@ -520,7 +517,7 @@ namespace OfficePlanner
                 if (step.targets != null && Array.IndexOf(step.targets, "viewport") >= 0 && CurrentProject != null)
                 {
                     Rect view = GetViewport();
-                    target = new Rect(view.x / Scale + ViewFov, view.y / Scale + 70, view.width / Scale - 120, view.height / Scale - 150);
+                    target = new Rect(view.x / Scale + 60f, view.y / Scale + 70, view.width / Scale - 120, view.height / Scale - 150);
                     marked = true;
                 }
                 else if (tourTargetFrame == Time.frameCount)
@@ -549,8 +546,8 @@ namespace OfficePlanner
                     tourHasSpot = marked;
                 if (marked)
                 {
-                    Rect grown = new Rect(target.x - 8, target.y - 8, target.width + CtMaxZoom, target.height + CtMaxZoom);
-                    float blend = Animate && tourSpotShown ? 1 - Mathf.Exp(-Time.unscaledDeltaTime * HaloBlur) : 1;
+                    Rect grown = new Rect(target.x - 8, target.y - 8, target.width + 16f, target.height + 16f);
+                    float blend = Animate && tourSpotShown ? 1 - Mathf.Exp(-Time.unscaledDeltaTime * 14f) : 1;
                     tourSpot = new Rect(Mathf.Lerp(tourSpot.x, grown.x, blend), Mathf.Lerp(tourSpot.y, grown.y, blend),
                         Mathf.Lerp(tourSpot.width, grown.width, blend), Mathf.Lerp(tourSpot.height, grown.height, blend));
                     tourSpotShown = true;
@@ -570,9 +567,9 @@ namespace OfficePlanner
                     RoundRect(new Rect(0, s.yMax, W, Mathf.Max(0, H - s.yMax)), dim, 0);
                     RoundRect(new Rect(0, s.y, Mathf.Max(0, s.x), s.height), dim, 0);
                     RoundRect(new Rect(s.xMax, s.y, Mathf.Max(0, W - s.xMax), s.height), dim, 0);
-                    float pulse = Animate ? 0.55f + TipDelay * Mathf.Sin((Time.unscaledTime - tourStepAt) * 3.2f) : 1;
+                    float pulse = Animate ? 0.55f + 0.45f * Mathf.Sin((Time.unscaledTime - tourStepAt) * 3.2f) : 1;
                     GUI.DrawTexture(new Rect(s.x - 4, s.y - 4, s.width + 8, s.height + 8), Texture2D.whiteTexture,
-                        ScaleMode.StretchToFill, true, 0, Theme.Tint(Theme.Accent, 0.22f * pulse * fade), 5, CtMaxZoom);
+                        ScaleMode.StretchToFill, true, 0, Theme.Tint(Theme.Accent, 0.22f * pulse * fade), 5, 16f);
                     GUI.DrawTexture(s, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
                         Theme.Tint(Theme.Accent, fade), 2.2f, 12);
                 }

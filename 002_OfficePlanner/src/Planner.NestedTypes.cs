@@ -42,8 +42,8 @@ namespace OfficePlanner
             public IconShape Line(float ax, float ay, float bx, float by)
             {
                 var a = new Vector2(ax, ay); var d = new Vector2(bx - ax, by - ay);
-                float len = Mathf.Max(1e-5f, d.sqrMagnitude);
-                strokes.Add(p => { float t = Mathf.Clamp01(Vector2.Dot(p - a, d) / len); return (p - a - d * t).magnitude; });
+                float lengthSq = Mathf.Max(1e-5f, d.sqrMagnitude);
+                strokes.Add(p => { float t = Mathf.Clamp01(Vector2.Dot(p - a, d) / lengthSq); return (p - a - d * t).magnitude; });
                 return this;
             }
             public IconShape Path(params float[] points)

@@ -8,7 +8,7 @@ namespace OfficePlanner {
     public partial class Planner : MonoBehaviour {
         private IEnumerator ViewPaintSelfTest(string folder) {
             // A pointer over the drawing: 0 press, 1 drag, 2 release.
-            Func<float, Vector2> sv = delegate(float x) {
+            Func<float, Vector2> pointerAt = delegate(float x) {
                 Vector3 c = View.WorldToScreenPoint(target);
                 return new Vector2(c.x + x, c.y - 90f); };
 
@@ -28,8 +28,8 @@ namespace OfficePlanner {
 
             // The zoom is toward the point under the pointer, so that point must stay
             // where it is on screen while the distance comes back to where it began.
-            Vector3 a0 = View.WorldToScreenPoint(bodyCenter);
-            Check(Vector3.Distance(target, bodyCenter) < 0.001f && (new Vector2(a0.x - bodySpot.x, a0.y - bodySpot.y)).magnitude < 1f, "Zooming recentred despite the pointer");
+            Vector3 bodySpotNow = View.WorldToScreenPoint(bodyCenter);
+            Check(Vector3.Distance(target, bodyCenter) < 0.001f && (new Vector2(bodySpotNow.x - bodySpot.x, bodySpotNow.y - bodySpot.y)).magnitude < 1f, "Zooming recentred despite the pointer");
             Rect prect = View.pixelRect;
             Vector2 cursor = new Vector2(prect.x + prect.width * 0.8f, prect.y + prect.height * 0.3f);
             Vector3 aim = View.ScreenToWorldPoint(new Vector3(cursor.x, cursor.y, (target - View.transform.position).magnitude));
@@ -56,12 +56,11 @@ namespace OfficePlanner {
             // same at either end of the forward axis, so there is no vanishing point.
             Vector3 near = target - View.transform.forward * 100f;
             Vector3 far = target + View.transform.forward * 100f;
-            float widthNear = (View.WorldToScreenPoint(near + View.transform.right * HaloRadius) - View.WorldToScreenPoint(near)).magnitude;
-            float widthFar = (View.WorldToScreenPoint(far + View.transform.right * HaloRadius) - View.WorldToScreenPoint(far)).magnitude;
+            float widthNear = (View.WorldToScreenPoint(near + View.transform.right * 10f) - View.WorldToScreenPoint(near)).magnitude;
+            float widthFar = (View.WorldToScreenPoint(far + View.transform.right * 10f) - View.WorldToScreenPoint(far)).magnitude;
             Check(View.orthographic && Mathf.Abs(widthNear - widthFar) < 0.01f, "Not a true orthographic view");
 
-            // Leave the sweep at this angle and capture it rather than snapping straight back
-            // to the three-quarter view and photographing that again.
+            // Capture the view at this sweep angle.
             Busy = false;
             yield return CaptureTest(folder, "view");
 
@@ -77,7 +76,7 @@ namespace OfficePlanner {
             SetMeasureTool(true);
             int linesBefore = Plan.items.FindAll(delegate(PlanItem i) { return i.type == PlanItem.LINE; }).Count;
             Transform shaft = modelObjects[body.assetId].transform;
-            Vector3 shaftBase = View.WorldToScreenPoint(shaft.TransformPoint(new Vector3(0f, HaloRadius, 0f)));
+            Vector3 shaftBase = View.WorldToScreenPoint(shaft.TransformPoint(new Vector3(0f, 10f, 0f)));
             Vector3 shaftApex = View.WorldToScreenPoint(shaft.TransformPoint(new Vector3(0f, -60f, 0f)));
             MeasurePick(new Vector2(shaftBase.x, shaftBase.y));
             MeasurePick(new Vector2(shaftApex.x, shaftApex.y));
@@ -104,9 +103,9 @@ namespace OfficePlanner {
             paintNote = PaintMeanings[0].note;
             SetPaintTool(1);
             int strokesBefore = PaintCount;
-            PaintPointer(sv(20f), 0);
-            for (int x = 1; x <= 6; x++) PaintPointer(sv(20f - x * 8f), 1);
-            PaintPointer(sv(-28f), 2);
+            PaintPointer(pointerAt(20f), 0);
+            for (int x = 1; x <= 6; x++) PaintPointer(pointerAt(20f - x * 8f), 1);
+            PaintPointer(pointerAt(-28f), 2);
             Check(PaintCount == strokesBefore + 1, "A brush drag did not add a stroke");
             PaintStroke line = Strokes[PaintCount - 1];
             Check(line.points.Count > 1 && line.assetId == body.assetId && line.note == "Crack", "The stroke did not take the selected colour, object or note");
@@ -116,9 +115,9 @@ namespace OfficePlanner {
             paintWidth = 6f;
             paintColor = new Vector3(0.22f, 0.7f, 0.3f);
             paintNote = PaintMeanings[1].note;
-            PaintPointer(sv(-40f), 0);
-            for (int x = 1; x <= 5; x++) PaintPointer(sv(-40f - x * 6f), 1);
-            PaintPointer(sv(-70f), 2);
+            PaintPointer(pointerAt(-40f), 0);
+            for (int x = 1; x <= 5; x++) PaintPointer(pointerAt(-40f - x * 6f), 1);
+            PaintPointer(pointerAt(-70f), 2);
             PaintStroke area = Strokes[PaintCount - 1];
             Check(area.mode == 1 && area.note == PaintMeanings[1].note, "Flood fill did not keep its colour and note");
             MeshFilter flood = paintObjects[paintObjects.Count - 1].GetComponent<MeshFilter>();
@@ -154,7 +153,7 @@ namespace OfficePlanner {
             foreach (PlanItem item in Plan.items) { oldCuts.Add(item.cutMode); item.cutMode = 0; }
             ApplyCut();
             FocusStroke(PaintCount - 1);
-            distance = Mathf.Max(30f, extent * TipDelay);
+            distance = Mathf.Max(30f, extent * 0.45f);
             yield return null;
             yield return null;
             Busy = false;

@@ -78,7 +78,7 @@ namespace OfficePlanner
         void Choice(string label, string value, List<string> options, float x, Action<int> pick)
         {
             string[] names = options.ConvertAll<string>(VariantName).ToArray();
-            Rect rect = new Rect(x, viewport.y + HaloRadius, 200f, CtNoteRow);
+            Rect rect = new Rect(x, viewport.y + 10f, 200f, 40f);
             if (ButtonAt(rect, label + ": " + VariantName(value), ghostStyle))
                 OpenMenu(ToTop(rect), names, VariantName(value), name => pick(Array.IndexOf(names, name)));
         }
