@@ -61,14 +61,14 @@ namespace OfficePlanner
             DrawCtWarning(header);
             if (!IsEngineer) GUILayout.Label("Owned by the engineer. Sync, step and window follow along; ask to change them.", smallStyle);
             GUILayout.Label("On the model", smallStyle);
-            var next = Segmented(CtOnModelMode, new[] { "i-scene-full", "i-scene-cut", "i-eye-off" }, CtNoteRow);
+            var next = Segmented(CtOnModelMode, new[] { "i-scene-full", "i-scene-cut", "i-eye-off" }, 40f);
             if (next != CtOnModelMode) SetCtOnModel(next);
             if (IconButton("i-window", Plan.ct.open ? "hide floating window" : "move to floating window", Plan.ct.open ? accentStyle : ghostStyle, GUILayout.Height(46))) SetCtWindow(!Plan.ct.open);
             GUILayout.Label(ctPlaneOnly && ctIn3d ? "A single cut is being shown. Show the scan to see the whole scene again." : ctIn3d && Plan.ct.open ? "The model and two cuts are shown both here and in the window." : ctIn3d ? "The window is closed; the model and two cuts are shown in the scene." : Plan.ct.open ? "Two cuts are playing in the window. The model is hidden." : "Hidden from view. Switch it on to see it with the model.", smallStyle);
             if (ctIn3d)
             {
                 GUILayout.Label("Model opacity", smallStyle);
-                var chosen = Segmented(modelSeeThrough ? 0 : 1, new[] { "solid", "see-through" }, CtNoteRow);
+                var chosen = Segmented(modelSeeThrough ? 0 : 1, new[] { "solid", "see-through" }, 40f);
                 if (chosen != (modelSeeThrough ? 0 : 1)) SetModelSeeThrough(chosen == 0);
             }
             if (Button(ctOverlay ? "Hide over the floor plan" : "Show over the floor plan", ctOverlay ? accentStyle : ghostStyle, GUILayout.Height(44)))
@@ -80,7 +80,7 @@ namespace OfficePlanner
             if (Plan.ct.open)
             {
                 GUILayout.Label("Cut planes", smallStyle);
-                var placement = Segmented(Plan.ct.docked ? 0 : 1, new[] { "in panel", "separate" }, CtNoteRow);
+                var placement = Segmented(Plan.ct.docked ? 0 : 1, new[] { "in panel", "separate" }, 40f);
                 Plan.ct.docked = placement == 0;
             }
             if (IsEngineer)

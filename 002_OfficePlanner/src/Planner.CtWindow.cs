@@ -13,7 +13,7 @@ namespace OfficePlanner
             {
                 GUILayout.BeginVertical(cardStyle);
                 EmptyState("设计师还未准备\n模型检查所需的\nCT数据", "在上方选择工程后，\n可以查看该设计师导出的\nCT DICOM检查结果");
-                if (Button("重新载入工程", ghostStyle, GUILayout.Height(PopupHeader))) ConfirmDiscard(() => Run(OpenProject(CurrentProject)));
+                if (Button("重新载入工程", ghostStyle, GUILayout.Height(44f))) ConfirmDiscard(() => Run(OpenProject(CurrentProject)));
                 GUILayout.EndVertical();
                 return;
             }

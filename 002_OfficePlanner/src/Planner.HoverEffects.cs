@@ -504,7 +504,7 @@ namespace OfficePlanner
         private void ChoiceField(string label, string value, string[] options, string title, System.Action<string> apply)
         {
             GUILayout.Label(label, smallStyle);
-            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.ExpandWidth(true));
+            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, 44f, GUILayout.ExpandWidth(true));
             if (PickerBox(field, string.IsNullOrEmpty(value) ? SR.D("", 123) : value, string.IsNullOrEmpty(value), SR.D("", 83)))
             {
                 OpenChoice(ToTop(field), title, options ?? new string[0], value, apply);
@@ -516,7 +516,7 @@ namespace OfficePlanner
         private void CalendarField(string label, string value, System.Action<string> apply)
         {
             GUILayout.Label(label, smallStyle);
-            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.ExpandWidth(true));
+            UnityEngine.Rect field = UnityEngine.GUILayoutUtility.GetRect(10f, 44f, GUILayout.ExpandWidth(true));
             System.DateTime parsed;
             string shown = TryRegistryDate(value, out parsed)
                 ? parsed.ToString(SR.D("", 171)) + SR.D("", 42) + WeekDayName(parsed)

@@ -16,9 +16,9 @@ namespace OfficePlanner
             Brand(new Rect(20, 14, 260, 36), Mobile);
             GUI.enabled = true;
             float right = W - 16;
-            float quitW = Mobile ? PopupHeader : IconButtonWidth("ВЫХОД", ghostStyle, 208);
-            float accountW = Mobile ? PopupHeader : IconButtonWidth("АККАУНТ", ghostStyle, 186);
-            float appearanceW = Mobile ? PopupHeader : IconButtonWidth("ВНЕШНИЙ ВИД", ghostStyle, 152);
+            float quitW = Mobile ? 44f : IconButtonWidth("ВЫХОД", ghostStyle, 208);
+            float accountW = Mobile ? 44f : IconButtonWidth("АККАУНТ", ghostStyle, 186);
+            float appearanceW = Mobile ? 44f : IconButtonWidth("ВНЕШНИЙ ВИД", ghostStyle, 152);
             if (IconButtonAt(new Rect(right - quitW, 12, quitW, 40f), "X", Mobile ? "" : "ВЫХОД", ghostStyle)) QuitApp();
             right -= quitW + 8;
             changeAccountRect = new Rect(right - accountW, 12, accountW, 40f);
@@ -26,12 +26,12 @@ namespace OfficePlanner
             right -= accountW + 8;
             if (IconButtonAt(new Rect(right - appearanceW, 12, appearanceW, 40f), "", Mobile ? "" : "ВНЕШНИЙ ВИД", ghostStyle)) appearanceOpen = true;
             right -= appearanceW + 8;
-            float helpW = Mobile ? PopupHeader : IconButtonWidth("ПОМОЩЬ", ghostStyle, 128);
+            float helpW = Mobile ? 44f : IconButtonWidth("ПОМОЩЬ", ghostStyle, 128);
             HelpButton(new Rect(right - helpW, 12, helpW, 40f), !Mobile);
             right -= helpW + 8;
             if (IsAdmin)
             {
-                float adminW = Mobile ? PopupHeader : IconButtonWidth("СОТРУДНИКИ", accentStyle, 136);
+                float adminW = Mobile ? 44f : IconButtonWidth("СОТРУДНИКИ", accentStyle, 136);
                 if (IconButtonAt(new Rect(right - adminW, 12, adminW, 40f), "", Mobile ? "" : "НАЗНАЧИТЬ", accentStyle)) OpenAdmin();
                 right -= adminW + 8;
             }
@@ -80,7 +80,7 @@ namespace OfficePlanner
             {
                 GUILayout.Space(12);
                 GUILayout.BeginHorizontal();
-                Rect scopeTrack = GUILayoutUtility.GetRect(10f, PopupHeader, GUILayout.Width(Mobile ? w - 14f : Mathf.Min(520f, w - 14f)));
+                Rect scopeTrack = GUILayoutUtility.GetRect(10f, 44f, GUILayout.Width(Mobile ? w - 14f : Mathf.Min(520f, w - 14f)));
                 int scopeIndex = projectScope == "Все" ? 1 : 0;
                 int scopeChoice = SegmentedAt(scopeTrack, scopeIndex, new[] { "Мои проекты", Mobile ? "Все" : "Все проекты" });
                 if (scopeChoice != scopeIndex && !Busy)
@@ -96,9 +96,9 @@ namespace OfficePlanner
             if (IsEngineer)
             {
                 GUILayout.BeginHorizontal();
-                projectFilter = SearchField("Поиск: номер, проект, фамилия…", projectFilter, "ПОИСК", GUILayout.ExpandWidth(true), GUILayout.Height(PopupHeader));
-                if (IconButton("Обновить", Mobile ? "" : "Загрузить проекты с сервера", ghostStyle, GUILayout.Height(PopupHeader), GUILayout.Width(Mobile ? 52 : 140))) Run(RefreshProjects());
-                if (IconButton("Файлы", scanning ? "Поиск…" : Mobile ? "Найти лечения" : "Добавить в план файлы с этого компьютера", ghostStyle, GUILayout.Height(PopupHeader), GUILayout.Width(Mobile ? 110 : 248))) Run(ScanFiles(true));
+                projectFilter = SearchField("Поиск: номер, проект, фамилия…", projectFilter, "ПОИСК", GUILayout.ExpandWidth(true), GUILayout.Height(44f));
+                if (IconButton("Обновить", Mobile ? "" : "Загрузить проекты с сервера", ghostStyle, GUILayout.Height(44f), GUILayout.Width(Mobile ? 52 : 140))) Run(RefreshProjects());
+                if (IconButton("Файлы", scanning ? "Поиск…" : Mobile ? "Найти лечения" : "Добавить в план файлы с этого компьютера", ghostStyle, GUILayout.Height(44f), GUILayout.Width(Mobile ? 110 : 248))) Run(ScanFiles(true));
                 GUILayout.EndHorizontal();
                 DrawProjectFilters(w - 14f);
                 GUILayout.Space(10f);
@@ -167,8 +167,8 @@ namespace OfficePlanner
             GUILayout.EndHorizontal();
             GUILayout.Space(6);
             GUILayout.BeginHorizontal();
-            if (IconButton("Открыть", "Открыть проект для плана", accentStyle, GUILayout.Height(PopupHeader))) Run(OpenProject(project));
-            if (IsEngineer && Button("Удалить", ghostStyle, GUILayout.Height(PopupHeader))) Confirm("Удалить «" + project.title + "»?", delegate { Run(DeleteServerProject(project)); });
+            if (IconButton("Открыть", "Открыть проект для плана", accentStyle, GUILayout.Height(44f))) Run(OpenProject(project));
+            if (IsEngineer && Button("Удалить", ghostStyle, GUILayout.Height(44f))) Confirm("Удалить «" + project.title + "»?", delegate { Run(DeleteServerProject(project)); });
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();
         }
@@ -221,7 +221,7 @@ namespace OfficePlanner
             string who = account == null || string.IsNullOrEmpty(account.full_name) ? User.username : account.full_name;
             Avatar(new Rect(rect.x, rect.y + 4, 32, 32), who);
             GUI.Label(new Rect(rect.x + 42, rect.y + 1, rect.width - 42, 20), who, new GUIStyle(bodyStyle) { fontStyle = FontStyle.Bold, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
-            GUI.Label(new Rect(rect.x + 42, rect.y + 21, rect.width - 42, IconSize), RoleWithAccess(User.role, account == null ? "" : account.access), new GUIStyle(smallStyle) { wordWrap = false, padding = new RectOffset(0, 0, 0, 0) });
+            GUI.Label(new Rect(rect.x + 42, rect.y + 21, rect.width - 42, 18f), RoleWithAccess(User.role, account == null ? "" : account.access), new GUIStyle(smallStyle) { wordWrap = false, padding = new RectOffset(0, 0, 0, 0) });
         }
 
         private void DrawHeader()
@@ -236,12 +236,12 @@ namespace OfficePlanner
             }
             else if (IconButtonAt(new Rect(14f, 12, backW, 40f), "←", "НА ГЛАВНУЮ", ghostStyle)) ConfirmDiscard(delegate { ClearCase(); Run(RefreshProjects()); });
             if (!IsManager && IconButtonAt(new Rect(W - saveW - 14f, 12, saveW, 40f), "💾", Mobile ? "" : Busy ? "СОХРАНЕНИЕ…" : "СОХРАНИТЬ", accentStyle)) Run(SavePlan());
-            float quitRight = W - saveW - 22f - PopupHeader;
+            float quitRight = W - saveW - 22f - 44f;
             float appearanceRight = quitRight - (Mobile ? 0 : 52);
             float helpRight = appearanceRight - (Mobile ? 0 : 52);
-            if (IconButtonAt(new Rect(quitRight, 12, PopupHeader, 40f), "X", "", ghostStyle)) QuitApp();
-            if (!Mobile && IconButtonAt(new Rect(appearanceRight, 12, PopupHeader, 40f), "", "", ghostStyle)) appearanceOpen = true;
-            if (!Mobile) HelpButton(new Rect(helpRight, 12, PopupHeader, 40f), false);
+            if (IconButtonAt(new Rect(quitRight, 12, 44f, 40f), "X", "", ghostStyle)) QuitApp();
+            if (!Mobile && IconButtonAt(new Rect(appearanceRight, 12, 44f, 40f), "", "", ghostStyle)) appearanceOpen = true;
+            if (!Mobile) HelpButton(new Rect(helpRight, 12, 44f, 40f), false);
             float statusW = Mobile ? 0 : 150;
             if (!Mobile) GUI.Label(new Rect(helpRight - statusW - 8, 20, statusW, 24), newerVersion ? "есть новая версия" : Dirty ? "есть изменения" : "сохранено", (newerVersion || Dirty) ? chipWarnStyle : chipAccentStyle);
             float textX = 26 + backW;

@@ -53,7 +53,7 @@ namespace OfficePlanner
             registryEdit.birth_date=SR.D("",238);
             Check(RegistryCode(registryEdit).EndsWith(SR.D("",248))&&RegistryAge(registryEdit).Length>0,SR.D("",84));
             RegistryRow edited=registryEdit;
-            OpenCalendar(new Rect(W*0.55f,214f,320f,PopupHeader),edited.intake_date,delegate(string value){ edited.intake_date=value; });
+            OpenCalendar(new Rect(W*0.55f,214f,320f,44f),edited.intake_date,delegate(string value){ edited.intake_date=value; });
             Busy=false;
             yield return CaptureTest(folder,SR.D("",93));
             Busy=true;
@@ -62,7 +62,7 @@ namespace OfficePlanner
             Check(popupKind==0&&edited.intake_date==new DateTime(popupMonth.Year,popupMonth.Month,14).ToString(SR.D("",183)),SR.D("",147));
             string[] surgeons=registry.references.surgeon_surname;
             Check(surgeons.Length!=0&&registry.references.lpu.Length!=0,SR.D("",137));
-            OpenChoice(new Rect(W*0.55f,484f,420f,PopupHeader),SR.D("",165),surgeons,edited.surgeon_surname,delegate(string value){ edited.surgeon_surname=value; });
+            OpenChoice(new Rect(W*0.55f,484f,420f,44f),SR.D("",165),surgeons,edited.surgeon_surname,delegate(string value){ edited.surgeon_surname=value; });
             Busy=false;
             yield return CaptureTest(folder,SR.D("",249));
             Busy=true;
