@@ -31,11 +31,11 @@ namespace OfficePlanner
             RebuildScene();
             Check(modelObjects[Plan.models[0].assetId].transform.localScale.x < 0f, "CT z-sort must preserve negative model determinant");
 
-            Vector3 position0 = Plan.ct.patientPosition;
+            Vector3 originalPatientPosition = Plan.ct.patientPosition;
             Plan.ct.patientPosition += new Vector3(1200, -800, 350);
             CenterCtPlane();
             Check(Vector3.Distance(BoundCtPlane.position, CtPatientToWorld.MultiplyPoint3x4(ctVolume.Center)) < 0.0001f && Plan.models[0].position == position, "CT centering should follow the scan and leave models unchanged");
-            Plan.ct.patientPosition = position0;
+            Plan.ct.patientPosition = originalPatientPosition;
             CenterCtPlane();
             Check(BoundCtPlane != null && Plan.items.Contains(BoundCtPlane), "CT import should add one CT plane");
             Check(CaptureCtMeshes().Count == 2, "CT pointer hits must be foreground-only and attached to CT metadata");

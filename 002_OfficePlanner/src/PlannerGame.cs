@@ -12,22 +12,22 @@ namespace OfficePlanner
         IEnumerator EngineeringCalculate(string kind)
         {
             if (!IsEngineer) yield break;
-            string selected = engineeringAsset, project = CurrentProject.id;
+            string modelId = engineeringAsset, project = CurrentProject.id;
             string before = PlanSnapshot();
-            var model = Plan.models.Find(m => m.assetId == selected);
+            var model = Plan.models.Find(m => m.assetId == modelId);
             if (model == null) yield break;
             if (engineeringNormal.sqrMagnitude < 1e-10f) throw new InvalidOperationException(SR.T("guidance"));
             if (engineeringDiameter <= 0 || engineeringDiameter > 150 || engineeringLength <= 0
                 || engineeringLength > 1000 || engineeringRange <= 0) throw new InvalidOperationException(SR.T("limits"));
 
-            GameObject source = ModelObject(selected);
+            GameObject source = ModelObject(modelId);
             Mesh mesh = source.GetComponent<MeshFilter>().sharedMesh;
             Vector3[] world = mesh.vertices;
             int[] faces = mesh.triangles;
-            Matrix4x4 world2model = source.transform.localToWorldMatrix;
+            Matrix4x4 modelToWorld = source.transform.localToWorldMatrix;
             if (kind == "slice" && faces.Length / 3 > 1000000) throw new InvalidOperationException(SR.T("slicelimit"));
-            for (int i = 0; i < world.Length; i++) world[i] = world2model.MultiplyPoint3x4(world[i]);
-            if (world2model.determinant < 0)
+            for (int i = 0; i < world.Length; i++) world[i] = modelToWorld.MultiplyPoint3x4(world[i]);
+            if (modelToWorld.determinant < 0)
                 for (int i = 0; i < faces.Length; i += 3) { int t = faces[i + 1]; faces[i + 1] = faces[i + 2]; faces[i + 2] = t; }
 
             Vector3 point = engineeringPoint, normal = engineeringNormal.normalized;
@@ -41,7 +41,7 @@ namespace OfficePlanner
                 geometry.RequireClosed();
                 if (kind == "slice") { pieces = geometry.Split(point, normal); return; }
 
-                record = new EngineeringRecord { assetId = selected, kind = kind, point = point, direction = normal,
+                record = new EngineeringRecord { assetId = modelId, kind = kind, point = point, direction = normal,
                     diameter = diameter, length = length, range = range };
                 if (kind == "clearance")
                 {
@@ -77,7 +77,7 @@ namespace OfficePlanner
             {
                 if (Plan.models.Count > 28) throw new InvalidOperationException(SR.T("slicefull"));
                 var ids = new List<string>();
-                string variant = VariantOf(selected);
+                string variant = VariantOf(modelId);
                 if (string.IsNullOrEmpty(variant)) variant = "UnnamedClosedTriangulatedMesh.glb";
                 for (int side = 0; side < 2; side++)
                 {
@@ -105,9 +105,9 @@ namespace OfficePlanner
                 {
                     int maps = Convert.FromBase64String(record.map).Length;
                     foreach (var other in engineering.engineering)
-                        if (other.assetId != selected) maps += string.IsNullOrEmpty(other.map) ? (other.values == null ? 0 : other.values.Length) : Convert.FromBase64String(other.map).Length;
+                        if (other.assetId != modelId) maps += string.IsNullOrEmpty(other.map) ? (other.values == null ? 0 : other.values.Length) : Convert.FromBase64String(other.map).Length;
                     if (maps > 1000000) throw new InvalidOperationException(SR.T("mapfull"));
-                    engineering.engineering.RemoveAll(r => r.assetId == selected && r.kind == "heatmap");
+                    engineering.engineering.RemoveAll(r => r.assetId == modelId && r.kind == "heatmap");
                 }
                 if (engineering.engineering.Count >= 100)
                     throw new InvalidOperationException(SR.T("engfull"));
@@ -170,14 +170,14 @@ namespace OfficePlanner
             if (engineeringPlane && IsEngineer && engineeringNormal.sqrMagnitude > 1e-10f)
             {
                 Vector3 n = engineeringNormal.normalized;
-                var axes = Vector3.Cross(n, Math.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
-                var axes2 = Vector3.Cross(n, axes);
+                var tangent = Vector3.Cross(n, Math.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+                var bitangent = Vector3.Cross(n, tangent);
                 float size = Math.Max(10, extent * 0.35f);
                 Vector3 p = engineeringPoint;
-                EngineeringLine(p - axes * size - axes2 * size, p + axes * size - axes2 * size, Color.cyan, 0.6f);
-                EngineeringLine(p + axes * size - axes2 * size, p + axes * size + axes2 * size, Color.cyan, 0.6f);
-                EngineeringLine(p + axes * size + axes2 * size, p - axes * size + axes2 * size, Color.cyan, 0.6f);
-                EngineeringLine(p - axes * size + axes2 * size, p - axes * size - axes2 * size, Color.cyan, 0.6f);
+                EngineeringLine(p - tangent * size - bitangent * size, p + tangent * size - bitangent * size, Color.cyan, 0.6f);
+                EngineeringLine(p + tangent * size - bitangent * size, p + tangent * size + bitangent * size, Color.cyan, 0.6f);
+                EngineeringLine(p + tangent * size + bitangent * size, p - tangent * size + bitangent * size, Color.cyan, 0.6f);
+                EngineeringLine(p - tangent * size + bitangent * size, p - tangent * size - bitangent * size, Color.cyan, 0.6f);
                 EngineeringLine(p, p + n * size * 0.3f, Color.yellow, 1); // the normal
             }
             foreach (var record in engineering.engineering)
@@ -192,10 +192,10 @@ namespace OfficePlanner
                     if (map != null ? map.Length != faces.Length / 3 : record.values == null || record.values.Length != faces.Length / 3) continue;
                     const int Bands = 12;
                     // NaN reports get their own bucket.
-                    var overlay = new Mesh { name = "heatmap", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
-                    overlay.vertices = mesh.vertices;
-                    overlay.normals = mesh.normals;
-                    overlay.subMeshCount = Bands + 1;
+                    var heatMesh = new Mesh { name = "heatmap", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+                    heatMesh.vertices = mesh.vertices;
+                    heatMesh.normals = mesh.normals;
+                    heatMesh.subMeshCount = Bands + 1;
                     var lists = new List<int>[Bands + 1];
                     var materials = new Material[Bands + 1];
                     for (int band = 0; band <= Bands; band++)
@@ -210,14 +210,13 @@ namespace OfficePlanner
                         int band = value < 0 ? Bands : Mathf.Clamp(Mathf.RoundToInt(value / record.range * (Bands - 1)), 0, Bands - 1);
                         for (int corner = 0; corner < 3; corner++) lists[band].Add(faces[f * 3 + corner]);
                     }
-                    for (int band = 0; band <= Bands; band++) overlay.SetTriangles(lists[band], band);
-                    overlay.RecalculateBounds();
-                    engineeringMeshes.Add(overlay);
+                    for (int band = 0; band <= Bands; band++) heatMesh.SetTriangles(lists[band], band);
+                    heatMesh.RecalculateBounds();
+                    engineeringMeshes.Add(heatMesh);
                     var visual = new GameObject("heatmap");
                     visual.transform.SetParent(source.transform, false);
-                    visual.AddComponent<MeshFilter>().sharedMesh = overlay;
-                    var renderer = visual.AddComponent<MeshRenderer>();
-                    renderer.sharedMaterials = materials;
+                    visual.AddComponent<MeshFilter>().sharedMesh = heatMesh;
+                    visual.AddComponent<MeshRenderer>().sharedMaterials = materials;
                     engineeringObjects.Add(visual);
                 }
                 else if (record.kind == "measure")

@@ -47,9 +47,9 @@ namespace OfficePlanner
         /// <summary>Snapshot of a whole version for the merge: the scene and the marker bundle joined into one JSON text.</summary>
         private static string SnapshotOf(PlanDocument plan, PaintBundle marks)
         {
-            string a = JsonUtility.ToJson(plan);
-            string b = JsonUtility.ToJson(marks ?? new PaintBundle());
-            return a.Substring(0, a.Length - 1) + "," + b.Substring(1);
+            string planJson = JsonUtility.ToJson(plan);
+            string marksJson = JsonUtility.ToJson(marks ?? new PaintBundle());
+            return planJson.Substring(0, planJson.Length - 1) + "," + marksJson.Substring(1);
         }
 
         /// <summary>Three-way merge of two snapshots against their common base: notes, frame, CT settings, models, items and paint strokes.</summary>
@@ -77,7 +77,7 @@ namespace OfficePlanner
         }
 
         /// <summary>Three-way merge of list versions by key with field compare - independent edits do not overwrite each other and are not lost. Returns the merged list and counts the elements where your change and the server's change met.</summary>
-        private static List<T> MergeList<T>(List<T> b, List<T> m, List<T> t, Func<T, string> key, ref int conflicts)
+        private static List<T> MergeList<T>(List<T> baseList, List<T> myList, List<T> theirList, Func<T, string> key, ref int conflicts)
         {
             Dictionary<string, T> Index(List<T> list)
             {
@@ -85,7 +85,7 @@ namespace OfficePlanner
                 if (list != null) { foreach (T e in list) { string k = key(e) ?? ""; if (!map.ContainsKey(k)) { map[k] = e; } } }
                 return map;
             }
-            Dictionary<string, T> baseMap = Index(b), myMap = Index(m), theirMap = Index(t);
+            Dictionary<string, T> baseMap = Index(baseList), myMap = Index(myList), theirMap = Index(theirList);
             List<string> keys = new List<string>(theirMap.Keys);
             foreach (string k in myMap.Keys) { if (!theirMap.ContainsKey(k)) { keys.Add(k); } }
             List<T> result = new List<T>();
@@ -105,16 +105,16 @@ namespace OfficePlanner
         }
 
         /// <summary>Field-wise three-way merge of an object with no identity: your changes are kept unless the server changed the same field differently.</summary>
-        private static T MergeFields<T>(T b, T m, T t, ref int conflicts) where T : class, new()
+        private static T MergeFields<T>(T baseValue, T myValue, T theirValue, ref int conflicts) where T : class, new()
         {
-            if (t == null) { return m; }
-            if (m == null) { return t; }
-            if (b == null) { b = new T(); }
-            T result = JsonUtility.FromJson<T>(JsonUtility.ToJson(t));
+            if (theirValue == null) { return myValue; }
+            if (myValue == null) { return theirValue; }
+            if (baseValue == null) { baseValue = new T(); }
+            T result = JsonUtility.FromJson<T>(JsonUtility.ToJson(theirValue));
             System.Reflection.FieldInfo[] fields = typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             foreach (System.Reflection.FieldInfo field in fields)
             {
-                object original = field.GetValue(b), mine = field.GetValue(m), theirs = field.GetValue(t);
+                object original = field.GetValue(baseValue), mine = field.GetValue(myValue), theirs = field.GetValue(theirValue);
                 if (Equals(mine, original)) { continue; }
                 if (!Equals(theirs, original) && !Equals(theirs, mine)) { conflicts += 1; }
                 field.SetValue(result, mine);
@@ -133,7 +133,7 @@ namespace OfficePlanner
         /// <summary>At most every three seconds while there are unsaved changes, writes the snapshot to disk - the work survives a closed window and a fault of the program.</summary>
         private void AutosaveDraft()
         {
-            if (selfTesting || CurrentProject == null || User == null || !Dirty || Time.unscaledTime - draftCheckedAt < 3f) { return; }
+            if (selfTesting || CurrentProject == null || User == null || !Dirty || Time.unscaledTime - draftCheckedAt < DraftEvery) { return; }
             draftCheckedAt = Time.unscaledTime;
             WriteDraft();
         }
@@ -305,7 +305,7 @@ namespace OfficePlanner
             GUILayout.Space(8);
             bool previous = GUI.enabled;
             GUI.enabled = previous && (FiltersActive || projectFilter.Length > 0);
-            if (Button("Сбросить", textButtonStyle, GUILayout.Height(PopupHeader), GUILayout.Width(110))) { ResetProjectFilters(); }
+            if (Button("Сбросить", textButtonStyle, GUILayout.Height(44f), GUILayout.Width(110))) { ResetProjectFilters(); }
             GUI.enabled = previous;
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
@@ -313,14 +313,14 @@ namespace OfficePlanner
 
         private void FilterBox(string value, string all, string[] options, string title, Action<string> apply, float width)
         {
-            Rect box = GUILayoutUtility.GetRect(width, PopupHeader, GUILayout.Width(width));
+            Rect box = GUILayoutUtility.GetRect(width, 44f, GUILayout.Width(width));
             if (PickerBox(box, value.Length > 0 ? value : all, value.Length == 0, "▾")) { OpenChoice(ToTop(box), title, options, value.Length > 0 ? value : all, apply); }
         }
 
         private void DateBox(string value, string placeholder, Action<string> apply, float width)
         {
-            Rect box = GUILayoutUtility.GetRect(width, PopupHeader, GUILayout.Width(width));
-            Rect picker = value.Length > 0 ? new Rect(box.x, box.y, box.width - StatusBar, box.height) : box;
+            Rect box = GUILayoutUtility.GetRect(width, 44f, GUILayout.Width(width));
+            Rect picker = value.Length > 0 ? new Rect(box.x, box.y, box.width - 34f, box.height) : box;
             if (PickerBox(picker, value.Length > 0 ? placeholder + "  " + value : placeholder + "  __.__.__", value.Length == 0, "▾")) { OpenCalendar(ToTop(picker), value, apply); }
             if (value.Length > 0) { if (ButtonAt(new Rect(box.xMax - 30, box.y + 8, 28, 28), "x", new GUIStyle(textButtonStyle) { fontSize = 16, padding = new RectOffset(0, 0, 0, 2) })) { apply(""); } }
         }
@@ -431,11 +431,11 @@ namespace OfficePlanner
             Busy = true;
             realInputReport = mode + "; after Backspace '" + erased + "', typing into '" + username + "', caret presses: " + (Caret.drawn - caretBefore);
             Check(erased.Length < 5 && username.Length > erased.Length && !username.StartsWith("SN") && Caret.drawn > caretBefore, "Login by device events: " + realInputReport);
-            int repaired = Caret.repaired;
-            string ask = null;
-            try { ask = Caret.Safe(() => { throw new ArgumentOutOfRangeException("x"); }, "answer"); }
-            catch { ask = "closed"; }
-            Check(ask == "answer" && Caret.repaired > repaired, "A damaged pointer position for a caret update is repaired instead of ending the question (" + ask + ")");
+            int repairedBefore = Caret.repaired;
+            string outcome = null;
+            try { outcome = Caret.Safe(() => { throw new ArgumentOutOfRangeException("x"); }, "answer"); }
+            catch { outcome = "closed"; }
+            Check(outcome == "answer" && Caret.repaired > repairedBefore, "A damaged pointer position for a caret update is repaired instead of ending the question (" + outcome + ")");
         }
     }
 }
