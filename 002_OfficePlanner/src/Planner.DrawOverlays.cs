@@ -26,7 +26,7 @@ namespace OfficePlanner
             for (int i = 0; i < labels.Count; i++)
             {
                 GUIContent wide = new GUIContent(SR.D("pao6q", 208) + labels[i]);
-                widths[i] = Mathf.Max(accentStyle.CalcSize(wide).x, ghostStyle.CalcSize(wide).x) + HaloRadius;
+                widths[i] = Mathf.Max(accentStyle.CalcSize(wide).x, ghostStyle.CalcSize(wide).x) + 10f;
             }
             float available = view.width - 150f;
             float[] sizes = new float[labels.Count];
@@ -37,19 +37,19 @@ namespace OfficePlanner
                 total = 8f;
                 for (int i = 0; i < labels.Count; i++)
                 {
-                    sizes[i] = i >= labels.Count - shown ? PopupHeader : widths[i];
+                    sizes[i] = i >= labels.Count - shown ? 44f : widths[i];
                     total += sizes[i] + 8f;
                 }
                 if (total <= available) break;
             }
             shown = Mathf.Min(shown, labels.Count);
-            Rect band = new Rect(view.x + view.width - total - CtMaxZoom, view.y + HaloBlur, total, 56f);
+            Rect band = new Rect(view.x + view.width - total - 16f, view.y + 14f, total, 56f);
             if (Event.current.type == EventType.Repaint) toolbarStyle.Draw(band, false, false, false, false);
             float x = band.x + 8f;
             for (int i = 0; i < labels.Count; i++)
             {
                 bool reveal = i >= labels.Count - shown;
-                Rect rect = new Rect(x, band.y + 8f, sizes[i], CtNoteRow);
+                Rect rect = new Rect(x, band.y + 8f, sizes[i], 40f);
                 if (IconButtonAt(rect, icons[i], reveal ? "" : labels[i], states[i] ? accentStyle : ghostStyle))
                 {
                     toolRect = rect;
@@ -74,10 +74,10 @@ namespace OfficePlanner
             string text = error ? Error :
                 Busy ? (!string.IsNullOrEmpty(Message) ? Message : SR.D("pao6q", 140)) :
                 (!string.IsNullOrEmpty(Message) ? Message : SR.D("pao6q", 40));
-            float beat = Busy && Animate ? 0.55f + TipDelay * Mathf.Sin(Time.unscaledTime * 5f) : 1f;
+            float beat = Busy && Animate ? 0.55f + 0.45f * Mathf.Sin(Time.unscaledTime * 5f) : 1f;
             Color status = error ? Theme.Danger : Busy ? Theme.Warning : Theme.Accent;
-            if (Busy && Animate) Dot(new Rect(12f, H - 17f - 8f, CtMaxZoom, CtMaxZoom), Theme.Tint(status, 0.25f * beat));
-            Dot(new Rect(CtMaxZoom, H - 17f - 4f, 8f, 8f), Theme.Tint(status, beat));
+            if (Busy && Animate) Dot(new Rect(12f, H - 17f - 8f, 16f, 16f), Theme.Tint(status, 0.25f * beat));
+            Dot(new Rect(16f, H - 17f - 4f, 8f, 8f), Theme.Tint(status, beat));
             GUIStyle messageStyle = new GUIStyle(smallStyle) { wordWrap = false, clipping = TextClipping.Clip, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(0, 0, 0, 0) };
             messageStyle.normal.textColor = error ? Theme.Danger : Theme.TextMuted;
             float right = Mobile ? 0 : 180;
@@ -86,7 +86,7 @@ namespace OfficePlanner
             {
                 GUIStyle hintStyle = new GUIStyle(messageStyle) { alignment = TextAnchor.MiddleRight };
                 hintStyle.normal.textColor = Theme.TextDim;
-                GUI.Label(new Rect(W - right - CtMaxZoom, H - StatusBar, right, StatusBar), SR.D("pao6q", 2), hintStyle);
+                GUI.Label(new Rect(W - right - 16f, H - StatusBar, right, StatusBar), SR.D("pao6q", 2), hintStyle);
                 if (!string.IsNullOrEmpty(availableUpdate) && updateBannerHidden)
                 {
                     string banner = SR.D("pao6q", 87) + availableUpdate + SR.D("pao6q", 41);
@@ -106,14 +106,14 @@ namespace OfficePlanner
                 e.Use();
                 return;
             }
-            float top = 64f;
-            float zoomPop = H - 64f - StatusBar;
+            float top = TopBar;
+            float zoomPop = H - TopBar - StatusBar;
             GUI.DrawTexture(new Rect(0, top, W, zoomPop), SolidOverlay());
-            Rect card = new Rect(CtMaxZoom, top + CtMaxZoom, W - 32f, zoomPop - 32f);
+            Rect card = new Rect(16f, top + 16f, W - 32f, zoomPop - 32f);
             GUI.Box(card, "", cardStyle);
-            GUI.Label(new Rect(card.x + 20f, card.y + CtMaxZoom, card.width - 160f, 30f), imageTitle, new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip });
-            if (ButtonAt(new Rect(card.xMax - 124, card.y + 12f, 108f, CtNoteRow), SR.D("pao6q", 249), ghostStyle)) imageOpen = false;
-            if (imageTexture != null) GUI.DrawTexture(new Rect(card.x + 20f, card.y + 64f, card.width - CtNoteRow, card.height - 84f), imageTexture, ScaleMode.ScaleToFit);
+            GUI.Label(new Rect(card.x + 20f, card.y + 16f, card.width - 160f, 30f), imageTitle, new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip });
+            if (ButtonAt(new Rect(card.xMax - 124, card.y + 12f, 108f, 40f), SR.D("pao6q", 249), ghostStyle)) imageOpen = false;
+            if (imageTexture != null) GUI.DrawTexture(new Rect(card.x + 20f, card.y + 64f, card.width - 40f, card.height - 84f), imageTexture, ScaleMode.ScaleToFit);
         }
         private bool OverlayOpen => pickerOpen || appearanceOpen || registryOpen || teamPickerOpen || feedbackOpen || changelogOpen;
         private void DrawSwatch(Rect rect, Color color)
@@ -185,7 +185,7 @@ namespace OfficePlanner
             float width = Mathf.Min(392f, W - 20f), height = Mathf.Min(650f, H - 20f);
             GUILayout.BeginArea(new Rect((W - width) / 2f, (H - height) / 2f, width, height), cardStyle);
             GUILayout.Label(pickerTitle, new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip });
-            float innerWidth = width - PopupRow;
+            float innerWidth = width - 36f;
             Rect square = GUILayoutUtility.GetRect(innerWidth, Mathf.Min(innerWidth * 0.74f, height * 0.42f));
             if (!Mathf.Approximately(svHue, pickerHue))
             {
@@ -193,7 +193,7 @@ namespace OfficePlanner
                 Theme.FillSaturationValue(svTexture, pickerHue);
             }
             GUI.DrawTexture(square, svTexture);
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             Rect hue = GUILayoutUtility.GetRect(innerWidth, 20f);
             GUI.DrawTexture(hue, hueTexture);
             GUI.DrawTexture(new Rect(square.x + pickerSat * square.width - 9f, square.y + (1f - pickerVal) * square.height - 9f, IconSize, IconSize), ringTexture);
@@ -221,7 +221,7 @@ namespace OfficePlanner
             }
             GUILayout.Space(12f);
             GUILayout.BeginHorizontal();
-            GUILayout.Label(SR.D("pao6q", 123), smallStyle, GUILayout.Width(StatusBar));
+            GUILayout.Label(SR.D("pao6q", 123), smallStyle, GUILayout.Width(34f));
             string hexField = GUILayout.TextField(pickerHex, 7);
             if (hexField != pickerHex)
             {
@@ -245,11 +245,11 @@ namespace OfficePlanner
             GUILayout.BeginHorizontal();
             foreach (KeyValuePair<string, int> white in new[] { new KeyValuePair<string, int>(SR.D("pao6q", 98), 0xD32F2F), new KeyValuePair<string, int>(SR.D("pao6q", 198), 0xE3D5B8) })
             {
-                Rect cell = GUILayoutUtility.GetRect(HaloRadius, PopupRow, GUILayout.ExpandWidth(true));
+                Rect cell = GUILayoutUtility.GetRect(10f, 36f, GUILayout.ExpandWidth(true));
                 Color tone = Theme.Hex(white.Value);
                 if (ButtonAt(cell, GUIContent.none, ghostStyle)) PickerSelect(tone);
-                DrawSwatch(new Rect(cell.x + 8f, cell.y + 7f, RulerBand, RulerBand), tone);
-                GUI.Label(new Rect(cell.x + CalendarCell, cell.y, cell.width - PopupHeader, cell.height), white.Key, new GUIStyle(bodyStyle) { alignment = TextAnchor.MiddleLeft, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
+                DrawSwatch(new Rect(cell.x + 8f, cell.y + 7f, 22f, 22f), tone);
+                GUI.Label(new Rect(cell.x + 38f, cell.y, cell.width - 44f, cell.height), white.Key, new GUIStyle(bodyStyle) { alignment = TextAnchor.MiddleLeft, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(0, 0, 0, 0) });
             }
             GUILayout.EndHorizontal();
             GUILayout.Space(4f);
@@ -265,7 +265,7 @@ namespace OfficePlanner
                 Rect cell = GUILayoutUtility.GetRect(32f, 32f, GUILayout.Width(32f));
                 Color tone = Theme.Hex(quick[i]);
                 if (ButtonAt(cell, GUIContent.none, ghostStyle)) PickerSelect(tone);
-                DrawSwatch(new Rect(cell.x + 5f, cell.y + 5f, RulerBand, RulerBand), tone);
+                DrawSwatch(new Rect(cell.x + 5f, cell.y + 5f, 22f, 22f), tone);
             }
             GUILayout.EndHorizontal();
             GUILayout.FlexibleSpace();
@@ -302,8 +302,8 @@ namespace OfficePlanner
             for (int i = 0; i < count; i++)
             {
                 if (i % columns == 0) GUILayout.BeginHorizontal();
-                Rect rect = GUILayoutUtility.GetRect(HaloRadius, 92f, GUILayout.ExpandWidth(true));
-                Rect swatch = new Rect(rect.x + HaloRadius, rect.y + HaloRadius, rect.width - 20f, 46f);
+                Rect rect = GUILayoutUtility.GetRect(10f, 92f, GUILayout.ExpandWidth(true));
+                Rect swatch = new Rect(rect.x + 10f, rect.y + 10f, rect.width - 20f, 46f);
                 if (i < presets.Length)
                 {
                     Palette preset = presets[i];
@@ -317,9 +317,9 @@ namespace OfficePlanner
                     RoundRect(swatch, preset.cardBorder, 8f);
                     RoundRect(new Rect(swatch.x + 1, swatch.y + 1, swatch.width - 2f, swatch.height - 2f), preset.background, 7f);
                     RoundRect(new Rect(swatch.x + 6f, swatch.y + 6f, swatch.width * 0.32f, swatch.height - 12f), preset.surface, 5f);
-                    RoundRect(new Rect(swatch.x + swatch.width * 0.42f, swatch.y + HaloRadius, swatch.width * 0.3f, 12f), preset.accent, 4f);
+                    RoundRect(new Rect(swatch.x + swatch.width * 0.42f, swatch.y + 10f, swatch.width * 0.3f, 12f), preset.accent, 4f);
                     RoundRect(new Rect(swatch.x + swatch.width * 0.42f, swatch.y + 29f, swatch.width * 0.46f, 6f), preset.text, 3f);
-                    GUI.Label(new Rect(rect.x + 12f, rect.y + ViewFov, rect.width - 24f, 24f), (active ? SR.D("pao6q", 69) : "") + preset.name, new GUIStyle(bodyStyle) { fontStyle = active ? FontStyle.Bold : FontStyle.Normal, wordWrap = false, clipping = TextClipping.Clip });
+                    GUI.Label(new Rect(rect.x + 12f, rect.y + 60f, rect.width - 24f, 24f), (active ? SR.D("pao6q", 69) : "") + preset.name, new GUIStyle(bodyStyle) { fontStyle = active ? FontStyle.Bold : FontStyle.Normal, wordWrap = false, clipping = TextClipping.Clip });
                 }
                 else
                 {
@@ -330,16 +330,16 @@ namespace OfficePlanner
                         appearanceScroll = new Vector2(0f, 100000f);
                     }
                     if (Event.current.type == EventType.Repaint && hueTexture != null) GUI.DrawTexture(swatch, hueTexture, ScaleMode.StretchToFill, true, 0f, Color.white, 0f, 8f);
-                    GUI.Label(new Rect(rect.x + 12f, rect.y + ViewFov, rect.width - 24f, 24f), (active ? SR.D("pao6q", 137) : "") + SR.D("pao6q", 76), new GUIStyle(bodyStyle) { fontStyle = active ? FontStyle.Bold : FontStyle.Normal, wordWrap = false, clipping = TextClipping.Clip });
+                    GUI.Label(new Rect(rect.x + 12f, rect.y + 60f, rect.width - 24f, 24f), (active ? SR.D("pao6q", 137) : "") + SR.D("pao6q", 76), new GUIStyle(bodyStyle) { fontStyle = active ? FontStyle.Bold : FontStyle.Normal, wordWrap = false, clipping = TextClipping.Clip });
                 }
                 if (i % columns == columns - 1 || i == count - 1)
                 {
-                    if (i == count - 1) for (int pad = i % columns + 1; pad < columns; pad++) GUILayoutUtility.GetRect(HaloRadius, 92f, GUILayout.ExpandWidth(true));
+                    if (i == count - 1) for (int pad = i % columns + 1; pad < columns; pad++) GUILayoutUtility.GetRect(10f, 92f, GUILayout.ExpandWidth(true));
                     GUILayout.EndHorizontal();
                 }
             }
             GUILayout.Space(8f);
-            Rect cycleRect = GUILayoutUtility.GetRect(HaloRadius, CalendarCell, GUILayout.ExpandWidth(true));
+            Rect cycleRect = GUILayoutUtility.GetRect(10f, 38f, GUILayout.ExpandWidth(true));
             if (IconButtonAt(cycleRect, SR.D("pao6q", 232), SR.D("pao6q", 253) + Lang.Name, ghostStyle)) LanguageMenu(ToTop(cycleRect));
             GUILayout.Space(8f);
             bool glass = GUILayout.Toggle(effectsOn, SR.D("pao6q", 218));

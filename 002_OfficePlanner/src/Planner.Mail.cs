@@ -77,7 +77,7 @@ namespace OfficePlanner {
             GUILayout.FlexibleSpace();
             Chip(adminFeedback.Length.ToString(), chipStyle);
             GUILayout.EndHorizontal();
-            adminFeedbackFilter = Segmented(adminFeedbackFilter, new[] { SR.D("VEpYXE0=", 27), SR.D("V11bW1FO", 246), SR.D("WUJLXlY=", 204), SR.D("WUNCTlBUSU1T", 147) }, CalendarCell);
+            adminFeedbackFilter = Segmented(adminFeedbackFilter, new[] { SR.D("VEpYXE0=", 27), SR.D("V11bW1FO", 246), SR.D("WUJLXlY=", 204), SR.D("WUNCTlBUSU1T", 147) }, 38f);
             GUILayout.Space(4);
             adminListScroll = GUILayout.BeginScrollView(adminListScroll);
             var title = new GUIStyle(bodyStyle) { fontStyle = FontStyle.Bold, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset() };
@@ -86,10 +86,10 @@ namespace OfficePlanner {
             foreach (var f in adminFeedback) {
                 if (adminFeedbackFilter > 0 && f.status != FeedbackStatuses[adminFeedbackFilter - 1]) continue;
                 shown++;
-                var row = GUILayoutUtility.GetRect(HaloRadius, 62, GUILayout.ExpandWidth(true));
+                var row = GUILayoutUtility.GetRect(10f, 62, GUILayout.ExpandWidth(true));
                 if (ButtonAt(row, GUIContent.none, f.id == adminFeedbackId ? listRowActiveStyle : listRowStyle)) SelectAdminFeedback(f);
-                GUI.Label(new Rect(row.x + HaloBlur, row.y + HaloRadius, row.width - 130, RulerBand), FeedbackKindName(f.kind) + SR.D("aw==", 161) + (string.IsNullOrEmpty(f.full_name) ? f.username : f.full_name), title);
-                GUI.Label(new Rect(row.x + HaloBlur, row.y + StatusBar, row.width - 28, 20), TimeLabel(f.created) + SR.D("aw==", 173) + Shorten((f.body ?? "").Replace('\n', ' '), 80), sub);
+                GUI.Label(new Rect(row.x + 14f, row.y + 10f, row.width - 130, 22f), FeedbackKindName(f.kind) + SR.D("aw==", 161) + (string.IsNullOrEmpty(f.full_name) ? f.username : f.full_name), title);
+                GUI.Label(new Rect(row.x + 14f, row.y + 34f, row.width - 28, 20), TimeLabel(f.created) + SR.D("aw==", 173) + Shorten((f.body ?? "").Replace('\n', ' '), 80), sub);
                 GUI.Label(new Rect(row.xMax - 110, row.y + 9, 100, 24), FeedbackStatusName(f.status), f.status == SR.D("VmxiX0tRTA==", 85) ? chipWarnStyle : f.status == SR.D("WUNCTlBUSU1T", 214) ? chipStyle : chipAccentStyle);
             }
             if (shown == 0) EmptyState(SR.D("UFRSSlZFCkxLcmBmV15ccg==", 108), SR.D("UVZWX1JFCkRIclRfWRgbYV0bZmJmd3hXbltacw==", 40));
@@ -123,15 +123,15 @@ namespace OfficePlanner {
             if (!string.IsNullOrEmpty(item.context) && item.context != SR.D("ZF1bXA==", 98)) GUILayout.Label(SR.D("RF9RWGxAV05HWQo=", 253) + item.context, new GUIStyle(smallStyle) { wordWrap = true });
             if (item.has_screenshot == 1) {
                 if (adminShot == null) {
-                    if (Button(SR.D("XE5HUEM=", 223), ghostStyle, GUILayout.Height(CtNoteRow))) Run(LoadAdminShot(item.id));
+                    if (Button(SR.D("XE5HUEM=", 223), ghostStyle, GUILayout.Height(40f))) Run(LoadAdminShot(item.id));
                 } else {
-                    float pw = Mathf.Min(area.width - ViewFov, adminShot.width);
+                    float pw = Mathf.Min(area.width - 60f, adminShot.width);
                     GUI.DrawTexture(GUILayoutUtility.GetRect(pw, pw * adminShot.height / Mathf.Max(1, adminShot.width), GUILayout.ExpandWidth(false)), adminShot, ScaleMode.ScaleToFit);
                 }
             }
             GUILayout.Space(8);
             GUILayout.Label(SR.D("WUJVWQ==", 66), smallStyle);
-            adminFeedbackStatus = Segmented(adminFeedbackStatus, new[] { SR.D("WUJLXlY=", 143), SR.D("W11bW1FO", 1), SR.D("VmxiX0tRTA==", 19) }, CtNoteRow);
+            adminFeedbackStatus = Segmented(adminFeedbackStatus, new[] { SR.D("WUJLXlY=", 143), SR.D("W11bW1FO", 1), SR.D("VmxiX0tRTA==", 19) }, 40f);
             GUILayout.Label(SR.D("WFhZW15h", 84), smallStyle);
             adminReply = GUILayout.TextArea(adminReply ?? "", 5000, GUILayout.MinHeight(96), GUILayout.MinWidth(20));
             if (IconButton(SR.D("WUpdUV5T", 217), SR.D("UlNfTUs=", 247), accentStyle, GUILayout.Height(46))) Run(SaveAdminFeedback(item.id));
@@ -177,14 +177,14 @@ namespace OfficePlanner {
             string[] names = entries.ToArray();
             ChoiceField(SR.D("X1hAXUJULCtd", 180), entries[Mathf.Max(0,ids.IndexOf(adminLinkFirst))], names, SR.D("WUxbVl5AZA==", 80), v => { int i = Array.IndexOf(names, v); adminLinkFirst = i > 0 ? ids[i] : ""; });
             ChoiceField(SR.D("X1hAXUJULAtZ", 93), entries[Mathf.Max(0,ids.IndexOf(adminLinkSecond))], names, SR.D("RE9cW1Za", 113), v => { int i = Array.IndexOf(names, v); adminLinkSecond = i > 0 ? ids[i] : ""; });
-            if (IconButton(SR.D("V1pBWlBi", 190), SR.D("WFtaVFB7", 43), accentStyle, GUILayout.Height(PopupHeader))) Run(CreateAdminLink());
+            if (IconButton(SR.D("V1pBWlBi", 190), SR.D("WFtaVFB7", 43), accentStyle, GUILayout.Height(44f))) Run(CreateAdminLink());
             GUILayout.EndVertical();
             GUILayout.BeginHorizontal();
             SectionTitle(SR.D("UUVfXA==", 33)); GUILayout.FlexibleSpace(); Chip(admin.links.Length.ToString(), chipStyle); GUILayout.EndHorizontal();
             if (admin.links.Length == 0) EmptyState(SR.D("UUVfXEUgSU9JVkM=", 192), SR.D("XV1XVmV0JlZ2eWdVTXBKfWFSVH9VS0Y=", 235));
             foreach (var l in admin.links) {
                 GUILayout.BeginHorizontal(insetStyle);
-                GUILayout.Label(AdminName(AdminUserById(l.engineer_id)) + SR.D("aw==", 125) + AdminName(AdminUserById(l.surgeon_id)), new GUIStyle(bodyStyle) { wordWrap = true }, GUILayout.MinWidth(CtNoteRow));
+                GUILayout.Label(AdminName(AdminUserById(l.engineer_id)) + SR.D("aw==", 125) + AdminName(AdminUserById(l.surgeon_id)), new GUIStyle(bodyStyle) { wordWrap = true }, GUILayout.MinWidth(40f));
                 if (Button(SR.D("VUxLWFk=", 101), dangerStyle, GUILayout.Width(110))) { var engineer = l.engineer_id; var surgeon = l.surgeon_id; Run(DeleteAdminLink(engineer, surgeon)); }
                 GUILayout.EndHorizontal();
             }
@@ -220,15 +220,15 @@ namespace OfficePlanner {
             if (int.TryParse(AdminField(SR.D("V1tXVw==", 19), mail.port.ToString(), 5, false), out port)) mail.port = port;
             GUILayout.Label(SR.D("X1tAXUJUCA==", 50), smallStyle);
             int current = Mathf.Max(0, Array.IndexOf(MailSecurity, mail.security));
-            int selected = Segmented(current, new[] { SR.D("VV1GSGFd", 104), SR.D("WlxEVH1d", 75), SR.D("JSg=", 47) }, CtNoteRow);
+            int selected = Segmented(current, new[] { SR.D("VV1GSGFd", 104), SR.D("WlxEVH1d", 75), SR.D("JSg=", 47) }, 40f);
             mail.security = MailSecurity[selected];
             GUILayout.Space(6);
             mail.username = AdminField(SR.D("Xk5AXg==", 92), mail.username, 254, false);
-            mail.password = AdminField(mail.password_configured ? SR.D("VVdcWRhOXlZlaw==", 162) : SR.D("VUtZXA==", 9), mail.password, CtImageSize, true);
+            mail.password = AdminField(mail.password_configured ? SR.D("VVdcWRhOXlZlaw==", 162) : SR.D("VUtZXA==", 9), mail.password, 1024, true);
             mail.sender = AdminField(SR.D("VFFKXFdOVQ==", 243), mail.sender, 254, false);
             mail.from_name = AdminField(SR.D("U0tZUXld", 155), mail.from_name, 100, false);
             if (IconButton(SR.D("X1RQXWRuXQ==", 166), SR.D("UlNfTUs=", 184), accentStyle, GUILayout.Height(46))) Run(SaveAdminMail());
-            GUILayout.Space(HaloRadius);
+            GUILayout.Space(10f);
             Divider();
             adminMailTest = AdminField(SR.D("XVxBXUtAXQ==", 85), adminMailTest, 254, false);
             if (IconButton(SR.D("VkNCEUI=", 31), SR.D("U0teXFg=", 255), ghostStyle, GUILayout.Height(42))) Run(TestAdminMail());
