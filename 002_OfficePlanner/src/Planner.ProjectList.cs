@@ -107,7 +107,7 @@ namespace OfficePlanner
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(shown.Count != projects.Length ? "Показано: " + shown.Count + " из " + projects.Length : Count(projects.Length, "проект", "проекта", "проектов"), smallStyle, GUILayout.MinWidth(60f));
                 GUILayout.FlexibleSpace();
-                Rect sortTrack = GUILayoutUtility.GetRect(10f, PopupRow, GUILayout.Width(Mathf.Min(320f, w * 0.5f)));
+                Rect sortTrack = GUILayoutUtility.GetRect(10f, 36f, GUILayout.Width(Mathf.Min(320f, w * 0.5f)));
                 projectSort = SegmentedAt(sortTrack, projectSort, new[] { "НОМЕР", "ИЗМЕНЕН" });
                 GUILayout.EndHorizontal();
                 GUILayout.Space(6);
