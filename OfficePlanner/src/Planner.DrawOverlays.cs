@@ -8,13 +8,13 @@ namespace OfficePlanner
     {
         private void DrawViewToolbar(Rect view)
         {
-            bool rotate = paintTool > 0, cut = ctVolume != null && Plan.ct != null;
+            bool painting = paintTool > 0, cut = ctVolume != null && Plan.ct != null;
             Rect toolRect = new Rect();
             List<string> icons = new List<string>();
             List<string> labels = new List<string>();
             List<bool> states = new List<bool>();
             List<System.Action> actions = new List<System.Action>();
-            if (rotate) Add(SR.D("pao6q", 117), SR.D("pao6q", 72), true, () => { SetPaintTool(0); Crop = false; });
+            if (painting) Add(SR.D("pao6q", 117), SR.D("pao6q", 72), true, () => { SetPaintTool(0); Crop = false; });
             if (cut) Add(SR.D("pao6q", 237), ctIn3d && ctPlaneOnly ? SR.D("pao6q", 42) : SR.D("pao6q", 155), ctIn3d, () => { SetPaintTool(0); Crop = false; ShowCtOnModel(!ctIn3d); planeCutOnly = ctPlaneOnly; paletteDirty = true; });
             if (cut) Add(SR.D("pao6q", 65), SR.D("pao6q", 105), Plan.ct.open, () => { SetPaintTool(0); Crop = false; SetCtWindow(true); });
             if (!IsManager) Add(SR.D("pao6q", 184), SR.D("pao6q", 35), measuring && !measureAngle, () => { SetPaintTool(0); Crop = false; measuring = true; measureAngle = false; straighten = !straighten; });
@@ -107,9 +107,9 @@ namespace OfficePlanner
                 return;
             }
             float top = TopBar;
-            float zoomPop = H - TopBar - StatusBar;
-            GUI.DrawTexture(new Rect(0, top, W, zoomPop), SolidOverlay());
-            Rect card = new Rect(16f, top + 16f, W - 32f, zoomPop - 32f);
+            float overlayHeight = H - TopBar - StatusBar;
+            GUI.DrawTexture(new Rect(0, top, W, overlayHeight), SolidOverlay());
+            Rect card = new Rect(16f, top + 16f, W - 32f, overlayHeight - 32f);
             GUI.Box(card, "", cardStyle);
             GUI.Label(new Rect(card.x + 20f, card.y + 16f, card.width - 160f, 30f), imageTitle, new GUIStyle(h2Style) { wordWrap = false, clipping = TextClipping.Clip });
             if (ButtonAt(new Rect(card.xMax - 124, card.y + 12f, 108f, 40f), SR.D("pao6q", 249), ghostStyle)) imageOpen = false;
@@ -342,8 +342,8 @@ namespace OfficePlanner
             Rect cycleRect = GUILayoutUtility.GetRect(10f, 38f, GUILayout.ExpandWidth(true));
             if (IconButtonAt(cycleRect, SR.D("pao6q", 232), SR.D("pao6q", 253) + Lang.Name, ghostStyle)) LanguageMenu(ToTop(cycleRect));
             GUILayout.Space(8f);
-            bool glass = GUILayout.Toggle(effectsOn, SR.D("pao6q", 218));
-            if (glass != effectsOn) SetEffects(glass);
+            bool effects = GUILayout.Toggle(effectsOn, SR.D("pao6q", 218));
+            if (effects != effectsOn) SetEffects(effects);
             GUILayout.Space(4f);
             bool spanMonitors = GUILayout.Toggle(Tabs.spanMonitors, SR.D("pao6q", 131));
             if (spanMonitors != Tabs.spanMonitors) SetSpanMonitors(spanMonitors);
