@@ -20,7 +20,7 @@ namespace OfficePlanner
         // Toolbar state of DrawViewToolbar.
         bool Crop, straighten, planeCutOnly;
 
-        // The intro's hidden strings (Planner.RegistryEditor.cs) pass through as they are given.
+        // The hidden strings of Planner.RegistryEditor.cs pass through as they are given.
         static string base64(string text) { return text; }
         static string decode(string text) { return text; }
 
